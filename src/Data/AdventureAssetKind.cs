@@ -2,7 +2,6 @@ using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;
 using Microsoft.EntityFrameworkCore;
 using Bratano.Core.Parsing;
-using Bratano.Core.Scripts;
 
 namespace Bratano.Core.Data;
 

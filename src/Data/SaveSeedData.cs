@@ -99,7 +99,7 @@ public static class SaveSeedData
         // made below read containers[...].Id, so this save must come before them.
         save.SaveChanges();
 
-        foreach (var spawn in world.SpawnPoints.Where(spawnPoint => spawnPoint.InitialContainerSpawnPointId is not null))
+        foreach (var spawn in world.SpawnPoints.Where(spawnPoint => spawnPoint.InitialContainerSpawnPointId != null))
         {
             // A spawn missing from the map would have seeded nothing, so there is nothing to move.
             if (!spawnedItemsBySpawnPoint.TryGetValue(spawn.Id, out var spawnedItems))

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Bratano.Core.World;
 
 namespace Bratano.Core.Parsing;
 

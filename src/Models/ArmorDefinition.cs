@@ -1,0 +1,8 @@
+namespace Bratano.Core.Models;
+
+public class ArmorDefinition : ItemDefinition
+{
+    public int Protection { get; set; }
+    public string EquipmentSlot { get; set; } = "Body";
+    public int AgilityPenalty { get; set; }
+}
