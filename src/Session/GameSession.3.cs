@@ -4,7 +4,6 @@ using Bratano.Core.Data;
 using Bratano.Core.Engine;
 using Bratano.Core.Models;
 using Bratano.Core.Parsing;
-using Bratano.Core.Text;
 
 namespace Bratano.Core.Session;
 

@@ -1,7 +1,6 @@
 using System.Data.Common;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Bratano.Core.Content;
 using Bratano.Core.Diagnostics;
 using Bratano.Core.Engine;
 using Bratano.Core.Data;
