@@ -150,7 +150,7 @@ public static class CraftingRegression
             var output = new List<string>();
             // Output is captured in a list so the text of each command can be searched; the save
             // database lives in the temp folder and is removed with it.
-            using var session = new GameSession(output.Add, worldPath, persistState: false, useColor: true, Path.Combine(directory, "save.db"));
+            using var session = new GameSession(output.Add, worldPath, savePath: Path.Combine(directory, "save.db"));
             session.StartNewGame();
             session.ProcessCommandLine("read pattern");
             total++;

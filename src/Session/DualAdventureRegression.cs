@@ -64,7 +64,7 @@ public static class DualAdventureRegression
         // Each session gets its own temp save database so the two adventures never share state.
         // Any failure in construction or start is recorded and yields null, so the caller skips
         // that adventure.
-        try { var session = new GameSession(_ => { }, path, persistState: false, useColor: false, Path.Combine(Path.GetTempPath(), $"bratano-{Guid.NewGuid():N}.db")); session.StartNewGame(); return session; }
+        try { var session = new GameSession(_ => { }, path, savePath: Path.Combine(Path.GetTempPath(), $"bratano-{Guid.NewGuid():N}.db")); session.StartNewGame(); return session; }
         catch (Exception exception) { failures.Add(label + " could not start: " + exception.Message); return null; }
     }
     /// <summary>

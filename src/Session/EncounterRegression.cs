@@ -33,7 +33,7 @@ public static class EncounterRegression
         try
         {
             // An authored minimum must remain distinguishable from the purely numerical response to a larger party.
-            var authoredRange = GameSession.CalculateAttackerRange([new MonsterSpawnPoint { Id = 1 }], playerCount: 3);
+            var authoredRange = GameSession.CalculateAttackerRange([new MonsterSpawnPoint { Id = 1 }], authoredDefault: 3);
             // With no overrides and three players, the range stays at (3, 3). That is the fixed
             // authored limit, not a value scaled to party size.
             if (authoredRange != (3, 3))
@@ -48,7 +48,7 @@ public static class EncounterRegression
                         MaximumAttackersPerRoundOverride = 4
                     }
                 ],
-                playerCount: 3);
+                authoredDefault: 3);
             // Both overrides are given, so the authored (1, 4) must win over anything derived from
             // the three players.
             if (randomRange != (1, 4))
@@ -264,7 +264,7 @@ public static class EncounterRegression
             var output = new List<string>();
             // startFreshGame is false, so the session uses the world built above and StartNewGame
             // places the player in the encounter room.
-            using (var session = new GameSession(output.Add, worldPath, healEveryMove: false, startFreshGame: false, savePath: Path.Combine(temporaryRoot, "encounter.save")))
+            using (var session = new GameSession(output.Add, worldPath, savePath: Path.Combine(temporaryRoot, "encounter.save")))
             {
                 session.StartNewGame();
                 GameViewState beforeVictory = session.GetViewState();
@@ -379,10 +379,8 @@ public static class EncounterRegression
         using (var session = new GameSession(
             _ => { },
             worldPath,
-            healEveryMove: false,
-            startFreshGame: false,
             savePath: Path.Combine(temporaryRoot, "portrait-selection.save"),
-            playEnemyAttackSoundEffectAsync: attackSounds.Add))
+            playCombatSound: attackSounds.Add))
         {
             session.StartNewGame();
 
@@ -448,7 +446,7 @@ public static class EncounterRegression
 
         string savePath = Path.Combine(temporaryRoot, "action-economy.save");
         var session_output = new List<string>();
-        using (var session = new GameSession(session_output.Add, worldPath, healEveryMove: false, startFreshGame: false, savePath: savePath))
+        using (var session = new GameSession(session_output.Add, worldPath, savePath: savePath))
         {
             session.StartNewGame();
             session.ProcessCommandLine("take training axe");
@@ -522,7 +520,7 @@ public static class EncounterRegression
         session_output.Clear();
         // A new session object reads only the save file, so the flag checked below must have
         // survived saving and loading rather than staying in memory.
-        using (var session = new GameSession(session_output.Add, worldPath, healEveryMove: false, startFreshGame: false, savePath: savePath))
+        using (var session = new GameSession(session_output.Add, worldPath, savePath: savePath))
         {
             if (session.LoadSavedGame() != GameEngine.LoadResult.Success)
             {
@@ -551,7 +549,7 @@ public static class EncounterRegression
             command.ExecuteNonQuery();
         }
 
-        using (var session = new GameSession(_ => { }, worldPath, healEveryMove: false, startFreshGame: false, savePath: incompatibleSavePath))
+        using (var session = new GameSession(_ => { }, worldPath, savePath: incompatibleSavePath))
         {
             session.StartNewGame();
             int currentLocationId = session.GetViewState().LocationId;

@@ -10,11 +10,4 @@ public partial class GameSession
         SaveRequested,
         LoadRequested
     }
-
-    private enum CombatActionCost
-    {
-        Free,
-        Setup,
-        Turn
-    }
 }

@@ -87,7 +87,6 @@ public static class SaveSlotRegression
             using (var firstSession = new GameSession(
                 _ => { },
                 worldPath,
-                useWorldDirectory: false,
                 savePath: firstSavePath))
             {
                 firstSession.StartNewGame();
@@ -98,7 +97,6 @@ public static class SaveSlotRegression
             using (var secondSession = new GameSession(
                 _ => { },
                 worldPath,
-                useWorldDirectory: false,
                 savePath: secondSavePath))
             {
                 secondSession.StartNewGame();
@@ -154,13 +152,12 @@ public static class SaveSlotRegression
             using (var loadingSession = new GameSession(
                 _ => { },
                 worldPath,
-                useWorldDirectory: false,
                 savePath: Path.Combine(directory, "unused.save.db")))
             {
                 loadingSession.StartNewGame();
 
                 if (loadingSession.LoadSavedGame(secondSavePath) !=
-                    GameSession.SaveLoadResult.Loaded)
+                    GameEngine.LoadResult.Success)
                 {
                     failures.Add("The later named snapshot could not be loaded.");
                 }
@@ -196,7 +193,7 @@ public static class SaveSlotRegression
                 }
 
                 if (loadingSession.LoadSavedGame(firstSavePath) !=
-                    GameSession.SaveLoadResult.Loaded)
+                    GameEngine.LoadResult.Success)
                 {
                     failures.Add("The earlier named snapshot could not be loaded after the later one.");
                 }
@@ -236,12 +233,11 @@ public static class SaveSlotRegression
             using (var changedSession = new GameSession(
                 _ => { },
                 worldPath,
-                useWorldDirectory: false,
                 savePath: Path.Combine(directory, "changed-world.save.db")))
             {
                 changedSession.StartNewGame();
                 if (changedSession.LoadSavedGame(secondSavePath) !=
-                        GameSession.SaveLoadResult.Loaded ||
+                        GameEngine.LoadResult.Success ||
                     !changedSession.LastLoadWorldHasChanged)
                 {
                     failures.Add("Loading against an edited adventure did not produce a compatibility warning.");

@@ -55,7 +55,7 @@ public static class StoryEventRegression
                 itemId = authoringWorld.ItemDefinitions.OrderBy(item => item.Id).Select(item => item.Id).First();
                 // This picks the first placement whose item is also defined as a container. The
                 // OpenContainer action later targets this spawn point by id.
-                containerSpawnId = authoringWorld.SpawnPoints.Where(spawn => authoringWorld.ContainerDefinitions.Any(container => container.ItemDefinitionId == spawn.ItemDefinitionId))
+                containerSpawnId = authoringWorld.SpawnPoints.Where(spawn => authoringWorld.ContainerDefinitions.Any(container => container.Id == spawn.ItemDefinitionId))
                     .OrderBy(spawn => spawn.Id).Select(spawn => spawn.Id).First();
                 npcDefinitionId = authoringWorld.NpcDefinitions.OrderBy(item => item.Id).Select(item => item.Id).First();
                 // The target of the first exit from the start becomes the MovePlayer destination.
@@ -204,8 +204,6 @@ public static class StoryEventRegression
             connection.Open();
             using var save = new SaveDbContext(connection);
             save.Database.Migrate();
-            using var chronicle = ChronicleDbContext.Create();
-            using var packages = PackageDbContext.Create();
             using var world = new WorldDbContext(worldPath);
 
             PlayerState player = SaveSeedData.StartNewGame(world, save);
@@ -235,7 +233,7 @@ public static class StoryEventRegression
                 player.CurrentHealth != startingHealth - 3)
                 failures.Add("The one-time event executed more than once in the same playthrough.");
 
-            GameEngine.SaveGame(world, save, player, packages, chronicle, "Event snapshot", savePath);
+            GameEngine.SaveGame(world, save, player, worldPath, "Event snapshot", savePath);
             // After the snapshot, the completion record, flags and health are all wiped in the
             // live save. A later successful load is then the only way they can come back, so the
             // next check really proves the save restored them.
@@ -243,7 +241,7 @@ public static class StoryEventRegression
             save.StoryFlags.RemoveRange(save.StoryFlags);
             player.CurrentHealth = startingHealth;
             save.SaveChanges();
-            var loaded = GameEngine.LoadGame(world, save, packages, chronicle, savePath);
+            var loaded = GameEngine.LoadGame(world, save, savePath);
             if (loaded.Result != GameEngine.LoadResult.Success || loaded.Player is null)
                 failures.Add("The event test save could not be restored.");
             else
@@ -421,13 +419,13 @@ public static class StoryEventRegression
                 failures.Add("The finale narration was not emitted before completing the adventure.");
             if (!player.IsAdventureComplete || player.EndingTitle != "The Thirteenth Chime")
                 failures.Add("The EndAdventure action did not record its authored ending.");
-            GameEngine.SaveGame(world, save, player, packages, chronicle, "Completed journey", savePath);
+            GameEngine.SaveGame(world, save, player, worldPath, "Completed journey", savePath);
             // The completed journey is saved first, and a new game is then started to clear the
             // ending. Loading must bring it back from the file, not from the live state.
             player = SaveSeedData.StartNewGame(world, save);
             if (player.IsAdventureComplete || player.EndingTitle is not null)
                 failures.Add("New Game retained the previous adventure ending.");
-            var completedLoad = GameEngine.LoadGame(world, save, packages, chronicle, savePath);
+            var completedLoad = GameEngine.LoadGame(world, save, savePath);
             if (completedLoad.Player is not { IsAdventureComplete: true } completedPlayer ||
                 completedPlayer.EndingTitle != "The Thirteenth Chime")
                 failures.Add("Save/Load did not preserve the completed adventure ending.");
