@@ -58,21 +58,21 @@ public partial class GameSession : IDisposable
             bool IsLeaveExit(Exit exit)
             {
                 // An exit counts as a way out when its direction, any word of its route name, or
-                // any word of any alias passes IsExitUp.
-                if (IsExitUp(NormalizeRouteName(exit.Direction)))
+                // any word of any alias passes IsLeaveLocationIntent.
+                if (IsLeaveLocationIntent(NormalizeRouteName(exit.Direction)))
                 {
                     return true;
                 }
 
                 var routeWords = NormalizeRouteName(exit.RouteName).Split(' ', StringSplitOptions.RemoveEmptyEntries);
-                if (routeWords.Any(IsExitUp))
+                if (routeWords.Any(IsLeaveLocationIntent))
                 {
                     return true;
                 }
 
                 var aliasWords = SplitRouteAliases(exit.RouteAliases)
                     .SelectMany(alias => NormalizeRouteName(alias).Split(' ', StringSplitOptions.RemoveEmptyEntries));
-                return aliasWords.Any(IsExitUp);
+                return aliasWords.Any(IsLeaveLocationIntent);
             }
 
             var leaveExits = exits.Where(IsLeaveExit).ToList();

@@ -83,8 +83,8 @@ public partial class GameSession : IDisposable
             .Where(instance => !separatelyListedIds.Contains(instance.Id))
             .Where(instance => instance.ContainerInstanceId == null)
             .GroupBy(instance => instance.ItemDefinitionId)
-            .Select(group => FormatItemName(group.First().QuantityText,
-                listedDefinitions[group.Key].Name, group.Count())).ToList();
+            .Select(group => FormatPlacedObjectGroup(group,
+                listedDefinitions[group.Key], sourceSpawns)).ToList();
         if (visibleNames.Count > 0)
         {
             lines.Add($"You see {FormatContentsList(visibleNames)} here.");
@@ -157,4 +157,10 @@ public partial class GameSession : IDisposable
         // Parts are separated by a blank line. Parts that were skipped leave no empty paragraph.
         return string.Join(Environment.NewLine + Environment.NewLine, lines);
     }
+
+    /// <summary>
+    /// A feature's completed text stands in the room only once its action has been carried out.
+    /// </summary>
+    private bool ShouldSuppressCompletedFeatureDescription(LocationFeature feature) =>
+        !_save.StoryFlags.Any(flag => flag.Key == $"feature-action-{feature.Id}");
 }

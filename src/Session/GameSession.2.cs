@@ -227,7 +227,7 @@ public partial class GameSession : IDisposable
         var inventory = _save.ItemInstances.Where(item => item.IsInInventory).ToList();
         var definitionIds = inventory.Select(item => item.ItemDefinitionId).Distinct().ToList();
         var definitions = _world.ItemDefinitions.AsNoTracking().Where(item => definitionIds.Contains(item.Id)).ToDictionary(item => item.Id);
-        var matches = inventory.Where(item => definitions.TryGetValue(item.ItemDefinitionId, out var definition) && NameMatches(definition, command.Noun!)).ToList();
+        var matches = inventory.Where(item => definitions.TryGetValue(item.ItemDefinitionId, out var definition) && CombatNameMatches(definition, command.Noun!)).ToList();
         if (matches.Count == 0) { _writeLine("You aren't carrying that."); _writeLine(""); return; }
         var weaponIds = _world.WeaponDefinitions.AsNoTracking().Select(weapon => weapon.Id).ToHashSet();
         var armourById = _world.ArmorDefinitions.AsNoTracking().ToDictionary(armour => armour.Id);
@@ -249,10 +249,8 @@ public partial class GameSession : IDisposable
             if (armour is null) _player.EquippedWeaponItemInstanceId = selected.Id;
             else
             {
-                // Every carried armour in the same slot is unequipped first, so that slot holds
-                // only the selected piece.
-                foreach (var worn in inventory.Where(item => armourById.TryGetValue(item.ItemDefinitionId, out var definition) && definition.EquipmentSlot == armour.EquipmentSlot)) worn.IsEquipped = false;
-                selected.IsEquipped = true;
+                // The slot holds one piece, so the selected piece replaces whatever was worn there.
+                SetEquippedArmorInstanceId(armour.EquipmentSlot, selected.Id);
             }
             _writeLine($"You put on the {name}.");
         }

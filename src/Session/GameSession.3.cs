@@ -25,7 +25,7 @@ public partial class GameSession : IDisposable
         var selected = !string.IsNullOrWhiteSpace(requested)
             ? requested.Equals("weapon", StringComparison.OrdinalIgnoreCase)
                 ? equipped.FirstOrDefault(item => item.IsWeapon)
-                : equipped.FirstOrDefault(item => item.Definition.Matches(requested))
+                : equipped.FirstOrDefault(item => CombatNameMatches(item.Definition, requested))
             : equipped.FirstOrDefault(item => item.IsWeapon) ?? equipped.First();
         if (selected is null)
         {
@@ -46,7 +46,7 @@ public partial class GameSession : IDisposable
                 }
                 else
                 {
-                    var slot = selected.EquipmentSlot!;
+                    var slot = selected.Slot!;
                     var current = GetEquippedArmorInstanceId(slot);
                     // The removed armour piece is put on the floor of the current location and
                     // taken out of any container.
@@ -54,7 +54,7 @@ public partial class GameSession : IDisposable
                     {
                         var item = _save.ItemInstances.Single(entry => entry.Id == currentId);
                         item.LocationId = _player.CurrentLocationId;
-                        item.ContainerItemInstanceId = null;
+                        item.ContainerInstanceId = null;
                     }
                     SetEquippedArmorInstanceId(slot, null);
                 }
@@ -68,13 +68,13 @@ public partial class GameSession : IDisposable
             }
             else
             {
-                var slot = selected.EquipmentSlot!;
+                var slot = selected.Slot!;
                 var current = GetEquippedArmorInstanceId(slot);
                 if (current is int currentId)
                 {
                     var item = _save.ItemInstances.Single(entry => entry.Id == currentId);
                     item.LocationId = _player.CurrentLocationId;
-                    item.ContainerItemInstanceId = null;
+                    item.ContainerInstanceId = null;
                 }
                 SetEquippedArmorInstanceId(slot, null);
             }
@@ -86,6 +86,9 @@ public partial class GameSession : IDisposable
     /// Aliases are a semicolon-separated list. Blank entries are dropped and a null list counts as
     /// empty.
     /// </summary>
+    private static bool NameMatches(string name, string noun) =>
+        name.Equals(noun, StringComparison.OrdinalIgnoreCase) || name.EndsWith(" " + noun, StringComparison.OrdinalIgnoreCase);
+
     private static bool CombatNameMatches(ItemDefinition definition, string noun) =>
         NameMatches(definition.Name, noun) ||
         (definition.Aliases ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
@@ -100,12 +103,26 @@ public partial class GameSession : IDisposable
         // nested items are listed once and a containment cycle cannot recurse forever.
         void AddDescendantIds(int parentId)
         {
-            foreach (var child in allItems.Where(entry => entry.ContainerItemInstanceId == parentId))
+            foreach (var child in allItems.Where(entry => entry.ContainerInstanceId == parentId))
             {
                 if (descendantIds.Add(child.Id)) AddDescendantIds(child.Id);
             }
         }
         foreach (var item in inventoryItems) AddDescendantIds(item.Id);
+        // The same walk for one container, counting everything nested inside it.
+        HashSet<int> GetAllDescendants(int parentId)
+        {
+            var found = new HashSet<int>();
+            void Walk(int id)
+            {
+                foreach (var child in allItems.Where(entry => entry.ContainerInstanceId == id))
+                {
+                    if (found.Add(child.Id)) Walk(child.Id);
+                }
+            }
+            Walk(parentId);
+            return found;
+        }
         // Items inside carried containers are listed after the top-level inventory items, even
         // though they are not flagged as in inventory.
         var visibleItems = inventoryItems.Concat(allItems.Where(item => descendantIds.Contains(item.Id))).ToList();
@@ -136,9 +153,24 @@ public partial class GameSession : IDisposable
             if (!HasContainerCapacity(item)) name = $"{name} (Locked)";
             var descendants = GetAllDescendants(item.Id);
             if (descendants.Count > 0) name = $"{name} (contains {descendants.Count})";
-            return equippedIds.Contains(item.Id) ? $"{name} (equipped)" : name;
+            return equippedIds.Contains(item.Id) ? $"{name} — equipped" : name;
         }).ToList());
     }
+
+    /// <summary>
+    /// A scroll shows its charges left out of its maximum; other items show none.
+    /// </summary>
+    private string? GetVisibleCharges(ItemInstance instance)
+    {
+        var scroll = _world.SpellScrollDefinitions.AsNoTracking().SingleOrDefault(entry => entry.Id == instance.ItemDefinitionId);
+        return scroll is null ? null : $"{instance.UsesRemaining ?? 0}/{scroll.MaximumCharges} charges";
+    }
+
+    /// <summary>
+    /// A locked container takes nothing in; anything else is not held shut.
+    /// </summary>
+    private bool HasContainerCapacity(ItemInstance instance) =>
+        !instance.IsLocked || !_world.ContainerDefinitions.AsNoTracking().Any(container => container.Id == instance.ItemDefinitionId);
     private List<ArmorDefinition> GetEquippedArmor()
     {
         var ids = GetEquippedArmorInstanceIds().Where(id => id.HasValue).Select(id => id!.Value).ToList();
@@ -242,7 +274,7 @@ public partial class GameSession : IDisposable
         var weapon = GetEquippedWeapon();
         if (weapon is not null)
         {
-            items.Add(new EquippedItem(weapon, IsWeapon: true, EquipmentSlot: null));
+            items.Add(new EquippedItem(weapon, IsWeapon: true, Slot: null!));
         }
         items.AddRange(GetEquippedArmor().Select(item => new EquippedItem(item, IsWeapon: false, item.EquipmentSlot)));
         return items;

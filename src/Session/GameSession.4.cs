@@ -142,7 +142,7 @@ public partial class GameSession : IDisposable
             }
 
             var moveResult = GameEngine.TryMove(_world, _save, _player, exit.Direction);
-            if (moveResult.Status != MoveStatus.Success)
+            if (moveResult.Result != GameEngine.MoveResult.Success)
             {
                 _writeLine("You cannot break away in that direction.");
                 return;
