@@ -51,7 +51,7 @@ public static partial class GameEngine
 
         // Names are compared case-insensitively, so several instances showing the same name count
         // as one name. They are not ambiguous, and the first one wins.
-        var matchSetDisplayNames = matched.Select(i => spawns.GetValueOrDefault(i.SourceSpawnPointId ?? -1) is { } spawn ? GetSpawnMatchDisplayName(spawn, defs[i.NpcDefinitionId]) : GetDefinitionMatchDisplayName(defs[i.NpcDefinitionId])).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+        var matchSetDisplayNames = matched.Select(i => ResolveNpcDefinition(defs[i.NpcDefinitionId], spawns.GetValueOrDefault(i.SourceSpawnPointId ?? -1)).Name).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
         if (matched.Count > 1 && matchSetDisplayNames.Count > 1)
         {
             return (NpcLookupResult.Ambiguous, null, null, null, matchSetDisplayNames);
@@ -206,8 +206,8 @@ public static partial class GameEngine
                 else
                 {
                     return candidates.Count == 0
-                        ? (SayResult.NpcNotInScene, null, null, null, null)
-                        : (SayResult.NoneAddressed, null, null, null, null);
+                        ? (SayResult.NoOneHere, null, null, null, null)
+                        : (SayResult.NoOneAddressed, null, null, null, null);
                 }
             }
 
@@ -235,6 +235,10 @@ public static partial class GameEngine
         string ResolveFlagKey(string flagKey) =>
             storyFlagPrefix is null ? flagKey : storyFlagPrefix + flagKey;
 
+        // A topic gated by a flag is open only once that flag is set.
+        bool IsTopicOpen(NpcDialogueTopic t) =>
+            string.IsNullOrWhiteSpace(t.RequiresFlag) || IsFlagSet(save, ResolveFlagKey(t.RequiresFlag));
+
         NpcDialogueTopic? matchedTopic = null;
 
         // Pending-follow-up bind, applied before keyword matching: the topic the player
@@ -243,12 +247,12 @@ public static partial class GameEngine
         {
             // The pending topic is matched first, so its keywords win over an equal or longer
             // trigger on another topic.
-            matchedTopic = MatchDialogueTopic(definitionTopics.Where(t => t.Id == pendingTopicId), topic);
+            matchedTopic = MatchDialogueTopic(definitionTopics.Where(t => t.ParentTopicId == pendingTopicId && IsTopicOpen(t)), topic);
         }
 
         if (matchedTopic is null)
         {
-            matchedTopic = MatchDialogueTopic(definitionTopics.Where(t => t.FreeQuestionOnly), topic);
+            matchedTopic = MatchDialogueTopic(definitionTopics.Where(t => t.ParentTopicId == null && IsTopicOpen(t)), topic);
         }
 
         string responseText;
@@ -259,9 +263,9 @@ public static partial class GameEngine
                 SetFlag(save, ResolveFlagKey(newFlag));
             }
 
-            var anyTopicAffects = definitionTopics.Any(t => t.AffectsColleagueName == true);
-            // The matched topic becomes the pending follow-up only when some topic of this
-            // definition has AffectsColleagueName set. Otherwise any earlier follow-up is cleared.
+            var anyTopicAffects = definitionTopics.Any(t => t.ParentTopicId == matchedTopic.Id);
+            // The matched topic becomes the pending follow-up only when it has follow-up topics.
+            // Otherwise any earlier follow-up is cleared.
             npcInstance.PendingFollowUpTopicId = anyTopicAffects
                 ? matchedTopic.Id
                 : null;

@@ -313,6 +313,8 @@ namespace Bratano.Core.Engine
             Empty,
             TargetRequired,
             InvalidTarget,
+            TargetNotFound,
+            TargetAmbiguous,
             Ambiguous
         }
 

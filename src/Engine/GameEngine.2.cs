@@ -26,8 +26,8 @@ public static partial class GameEngine
             .ToDictionary(definition => definition.Id);
 
         var candidates = carried
-            .Where(instance => NameMatches(definitions[instance.ItemDefinitionId].Name, noun) ||
-                               AliasMatches(definitions[instance.ItemDefinitionId].Aliases, noun))
+            .Where(instance => MatchesName(definitions[instance.ItemDefinitionId].Name, noun,
+                               definitions[instance.ItemDefinitionId].Aliases))
             .ToList();
         candidates = DisambiguateByExactName(candidates, definitions, noun);
 
@@ -218,7 +218,7 @@ public static partial class GameEngine
             .ToDictionary(d => d.Id);
 
         var itemInstances = inventoryInstances
-            .Where(i => MatchesName(carriedDefs[i.ItemDefinitionId].Name, itemName, carriedDefs[i.ItemDefinitionId].Aliases, acceptShared: true))
+            .Where(i => MatchesName(carriedDefs[i.ItemDefinitionId].Name, itemName, carriedDefs[i.ItemDefinitionId].Aliases, allowTypoMatch: true))
             .ToList();
         itemInstances = DisambiguateByExactName(itemInstances, carriedDefs, itemName);
 

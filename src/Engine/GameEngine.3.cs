@@ -118,7 +118,7 @@ public static partial class GameEngine
         var defs = world.ItemDefinitions.Where(d => defIds.Contains(d.Id)).ToDictionary(d => d.Id);
 
         var matched = children
-            .Where(i => MatchesName(defs[i.ItemDefinitionId].Name, itemName, defs[i.ItemDefinitionId].Aliases, includeDescription: true))
+            .Where(i => MatchesName(defs[i.ItemDefinitionId].Name, itemName, defs[i.ItemDefinitionId].Aliases, allowTypoMatch: true))
             .ToList();
         // Disambiguate by exact name first.
         matched = DisambiguateByExactName(matched, defs, itemName);
@@ -152,7 +152,7 @@ public static partial class GameEngine
         // click message is used instead.
         if (triggerDoorId.HasValue && !doorWasLockedBefore && IsDoorLocked(world, save, triggerDoorId.Value))
         {
-            feedbackOut = GetWeightedTriggerFeedback(world, containerInstance, resetBaseline: false, onlyProgressiveTriggers: true)
+            feedbackOut = GetWeightedTriggerFeedback(world, containerInstance, satisfied: false, released: true)
                           ?? "You hear a click as a door locks somewhere nearby.";
         }
 
@@ -219,7 +219,7 @@ public static partial class GameEngine
         // unlocked to locked without a change, so the feedback stays null.
         if (triggerDoorId.HasValue && !doorWasLockedBefore && IsDoorLocked(world, save, triggerDoorId.Value))
         {
-            feedback = GetWeightedTriggerFeedback(world, containerInstance, resetBaseline: false, onlyProgressiveTriggers: true)
+            feedback = GetWeightedTriggerFeedback(world, containerInstance, satisfied: false, released: true)
                        ?? "You hear a click as a door locks somewhere nearby.";
         }
 

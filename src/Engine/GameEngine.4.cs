@@ -14,14 +14,14 @@ namespace Bratano.Core.Engine
             var exits = world.Exits
                 .Where(exit => exit.FromLocationId == player.CurrentLocationId)
                 .AsEnumerable()
-                .Where(exit => string.Equals(exit.CanonicalName, target, StringComparison.OrdinalIgnoreCase)
-                             || (exit.Synonyms is not null && exit.Synonyms.Any(s => string.Equals(s, target, StringComparison.OrdinalIgnoreCase))))
+                .Where(exit => string.Equals(exit.Direction, target, StringComparison.OrdinalIgnoreCase)
+                             || ExitSynonyms(exit).Any(s => string.Equals(s, target, StringComparison.OrdinalIgnoreCase)))
                 .ToList();
 
             // An exact canonical name wins over synonyms, so "north" picks that one exit even when
             // other exits list "north" as a synonym. SingleOrDefault throws if two exits here
             // share the canonical name.
-            var namedExit = exits.SingleOrDefault(e => string.Equals(e.CanonicalName, target, StringComparison.OrdinalIgnoreCase));
+            var namedExit = exits.SingleOrDefault(e => string.Equals(e.Direction, target, StringComparison.OrdinalIgnoreCase));
             if (namedExit != null && !namedExit.DoorId.HasValue)
                 return (UnlockExitResult.NotADoor, "door", null);
 
@@ -76,10 +76,10 @@ namespace Bratano.Core.Engine
             var exits = world.Exits
                 .Where(exit => exit.FromLocationId == player.CurrentLocationId)
                 .AsEnumerable()
-                .Where(e => ContainsCaseInsensitive(e.Synonyms, target) || string.Equals(e.CanonicalName, target, StringComparison.OrdinalIgnoreCase))
+                .Where(e => ExitSynonyms(e).Any(s => string.Equals(s, target, StringComparison.OrdinalIgnoreCase)) || string.Equals(e.Direction, target, StringComparison.OrdinalIgnoreCase))
                 .ToList();
 
-            var namedExit = exits.SingleOrDefault(e => string.Equals(e.CanonicalName, target, StringComparison.OrdinalIgnoreCase));
+            var namedExit = exits.SingleOrDefault(e => string.Equals(e.Direction, target, StringComparison.OrdinalIgnoreCase));
             if (namedExit != null && !namedExit.DoorId.HasValue)
                 return (LockExitResult.NotADoor, "door", null);
 
@@ -121,5 +121,9 @@ namespace Bratano.Core.Engine
             save.SaveChanges();
             return (LockExitResult.Success, displayNoun, null);
         }
+
+        // A named route answers to its route name and its aliases.
+        private static IEnumerable<string> ExitSynonyms(Exit exit) =>
+            SplitAliases(exit.RouteAliases).Prepend(exit.RouteName);
     }
 }

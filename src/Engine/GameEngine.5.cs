@@ -38,7 +38,7 @@ public static partial class GameEngine
                 verbs.Add("take");
             if (definition.ReadText.Length > 0)
                 verbs.Add("read");
-            if (world.ContainerDefinitions.Any(container => container.ItemDefinitionId == definition.Id))
+            if (world.ContainerDefinitions.Any(container => container.Id == definition.Id))
                 verbs.AddRange(["open", "close", "look inside"]);
             if (definition.IsLightSource)
                 verbs.AddRange(["light", "extinguish"]);
@@ -117,7 +117,7 @@ public static partial class GameEngine
         return references
             .GroupBy(reference => reference.Name, StringComparer.OrdinalIgnoreCase)
             .Select(group => group.First())
-            .OrderBy(reference => reference.Category)
+            .OrderBy(reference => reference.Kind)
             .ThenBy(reference => reference.Name)
             .ToList();
     }

@@ -29,7 +29,6 @@ public static partial class GameEngine
 
     // ── KNOCK ─────────────────────────────────────────────────────────────
 
-    public enum KnockExitResult { Success, NotFound, Ambiguous }
 
     public static (KnockExitResult Result, string? DoorNoun, IReadOnlyList<string>? Candidates)
         TryKnockOnExit(WorldDbContext world, SaveDbContext save, PlayerState player, string target)

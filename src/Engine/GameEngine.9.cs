@@ -32,7 +32,7 @@ public static partial class GameEngine
         // containers only when no loose item matches the name. So a loose match hides an
         // identically named item inside a container.
         if (visibleLocationInstancesClean
-            .Where(i => MatchesName(visibleDefinitions[i.ItemDefinitionId].Name, itemName, visibleDefinitions[i.ItemDefinitionId].Aliases, allowFuzzy: true))
+            .Where(i => MatchesName(visibleDefinitions[i.ItemDefinitionId].Name, itemName, visibleDefinitions[i.ItemDefinitionId].Aliases, allowTypoMatch: true))
             .ToList().Count == 0)
         {
             takeCandidates = GetAccessibleTakeInstances(world, save, player);
@@ -48,7 +48,7 @@ public static partial class GameEngine
                 definitions[i.ItemDefinitionId].Name,
                 itemName,
                 definitions[i.ItemDefinitionId].Aliases,
-                allowFuzzy: true))
+                allowTypoMatch: true))
             .ToList();
 
         // An exact name match narrows fuzzy matches before any ambiguity check. This keeps "key"
@@ -62,7 +62,7 @@ public static partial class GameEngine
             var scenery = world.LocationFeatures
                 .Where(feature => feature.LocationId == player.CurrentLocationId)
                 .ToList()
-                .Where(feature => MatchesName(feature.Noun, itemName, feature.Aliases, allowFuzzy: true))
+                .Where(feature => MatchesName(feature.Noun, itemName, feature.Aliases, allowTypoMatch: true))
                 .ToList();
             scenery = DisambiguateFeaturesByExactName(scenery, itemName);
 
@@ -101,7 +101,7 @@ public static partial class GameEngine
             var scenery = world.LocationFeatures
                 .Where(feature => feature.LocationId == player.CurrentLocationId)
                 .ToList()
-                .Where(feature => MatchesName(feature.Noun, itemName, feature.Aliases, allowFuzzy: true))
+                .Where(feature => MatchesName(feature.Noun, itemName, feature.Aliases, allowTypoMatch: true))
                 .ToList();
             scenery = DisambiguateFeaturesByExactName(scenery, itemName);
 
@@ -194,7 +194,7 @@ public static partial class GameEngine
         // The load counts every carried item, including the contents of carried containers, at any
         // depth.
         var load = all.Where(item => carriedIds.Contains(item.Id))
-            .Sum(item => definitions[item.ItemDefinitionId].Weight);
+            .Sum(item => definitions[item.ItemDefinitionId].WeightUnits);
 
         var carriedDefinitionIds = inventory.Select(item => item.ItemDefinitionId).Distinct().ToList();
         var carriedDefinitionIdsForLookup = carriedDefinitionIds;
@@ -210,7 +210,7 @@ public static partial class GameEngine
 
         // Without world metadata the base capacity falls back to 20. The result is never below 1,
         // even if a negative bonus pushes the sum lower.
-        var baseCapacity = world.WorldMetadata.AsNoTracking().Select(item => item.BaseCarryingCapacity).FirstOrDefault() ?? 20;
+        var baseCapacity = world.WorldMetadata.AsNoTracking().Select(item => (int?)item.BaseCarryingCapacity).FirstOrDefault() ?? 20;
         return (load, Math.Max(1, baseCapacity + backpackBonus));
     }
 
@@ -246,7 +246,7 @@ public static partial class GameEngine
         // box of weight 3 holding a coin of weight 1 costs 4.
         Add(candidate);
         var definitions = world.ItemDefinitions.AsNoTracking().ToDictionary(item => item.Id);
-        var candidateLoad = all.Where(item => ids.Contains(item.Id)).Sum(item => definitions[item.ItemDefinitionId].Weight);
+        var candidateLoad = all.Where(item => ids.Contains(item.Id)).Sum(item => definitions[item.ItemDefinitionId].WeightUnits);
         // The limit is inclusive: with a load of 18 and capacity 20, an item of weight 2 fits but
         // one of weight 3 does not.
         return load + candidateLoad <= capacity;
@@ -294,7 +294,7 @@ public static partial class GameEngine
                 definitions[instance.ItemDefinitionId].Name,
                 itemName,
                 definitions[instance.ItemDefinitionId].Aliases,
-                allowFuzzy: true))
+                allowTypoMatch: true))
             .ToList();
 
         matches = DisambiguateByExactName(matches, definitions, itemName);

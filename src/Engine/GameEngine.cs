@@ -115,7 +115,7 @@ public static partial class GameEngine
             .ToList();
         if (distinctChoices.Count > 1)
         {
-            return new BuyOutcome(BuyResult.Ambiguous, Ambiguous: distinctChoices);
+            return new BuyOutcome(BuyResult.Ambiguous, Candidates: distinctChoices);
         }
 
         var selected = matchingOffers[0];
@@ -130,7 +130,7 @@ public static partial class GameEngine
         var resource = GetResource(world, selected.ResourceDefinitionId);
         if (GetSpendableResourceAmount(world, save, player, resource) < selected.Price)
         {
-            return new BuyOutcome(BuyResult.CannotAfford, definition.Name, Price: selected.Price, ResourceName: resource.Name, FormattedPrice: FormatResource(resource, selected.Price));
+            return new BuyOutcome(BuyResult.CannotAfford, definition.Name, Price: selected.Price, ResourceName: resource.Name, PriceDisplay: FormatResource(resource, selected.Price));
         }
 
         // Charges come from the usable definition first, then the scroll's maximum; an item with
@@ -205,7 +205,7 @@ public static partial class GameEngine
             .ToList();
         if (distinctChoices.Count > 1)
         {
-            return new SellOutcome(SellResult.Ambiguous, Ambiguous: distinctChoices);
+            return new SellOutcome(SellResult.Ambiguous, Candidates: distinctChoices);
         }
 
         var selected = matchingInstances[0];
