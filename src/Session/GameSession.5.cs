@@ -254,7 +254,7 @@ public partial class GameSession : IDisposable
                     command.Noun,
                     command.Verb ?? "move",
                     command.Target,
-                    allowTargetTailFallback: !isKnock);
+                    allowTypoMatch: !isKnock);
 
                 // Doors are exits, not features. A knock that matches no feature is retried
                 // against the exits here, and no feature outcome is written for it.
@@ -1691,7 +1691,7 @@ public partial class GameSession : IDisposable
                                 // allowed. WriteManipulateOutcome writes the trailing blank line
                                 // in that case.
                                 var (featureResult, featureName, featureMessages, featureAlternates) =
-                                    GameEngine.TryManipulateFeature(_world, _save, _player, command.Noun, command.Verb ?? "press", null, allowTargetTailFallback: true);
+                                    GameEngine.TryManipulateFeature(_world, _save, _player, command.Noun, command.Verb ?? "press", null, allowTypoMatch: true);
                                 WriteManipulateOutcome(featureResult, featureName, featureMessages, featureAlternates);
                                 break;
 

@@ -69,7 +69,7 @@ public partial class GameSession : IDisposable
         var quantity = instance.SourceSpawnPointId is int spawnPointId
             ? _world.SpawnPoints.AsNoTracking()
                 .Where(spawn => spawn.Id == spawnPointId)
-                .Select(spawn => spawn.Quantity)
+                .Select(spawn => (int?)spawn.Quantity)
                 .SingleOrDefault() ?? 1
             : 1;
         // A spawn point with Quantity 3 and GoldValue 5 deposits 15; a missing spawn row or a null
@@ -153,7 +153,7 @@ public partial class GameSession : IDisposable
             // are printed once.
             if (deposits.All(deposit => deposit is null))
             {
-                foreach (var hint in group.Select(item => item.PickupHint).Where(hint => !string.IsNullOrWhiteSpace(hint)).Distinct(StringComparer.Ordinal))
+                foreach (var hint in group.Select(item => item.HintLine).Where(hint => !string.IsNullOrWhiteSpace(hint)).Distinct(StringComparer.Ordinal))
                 {
                     _writeLine(hint!);
                 }

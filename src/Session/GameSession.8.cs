@@ -38,8 +38,8 @@ public partial class GameSession : IDisposable
     /// </summary>
     private static bool AuthoredNameMatches(string name, string? aliases, string noun)
     {
-        var wanted = Normalize(noun);
-        return new[] { name }.Concat((aliases ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries)).Any(candidate => Normalize(candidate) == wanted);
+        var wanted = NormalizeContextText(noun);
+        return new[] { name }.Concat((aliases ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries)).Any(candidate => NormalizeContextText(candidate) == wanted);
     }
 
     /// <summary>

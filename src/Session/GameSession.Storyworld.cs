@@ -21,13 +21,11 @@ public partial class GameSession
             .AsNoTracking()
             .Where(item => triggerIds.Contains(item.Id))
             .ToDictionary(item => item.Id);
-        // A generator matches only when the typed noun equals its trigger item's use phrase,
-        // ignoring case, and the player carries its required item. The first match in query order
-        // wins.
+        // A generator matches only when the typed noun names its trigger item by name or alias,
+        // ignoring case. The first match in query order wins.
         var generator = generators.FirstOrDefault(candidate =>
             triggers.TryGetValue(candidate.TriggerItemDefinitionId, out var trigger)
-            && trigger.UsePhrase.Equals(noun, StringComparison.OrdinalIgnoreCase)
-            && HasCarriedItemMatchingDefinition(candidate.RequiredItemDefinitionId));
+            && CombatNameMatches(trigger, noun));
         if (generator is null) return false;
 
         var candidates = this._world.EncounterGeneratorCandidates
@@ -163,7 +161,7 @@ public partial class GameSession
                 scroll => scroll.SpellDefinitionId,
                 spell => spell.Id,
                 (scroll, spell) => new { scroll, spell })
-            .Where(item => this.TextMentionsAlias(command.Noun, item.scroll.Name, item.scroll.Aliases) || this.TextMentionsAlias(command.Noun, item.spell.SpellPhrase))
+            .Where(item => CombatNameMatches(item.scroll, command.Noun) || MagicNameMatches(item.spell, command.Noun))
             .Select(item => new { item.scroll, item.spell, instance = carried.First(instance => instance.ItemDefinitionId == item.scroll.Id) })
             .ToList();
         if (matches.Count == 0)
@@ -219,7 +217,7 @@ public partial class GameSession
             targets = spell.TargetMode switch
             {
                 "AreaAll" => active,
-                "AreaLimited" => active.OrderByDescending(c => c.IsTargeted).Take(Math.Clamp(spell.MaximumTargets, 1, 10)).ToList(),
+                "AreaLimited" => active.OrderByDescending(c => c.Instance.Id == target.Instance.Id).Take(Math.Clamp(spell.MaximumTargets, 1, 10)).ToList(),
                 _ => [target]
             };
         }
@@ -233,5 +231,47 @@ public partial class GameSession
         else ResolveCombatRound(encounter, () => ApplyScrollUse(selected.scroll, selected.instance));
         this._hasUnsavedChanges = true;
         this._writeLine("");
+
+        // Casting spends one charge, then works like a creature's spell with the player as caster:
+        // a shield or heal on the player, otherwise a resistance roll per target and damage less
+        // any shield the creature holds.
+        void ApplyScrollUse(SpellScrollDefinition scroll, ItemInstance instance)
+        {
+            instance.UsesRemaining = (instance.UsesRemaining ?? 0) - 1;
+            string CastText(string text, string targetName) => text.Replace("{spell}", spell.Name).Replace("{target}", targetName);
+            if (isShield)
+            {
+                this._player.ShieldProtection = Math.Max(1, spell.BasePower + this._player.Intelligence / 2);
+                this._player.ShieldRoundsRemaining = Math.Max(1, spell.DurationRounds);
+                this._writeLine(CastText(spell.PlayerCastText, "yourself"));
+                return;
+            }
+            if (isHeal)
+            {
+                var healing = CalculateSpellHealing(this._player.CurrentHealth, this._player.MaximumHealth, spell.BasePower, this._player.Intelligence / 2);
+                this._player.CurrentHealth += healing;
+                this._writeLine(CastText(spell.PlayerCastText, "yourself") + $" You recover {healing} health.");
+                return;
+            }
+            foreach (var combatant in targets.Where(IsCombatantActive))
+            {
+                var targetName = DescribeCombatant(combatant, encounter!);
+                this._writeLine(CastText(spell.PlayerCastText, targetName));
+                // Both sides add 1d6, and ties go to the creature.
+                var defence = GetMonsterResistance(combatant.Definition, spell.ResistanceAttribute) + Random.Shared.Next(1, 7);
+                var attack = spell.BasePower + this._player.Intelligence + Random.Shared.Next(1, 7);
+                if (defence >= attack)
+                {
+                    this._writeLine(Capitalize(CastText(spell.PlayerResistedText, targetName)));
+                    continue;
+                }
+                var shield = combatant.Instance.ShieldRoundsRemaining > 0 ? combatant.Instance.ShieldProtection : 0;
+                var damage = Math.Max(0, Math.Max(1, spell.BasePower + this._player.Intelligence) - shield);
+                combatant.Instance.CurrentHealth = Math.Max(0, combatant.Instance.CurrentHealth - damage);
+                this._writeLine($"{Capitalize(targetName)} takes {damage} damage.");
+                if (combatant.Instance.CurrentHealth > 0) TryInterruptCreatureSpell(combatant, damage);
+                else ResolveVictory(encounter!, combatant);
+            }
+        }
     }
 }
