@@ -241,7 +241,10 @@ public partial class GameSession : IDisposable
             {
                 var active = locationOrders.Count(item => item.NextUnitCompletionUtc is not null);
                 foreach (var pending in locationOrders.Where(item => item.NextUnitCompletionUtc is null && item.QuantityCompleted < item.QuantityRequested).OrderBy(item => item.NextUnitCompletionUtc).ThenBy(item => item.Id).Take(capacity - active))
+                {
+                    pending.StartedAtUtc ??= started;
                     pending.NextUnitCompletionUtc = started.AddSeconds(durations.GetValueOrDefault(pending.DesignId, 1));
+                }
             }
             // Slots are first filled from the earliest queue time in this location, so orders
             // waiting since before a previous update get start times in the past rather than now.
