@@ -1,4 +1,3 @@
-using Bratano.Core.Domain.Entities;
 
 namespace Bratano.Core.Authoring;
 

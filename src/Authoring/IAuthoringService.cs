@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using Bratano.Core.Data;
 using Bratano.Core.Models;
-using Bratano.Core.Scripts;
 
 namespace Bratano.Core.Authoring;
 

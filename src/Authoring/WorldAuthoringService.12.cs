@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Bratano.Core.Data; using Bratano.Core.Models;
-using Bratano.Core.Services;
 namespace Bratano.Core.Authoring;
 public sealed partial class WorldAuthoringService
 {
@@ -142,11 +141,12 @@ public sealed partial class WorldAuthoringService
         // hold other spawns are never merged. Deleting any of these would leave those references
         // dangling.
         var candidates = db.SpawnPoints.Where(spawn=>spawn.LocationId==locationId).AsEnumerable()
-            .Where(spawn=>!containerDefinitionIds.Contains(spawn.ItemDefinitionId)&&!spawn.HasAuthoredRuntimeState&&!identityReferencedIds.Contains(spawn.Id)).ToList();
+            .Where(spawn=>!containerDefinitionIds.Contains(spawn.ItemDefinitionId)&&!HasAuthoredRuntimeState(spawn)&&!identityReferencedIds.Contains(spawn.Id)).ToList();
         int? removedTo=preferredPlacementId;
-        // Rows merge only when the item, the quantity, the presence text and the separate-listing
-        // flag are all equal.
-        foreach (var group in candidates.GroupBy(spawn=>new PlacementMergeKey(spawn.ItemDefinitionId,spawn.Quantity,spawn.PresenceDescription,spawn.ListSeparatelyInRoom)))
+        // Rows merge only when every placement setting in the merge key is equal; quantities are
+        // added below.
+        foreach (var group in candidates.GroupBy(spawn=>new PlacementMergeKey(spawn.ItemDefinitionId,spawn.InitialContainerSpawnPointId,spawn.PresenceDescription,spawn.ListSeparatelyInRoom,
+                     spawn.StartsLocked,spawn.StartsOpen,spawn.OpenNoun,spawn.StartsBroken,spawn.MinimumTriggerWeight,spawn.TooLightText,spawn.TriggerSatisfiedText,spawn.TriggerReleasedText)))
         {
             var rows=group.OrderBy(spawn=>spawn.Id).ToList();
             if (rows.Count<2) continue;

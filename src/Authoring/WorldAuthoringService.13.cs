@@ -212,16 +212,7 @@ public sealed partial class WorldAuthoringService
             .ToDictionary(resource => resource.Id, resource => resource.Category);
         // Sorting runs in the database; AsEnumerable moves the projection into memory so it can
         // use the dictionary and set built above.
-        return context.ItemDefinitions.AsNoTracking().OrderBy(item => item.Name).AsEnumerable().Select(item => new AuthoringObject
-        {
-            Id = item.Id,
-            Name = item.Name,
-            Description = item.Description,
-            Category = resourceCategories.TryGetValue(item.Id, out var category) ? category : string.Empty,
-            Weight = item.Weight,
-            Bulk = item.Bulk,
-            Value = item.Value,
-            HasPlacement = usedIds.Contains(item.Id)
-        }).ToList();
+        return context.ItemDefinitions.AsNoTracking().OrderBy(item => item.Name).AsEnumerable()
+            .Select(item => ToAuthoringObject(item, usedIds, resourceCategories)).ToList();
     }
 }

@@ -2,7 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.ChangeTracking;
 using Bratano.Core.Data;
 using Bratano.Core.Models;
-using Bratano.Core.Weather;
 
 namespace Bratano.Core.Authoring;
 

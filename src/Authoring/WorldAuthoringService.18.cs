@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Bratano.Core.Data;
-using Bratano.Core.Intelligence;
 using Bratano.Core.Models;
 
 namespace Bratano.Core.Authoring;

@@ -1,4 +1,3 @@
-using Bratano.Core.Content;
 using Bratano.Core.Data;
 using Bratano.Core.Models;
 using Microsoft.EntityFrameworkCore;
@@ -7,7 +6,7 @@ namespace Bratano.Core.Authoring;
 
 public sealed partial class WorldAuthoringService
 {
-    private AuthoringObject ToAuthoringObject(ItemDefinition item)
+    private static AuthoringObject ToAuthoringObject(ItemDefinition item, HashSet<int> usedIds, Dictionary<int, string> resourceCategories)
     {
         // Arms are tried in order, so gold value wins over the item's type: a weapon with
         // GoldValue above zero is labelled Resource or Currency, never Weapon. Resource needs a

@@ -1,6 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using Bratano.Core.Data;
 using Bratano.Core.Models;
+using Bratano.Core.Parsing;
 
 namespace Bratano.Core.Authoring;
 
@@ -23,7 +24,7 @@ public sealed partial class WorldAuthoringService
 
         // Zero defaults and two or more defaults are both reported, since the count has to be
         // exactly one.
-        if (resources.Count(resource => resource.IsDefaultPlayerResource) != 1)
+        if (resources.Count(resource => resource.IsDefault) != 1)
         {
             problems.Add("Choose exactly one default player resource.");
         }
@@ -267,7 +268,7 @@ public sealed partial class WorldAuthoringService
 
         // Zero start locations and several start locations are both reported. The reachability
         // check below then runs only when exactly one exists.
-        if (locations.Count(location => location.IsStartLocation) != 1)
+        if (locations.Count(location => location.IsStartingLocation) != 1)
         {
             problems.Add("Choose exactly one starting location.");
         }
@@ -304,7 +305,7 @@ public sealed partial class WorldAuthoringService
             // counted. An alias is reported only when two different exits share it.
             foreach (var group in exits
                          .Where(exit => exit.FromLocationId == location.Id)
-                         .SelectMany(exit => exit.GetRouteAliases().Select(alias => new { Exit = exit, Alias = alias }))
+                         .SelectMany(exit => GetRouteAliases(exit).Select(alias => new { Exit = exit, Alias = alias }))
                          .GroupBy(entry => entry.Alias, StringComparer.OrdinalIgnoreCase)
                          .Where(group => group.Select(entry => entry.Exit.Id).Distinct().Count() > 1))
             {
@@ -317,7 +318,7 @@ public sealed partial class WorldAuthoringService
             // here.
             foreach (var group in exits
                          .Where(exit => exit.FromLocationId == location.Id)
-                         .Select(exit => new { Exit = exit, Label = exit.Label ?? (NameResolver.IsCompassDirection(exit.Direction) ? exit.Direction : null) })
+                         .Select(exit => new { Exit = exit, Label = NullIfBlank(exit.RouteName) ?? (CommandParser.IsDirection(exit.Direction) ? exit.Direction : null) })
                          .Where(entry => entry.Label is not null)
                          .GroupBy(entry => entry.Label!, StringComparer.OrdinalIgnoreCase)
                          .Where(group => group.Count() > 1))
@@ -328,7 +329,7 @@ public sealed partial class WorldAuthoringService
 
         // SingleOrDefault is safe at this point because it only throws when several matches exist,
         // and the count check above only reports that case.
-        var start = locations.SingleOrDefault(location => location.IsStartLocation);
+        var start = locations.SingleOrDefault(location => location.IsStartingLocation);
         if (start is not null)
         {
             // Breadth-first search along exits in their own direction only, so a one-way exit does
@@ -401,10 +402,10 @@ public sealed partial class WorldAuthoringService
         var responses = dbContext.LocationExamineResponses.AsNoTracking().ToList();
         foreach (var feature in features)
         {
-            // A feature passes when it has its own response, or when its location has an ambient
-            // response that names no feature.
-            if (!responses.Any(response => response.LocationFeatureId == feature.Id
-                || (response.LocationFeatureId == null && response.LocationId == feature.LocationId)))
+            // A feature passes when it has its own text, or when its location has an ambient
+            // response.
+            if (string.IsNullOrWhiteSpace(feature.Text)
+                && !responses.Any(response => response.LocationId == feature.LocationId))
             {
                 var locationName = locations.FirstOrDefault(location => location.Id == feature.LocationId)?.Name
                     ?? $"location #{feature.LocationId}";
@@ -420,7 +421,7 @@ public sealed partial class WorldAuthoringService
         {
             // Hidden placements count as discoverable when a scenery feature reveals them or a
             // story action opens them as a container.
-            if (!features.Any(feature => feature.RevealSpawnPointId == hidden.Id)
+            if (!features.Any(feature => feature.RevealsSpawnPointId == hidden.Id)
                 && !openContainerSpawnIds.Contains(hidden.Id))
             {
                 problems.Add($"Hidden placement #{hidden.Id} has no clue that reveals it.");
@@ -454,16 +455,16 @@ public sealed partial class WorldAuthoringService
             .ToHashSet();
         // Hidden exits are grouped only by normalized direction, not by the location they leave
         // from. Each group is then judged by its first exit's location.
-        foreach (var hiddenExitGroup in exits.Where(exit => exit.IsHidden)
-                     .GroupBy(exit => ExitDirection.Normalize(exit.Direction)))
+        foreach (var hiddenExitGroup in exits.Where(exit => !string.IsNullOrWhiteSpace(exit.DiscoveryFlag))
+                     .GroupBy(exit => exit.Direction.Trim().ToLowerInvariant()))
         {
-            // A concealed exit has a clue when scenery in its location points at that direction,
+            // A concealed exit has a clue when scenery in its location points at one of its exits,
             // when a story event reveals one of its exits, or when a locked door sits on one of
             // its exits.
             if (!features.Any(feature => feature.LocationId == hiddenExitGroup.First().FromLocationId
-                    && feature.ExitDirection == hiddenExitGroup.Key)
+                    && hiddenExitGroup.Any(exit => exit.Id == feature.RevealsExitId))
                 && !hiddenExitGroup.Any(exit => eventRevealedExitIds.Contains(exit.Id)
-                    || doors.Any(door => door.ExitId == exit.Id && door.IsLocked)))
+                    || doors.Any(door => exit.DoorId == door.Id && door.StartsLocked)))
             {
                 var hiddenExit = hiddenExitGroup.First();
                 var locationName = locations.FirstOrDefault(location => location.Id == hiddenExit.FromLocationId)?.Name
@@ -699,7 +700,7 @@ public sealed partial class WorldAuthoringService
                 problems.Add($"Story event '{storyEvent.Name}' has a missing or unsupported trigger target.");
             }
 
-            foreach (var condition in storyEvent.Conditions.Where(condition => condition.Kind == "HasItem"))
+            foreach (var condition in storyEvent.Conditions.Where(condition => condition.Kind is "CarryingItem" or "NotCarryingItem"))
             {
                 // A null EntityId on an inventory condition is reported as a missing object.
                 if (condition.EntityId is not int entityId || !itemIds.Contains(entityId))

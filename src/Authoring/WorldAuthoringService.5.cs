@@ -4,7 +4,6 @@ using System.Linq;
 using Microsoft.EntityFrameworkCore;
 using Bratano.Core.Data;
 using Bratano.Core.Models;
-using Bratano.Core.Variables;
 
 namespace Bratano.Core.Authoring;
 
@@ -37,8 +36,8 @@ public sealed partial class WorldAuthoringService
             .ToDictionary(group => group.Key, group =>
                 group.Select(spawn => spawn.LocationId).ToHashSet());
         var itemAliases = items.Select(item => new NamedAliases(
-            item.EntityId, "object", item.Name, item.Aliases)).ToList();
-        var itemsById = items.ToDictionary(item => item.EntityId);
+            "object", item.Id, item.Name, item.Aliases)).ToList();
+        var itemsById = items.ToDictionary(item => item.Id);
         // Same grouping as AddAliasCollisions, but a shared name counts only for a pair of items
         // that can be present together.
         var collisions = itemAliases
@@ -56,11 +55,11 @@ public sealed partial class WorldAuthoringService
                     var second = itemsById[other.Entry.Id];
                     // Two pickupable items can end up in the same place, so their shared name
                     // clashes whatever their spawn points.
-                    if (first.Pickupable && second.Pickupable) return true;
+                    if (first.CanBePickedUp && second.CanBePickedUp) return true;
                     // Otherwise the pair clashes only if both have spawn points and at least one
                     // location is shared; an item with no spawn point never clashes this way.
-                    return locationsByItemId.TryGetValue(first.EntityId, out var firstLocations)
-                        && locationsByItemId.TryGetValue(second.EntityId, out var secondLocations)
+                    return locationsByItemId.TryGetValue(first.Id, out var firstLocations)
+                        && locationsByItemId.TryGetValue(second.Id, out var secondLocations)
                         && firstLocations.Overlaps(secondLocations);
                 })));
         foreach (var collision in collisions)
@@ -210,13 +209,13 @@ public sealed partial class WorldAuthoringService
         using var world = CreateContext();
         var usages = new List<AuthoringCapabilityUsage>();
         usages.AddRange(world.Designs.AsNoTracking().AsEnumerable()
-            .Where(item => HasCapability(item.RequiredCapability, name))
+            .Where(item => ContainsListEntry(item.RequiredCapability, name))
             .Select(item => new AuthoringCapabilityUsage("Design", item.Name)));
         usages.AddRange(world.Locations.AsNoTracking().AsEnumerable()
-            .Where(item => HasCapability(item.CraftingCapabilities, name))
+            .Where(item => ContainsListEntry(item.CraftingCapabilities, name))
             .Select(item => new AuthoringCapabilityUsage("Location", item.Name)));
         usages.AddRange(world.ItemDefinitions.AsNoTracking().AsEnumerable()
-            .Where(item => HasCapability(item.ToolCapabilities, name))
+            .Where(item => ContainsListEntry(item.ToolCapabilities, name))
             .Select(item => new AuthoringCapabilityUsage("Object", item.Name)));
         // Sorted by kind, then name, so usages come out as Design, Location, Object.
         return [.. usages.OrderBy(item => item.Kind).ThenBy(item => item.Name)];
@@ -258,11 +257,11 @@ public sealed partial class WorldAuthoringService
         using var world = CreateContext();
         // Deletion is refused while any design, location or object still names the capability.
         if (world.Designs.AsNoTracking().AsEnumerable()
-                .Any(item => ContainsCapability(item.RequiredCapability, name))
+                .Any(item => ContainsListEntry(item.RequiredCapability, name))
             || world.Locations.AsNoTracking().AsEnumerable()
-                .Any(item => ContainsCapability(item.CraftingCapabilities, name))
+                .Any(item => ContainsListEntry(item.CraftingCapabilities, name))
             || world.ItemDefinitions.AsNoTracking().AsEnumerable()
-                .Any(item => ContainsCapability(item.ToolCapabilities, name)))
+                .Any(item => ContainsListEntry(item.ToolCapabilities, name)))
             throw new InvalidOperationException("This capability is assigned to a Design, Location or Object. Remove those assignments first.");
         // Single throws when no registered capability has this name in any casing.
         var capability = world.CapabilityDefinitions.Single(item => item.Name.ToLower() == name.ToLower());

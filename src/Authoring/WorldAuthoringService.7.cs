@@ -110,7 +110,7 @@ public sealed partial class WorldAuthoringService
         var objectNames = db.ItemDefinitions.AsNoTracking().ToDictionary(item => item.Id, item => item.Name);
         var attachedSpawns = db.SpawnPoints.AsNoTracking()
             .AsEnumerable()
-            .Where(spawn => spawn.ItemInstanceId is null && (spawn.OpensExitId is null || attachedExitIds.Contains(spawn.OpensExitId.Value)));
+            .Where(spawn => spawn.TriggersDoorId is int triggeredDoorId && instanceIds.Contains(triggeredDoorId));
         foreach (var spawn in attachedSpawns)
             Add("Controlled by trigger", objectNames.GetValueOrDefault(spawn.ItemDefinitionId) ?? "Missing object", spawn.LocationId);
 
@@ -140,10 +140,9 @@ public sealed partial class WorldAuthoringService
             usages.Add(new AuthoringDoorUsage(
                 role,
                 detail,
-                location?.AreaId,
-                area?.Name,
                 location?.Id,
-                location?.Name));
+                location?.Name,
+                area?.Name));
         }
 
         string LocationName(int id) => locations.TryGetValue(id, out var location) ? location.Name : "Unknown location";

@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Bratano.Core.Data;
-using Bratano.Core.Importing;
 using Bratano.Core.Models;
 
 namespace Bratano.Core.Authoring;
@@ -16,5 +15,4 @@ public sealed partial class WorldAuthoringService
     internal static bool ContainsListValue(string values, string wanted) => values.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Contains(wanted, StringComparer.OrdinalIgnoreCase);
 
     private sealed record NamedAliases(string Kind, int Id, string Name, string Aliases);
-    private sealed partial record PlacementMergeKey(int ItemDefinitionId, int? InitialContainerSpawnPointId, string PresenceDescription, bool ListSeparatelyInRoom, bool StartsLocked, bool StartsOpen, string OpenNoun, bool StartsBroken, int MinimumTriggerWeight, string TooLightText, string TriggerSatisfiedText, string TriggerReleasedText);
 }

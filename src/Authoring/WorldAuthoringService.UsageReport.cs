@@ -16,6 +16,8 @@ public sealed partial class WorldAuthoringService
         var areasById = db.Areas.AsNoTracking().ToDictionary(area => area.Id);
         var itemsById = db.ItemDefinitions.AsNoTracking().ToDictionary(item => item.Id);
         var usages = new List<AuthoringObjectUsage>();
+        void AddUsage(string role, string detail, int? locationId = null) =>
+            this.AddUsage(usages, locationsById, areasById, role, detail, locationId);
 
         // Maps each placed sequence puzzle to a display name, preferring the shared definition's
         // name and falling back to the instance name when that is blank.

@@ -318,8 +318,8 @@ public sealed partial class WorldAuthoringService
                 spawn.Id, spawn.LocationId,
                 locations.TryGetValue(spawn.LocationId, out var location) ? location.Name : "Unknown location",
                 locations.TryGetValue(spawn.LocationId, out var owningLocation)
-                    && areas.TryGetValue(owningLocation.AreaId, out var area) ? area.Name : "Unknown area",
-                spawn.StartsHidden, spawn.GroupSize))
+                    && owningLocation.AreaId is int areaId && areas.TryGetValue(areaId, out var area) ? area.Name : "Unknown area",
+                spawn.GroupSize, spawn.BehaviourOverride ?? monster.Behaviour, spawn.StartsHidden, HasOverrides(spawn)))
             .ToList();
     }
 
