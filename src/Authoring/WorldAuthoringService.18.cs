@@ -77,7 +77,7 @@ public sealed partial class WorldAuthoringService
         OrphanedContentReconciler.Reconcile(db);
         transaction.Commit();
     }
-    public void AddExit(int fromLocationId, int toLocationId, string direction, bool addReverse)
+    public void AddExit(int fromLocationId, int toLocationId, string direction, bool addReverse = false)
     {
         // Trimmed and lowercased so the stored direction and its opposite share one form;
         // whitespace alone is rejected.

@@ -51,4 +51,36 @@ public sealed partial class WorldAuthoringService
     /// </summary>
     private static bool HasAuthoredRuntimeState(SpawnPoint spawn) =>
         spawn.TriggersDoorId is not null || spawn.StartsHidden || spawn.SequenceLockId is not null || spawn.IsSequenceReset;
+
+    /// <summary>
+    /// Saves an exit's route wording, door and concealment. A concealed exit takes the given flag,
+    /// else keeps its own, else gets exit-discovered-{Id}; with applyToReturn the return exit is
+    /// concealed or revealed by the same flag.
+    /// </summary>
+    public void SaveExitDetails(int exitId, int? doorId, string routeName, string routeAliases, bool isNamedRoute,
+        string closedDescription, string openDescription, bool concealed, string? discoveryFlag, bool applyToReturn)
+    {
+        using var db = CreateContext();
+        var exit = db.Exits.Single(candidate => candidate.Id == exitId);
+        exit.RouteName = routeName.Trim();
+        exit.RouteAliases = routeAliases.Trim();
+        exit.IsNamedRoute = isNamedRoute;
+        exit.ClosedDescription = closedDescription.Trim();
+        exit.OpenDescription = openDescription.Trim();
+        exit.DoorId = ResolvePhysicalDoor(db, exit, doorId);
+        exit.DiscoveryFlag = concealed
+            ? NullIfBlank(discoveryFlag) ?? NullIfBlank(exit.DiscoveryFlag) ?? $"exit-discovered-{exit.Id}"
+            : null;
+        if (applyToReturn)
+        {
+            // The exit back that runs in the opposite direction is preferred when several lead back.
+            var returnExit = db.Exits.Where(candidate => candidate.FromLocationId == exit.ToLocationId && candidate.ToLocationId == exit.FromLocationId)
+                .AsEnumerable()
+                .OrderByDescending(candidate => candidate.Direction == OppositeOf(exit.Direction))
+                .ThenBy(candidate => candidate.Id)
+                .FirstOrDefault();
+            if (returnExit is not null) returnExit.DiscoveryFlag = exit.DiscoveryFlag;
+        }
+        db.SaveChanges();
+    }
 }
