@@ -1,7 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Bratano.Core.Data;
-using Bratano.Core.Intelligence;
 using Bratano.Core.Models;
 
 namespace Bratano.Core.Authoring;
@@ -78,7 +77,7 @@ public sealed partial class WorldAuthoringService
         OrphanedContentReconciler.Reconcile(db);
         transaction.Commit();
     }
-    public void AddExit(int fromLocationId, int toLocationId, string direction, bool addReverse)
+    public void AddExit(int fromLocationId, int toLocationId, string direction, bool addReverse = false)
     {
         // Trimmed and lowercased so the stored direction and its opposite share one form;
         // whitespace alone is rejected.
