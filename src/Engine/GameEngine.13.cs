@@ -269,7 +269,7 @@ public static partial class GameEngine
         }
         return definition.Description;
     }
-    public static (ExamineResult Result, string? ExaminedName, string? Description, IReadOnlyList<string>? Candidates, IReadOnlyList<string>? NearMatches)
+    public static (ExamineResult Result, string? ExaminedName, string? Description, IReadOnlyList<string>? Candidates, IReadOnlyList<string>? DiscoveryMessages)
         TryExamineItem(WorldDbContext world, SaveDbContext save, PlayerState player, string itemName)
     {
         // When the target word appears in the room prose, loose name matching is turned off and a
