@@ -1,0 +1,172 @@
+using Bratano.Core.Data;
+using Bratano.Core.Engine;
+using Bratano.Core.Models;
+using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
+
+namespace Bratano.Core.Tests;
+
+public sealed class EngineTests : IDisposable
+{
+    private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
+    private readonly SqliteConnection _saveConnection = new("Data Source=:memory:");
+    private readonly WorldDbContext _world;
+    private readonly SaveDbContext _save;
+    private readonly PlayerState _player;
+    private readonly int _hallId, _vaultId, _keyId;
+
+    /// <summary>
+    /// Hall (start, where a merchant sells two lanterns) and, north through a locked oak door,
+    /// a vault whose entry event shows text, sets a flag and hurts.
+    /// </summary>
+    public EngineTests()
+    {
+        var worldPath = Path.Combine(_folder, "world.db");
+        using (var world = new WorldDbContext(worldPath))
+        {
+            WorldDatabaseSchema.Migrate(world);
+            var hall = new Location { Name = "Hall", Description = "A hall.", IsStartingLocation = true };
+            var vault = new Location { Name = "Vault", Description = "A vault." };
+            var key = new ItemDefinition { Name = "brass key" };
+            var lantern = new ItemDefinition { Name = "brass lantern" };
+            var ironLantern = new ItemDefinition { Name = "iron lantern" };
+            var merchant = new NpcDefinition { Name = "Merchant" };
+            world.AddRange(hall, vault, key, lantern, ironLantern, merchant);
+            world.SaveChanges();
+
+            var doorDefinition = new DoorDefinition { Name = "oak door", DisplayNoun = "door" };
+            world.Add(doorDefinition);
+            world.SaveChanges();
+            var door = new Door
+            {
+                DoorDefinitionId = doorDefinition.Id, Name = "oak door", DisplayNoun = "door",
+                RequiredKeyItemDefinitionId = key.Id, StartsOpen = false, StartsLocked = true
+            };
+            world.Add(door);
+            world.SaveChanges();
+            world.Exits.Add(new Exit { FromLocationId = hall.Id, ToLocationId = vault.Id, Direction = "north", DoorId = door.Id });
+            world.Exits.Add(new Exit { FromLocationId = vault.Id, ToLocationId = hall.Id, Direction = "south", DoorId = door.Id });
+            world.NpcSpawnPoints.Add(new NpcSpawnPoint { NpcDefinitionId = merchant.Id, LocationId = hall.Id });
+            world.ShopOffers.Add(new ShopOffer { NpcDefinitionId = merchant.Id, ItemDefinitionId = lantern.Id, Price = 7, Stock = 5 });
+            world.ShopOffers.Add(new ShopOffer { NpcDefinitionId = merchant.Id, ItemDefinitionId = ironLantern.Id, Price = 9, Stock = 5 });
+            world.StoryEventDefinitions.Add(new StoryEventDefinition
+            {
+                TriggerType = "EnterLocation",
+                TriggerEntityId = vault.Id,
+                Actions =
+                [
+                    new StoryEventAction { ActionOrder = 1, Kind = "ShowText", TextValue = "The vault hums." },
+                    new StoryEventAction { ActionOrder = 2, Kind = "SetFlag", TextValue = "vault-seen" },
+                    new StoryEventAction { ActionOrder = 3, Kind = "DamagePlayer", NumberValue = 3 }
+                ]
+            });
+            world.SaveChanges();
+            (_hallId, _vaultId, _keyId) = (hall.Id, vault.Id, key.Id);
+        }
+
+        _world = new WorldDbContext(worldPath);
+        _saveConnection.Open();
+        _save = new SaveDbContext(_saveConnection);
+        _save.Database.Migrate();
+        _player = SaveSeedData.StartNewGame(_world, _save);
+    }
+
+    public void Dispose()
+    {
+        _save.Dispose();
+        _world.Dispose();
+        _saveConnection.Dispose();
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_folder, recursive: true);
+    }
+
+    private void Carry(int itemDefinitionId)
+    {
+        _save.ItemInstances.Add(new ItemInstance { ItemDefinitionId = itemDefinitionId, IsInInventory = true, IsDiscovered = true });
+        _save.SaveChanges();
+    }
+
+    private List<string> Inventory() =>
+        GameEngine.GetInventoryItems(_world, _save).Select(item => item.Name).OrderBy(name => name).ToList();
+
+    [Fact]
+    public void ShopListsBuysRefusesTheShortPurseAndBuysBack()
+    {
+        var shop = Assert.Single(GameEngine.GetShopsInLocation(_world, _save, _player));
+        Assert.Equal("Merchant", shop.SellerName);
+        var offer = shop.Items.First();
+        Assert.Equal(("brass lantern", 7, "7 Gold"), (offer.ItemName, offer.Price, offer.PriceDisplay));
+
+        _player.Gold = 10;
+        var ambiguous = GameEngine.TryBuyItem(_world, _save, _player, "lantern");
+        Assert.Equal(GameEngine.BuyResult.Ambiguous, ambiguous.Result);
+        Assert.Equal(["brass lantern", "iron lantern"], ambiguous.Candidates!.Order());
+
+        var bought = GameEngine.TryBuyItem(_world, _save, _player, "brass lantern");
+        Assert.Equal((GameEngine.BuyResult.Success, "Merchant", "7 Gold"), (bought.Result, bought.SellerName, bought.PriceDisplay));
+        Assert.Equal(["brass lantern"], Inventory());
+        Assert.Equal(3, _player.Gold);
+
+        var refused = GameEngine.TryBuyItem(_world, _save, _player, "brass lantern");
+        Assert.Equal((GameEngine.BuyResult.CannotAfford, "7 Gold"), (refused.Result, refused.PriceDisplay));
+        Assert.Equal(3, _player.Gold);
+        Assert.Equal(["brass lantern"], Inventory());
+
+        // Resale is half the cheapest offer, rounded down.
+        var sold = GameEngine.TrySellItem(_world, _save, _player, "brass lantern");
+        Assert.Equal((GameEngine.SellResult.Success, "Merchant", 3, "3 Gold"), (sold.Result, sold.BuyerName, sold.Price, sold.PriceDisplay));
+        Assert.Equal(6, _player.Gold);
+        Assert.Empty(Inventory());
+    }
+
+    [Fact]
+    public void ALockedDoorStopsTheMoveUntilUnlockedWithItsKeyAndOpened()
+    {
+        Assert.Equal(GameEngine.MoveResult.DoorLocked, GameEngine.TryMove(_world, _save, _player, "north").Result);
+        Assert.Equal(GameEngine.UnlockExitResult.MissingKey, GameEngine.TryUnlockExit(_world, _save, _player, "north").result);
+
+        Carry(_keyId);
+        Assert.Equal(GameEngine.UnlockExitResult.Success, GameEngine.TryUnlockExit(_world, _save, _player, "north").result);
+        Assert.Equal(GameEngine.MoveResult.DoorClosed, GameEngine.TryMove(_world, _save, _player, "north").Result);
+        Assert.Equal(GameEngine.OpenExitResult.Success, GameEngine.TryOpenExit(_world, _save, _player, "door").Result);
+
+        Assert.Equal(GameEngine.MoveResult.Success, GameEngine.TryMove(_world, _save, _player, "north").Result);
+        Assert.Equal(_vaultId, _player.CurrentLocationId);
+    }
+
+    [Fact]
+    public void LoadingASaveSlotBringsBackItsLocationAndInventory()
+    {
+        Carry(_keyId);
+        var savePath = Path.Combine(_folder, "slot.save.db");
+        var slot = GameEngine.SaveGame(_world, _save, _player, _world.DatabasePath, "Before the vault", savePath);
+        Assert.Equal(("Before the vault", "Hall"), (slot.DisplayName, slot.LocationName));
+
+        GameEngine.TryUnlockExit(_world, _save, _player, "north");
+        GameEngine.TryOpenExit(_world, _save, _player, "door");
+        GameEngine.TryMove(_world, _save, _player, "north");
+        _save.ItemInstances.RemoveRange(_save.ItemInstances);
+        _save.SaveChanges();
+        Assert.Equal(_vaultId, _player.CurrentLocationId);
+
+        var (result, loaded, worldChanged) = GameEngine.LoadGame(_world, _save, savePath);
+        Assert.Equal((GameEngine.LoadResult.Success, false), (result, worldChanged));
+        Assert.Equal(_hallId, loaded!.CurrentLocationId);
+        Assert.Equal(["brass key"], Inventory());
+        Assert.True(GameEngine.IsDoorLocked(_world, _save, _save.DoorStates.Single().DoorId));
+    }
+
+    [Fact]
+    public void AnEntryEventRunsItsActionsOnceAndNotAgain()
+    {
+        var health = _player.CurrentHealth;
+        Assert.Equal(["The vault hums."], GameEngine.RunStoryEvents(_world, _save, _player, "EnterLocation", _vaultId));
+        Assert.True(_save.StoryFlags.Any(flag => flag.Key == "vault-seen"));
+        Assert.Equal(health - 3, _player.CurrentHealth);
+
+        Assert.Empty(GameEngine.RunStoryEvents(_world, _save, _player, "EnterLocation", _vaultId));
+        Assert.Equal(health - 3, _player.CurrentHealth);
+        Assert.Single(_save.StoryFlags, flag => flag.Key == "vault-seen");
+        Assert.Empty(GameEngine.RunStoryEvents(_world, _save, _player, "EnterLocation", _hallId));
+    }
+}
