@@ -60,6 +60,28 @@ public sealed class EngineTests : IDisposable
                     new StoryEventAction { ActionOrder = 3, Kind = "DamagePlayer", NumberValue = 3 }
                 ]
             });
+            var ring = new ItemDefinition { Name = "silver ring" };
+            world.Add(ring);
+            world.SaveChanges();
+            var ringSpawn = new SpawnPoint { ItemDefinitionId = ring.Id, LocationId = hall.Id, StartsHidden = true };
+            world.Add(ringSpawn);
+            world.SaveChanges();
+            world.LocationFeatures.Add(new LocationFeature
+            {
+                LocationId = hall.Id, Noun = "loose brick", RevealVerbs = "pull",
+                RevealsSpawnPointId = ringSpawn.Id, RevealText = "The brick slides out."
+            });
+            world.LocationFeatures.Add(new LocationFeature
+            {
+                LocationId = hall.Id, Noun = "oak door", Text = "Sturdy oak.",
+                RevealsExitId = world.Exits.Local.Single(exit => exit.Direction == "north").Id
+            });
+            var rumours = new NpcDialogueTopic { NpcDefinitionId = merchant.Id, Keyword = "rumours", ResponseText = "Ask me about the vault." };
+            world.Add(rumours);
+            world.SaveChanges();
+            world.AddRange(
+                new NpcDialogueTopic { NpcDefinitionId = merchant.Id, ParentTopicId = rumours.Id, Keyword = "vault", ResponseText = "It is locked." },
+                new NpcDialogueTopic { NpcDefinitionId = merchant.Id, Keyword = "treasure", RequiresFlag = "vault-seen", ResponseText = "So you saw it." });
             world.SaveChanges();
             (_hallId, _vaultId, _keyId) = (hall.Id, vault.Id, key.Id);
         }
@@ -168,5 +190,39 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(health - 3, _player.CurrentHealth);
         Assert.Single(_save.StoryFlags, flag => flag.Key == "vault-seen");
         Assert.Empty(GameEngine.RunStoryEvents(_world, _save, _player, "EnterLocation", _hallId));
+    }
+
+    [Fact]
+    public void PullingAFeatureRevealsItsFindOnceAndPullingItsDoorOpensIt()
+    {
+        var first = GameEngine.TryManipulateFeature(_world, _save, _player, "brick", "pull");
+        Assert.Equal((GameEngine.ManipulateResult.Success, "The brick slides out."), (first.Result, first.Text));
+        Assert.Equal(["You find the silver ring."], first.DiscoveryMessages);
+        Assert.True(_save.ItemInstances.Single(item => item.SourceSpawnPointId != null).IsDiscovered);
+        Assert.Null(GameEngine.TryManipulateFeature(_world, _save, _player, "brick", "pull").DiscoveryMessages);
+        Assert.Equal(GameEngine.ManipulateResult.NoEffect, GameEngine.TryManipulateFeature(_world, _save, _player, "brick", "kick").Result);
+
+        Assert.Equal("The door is locked.", GameEngine.TryManipulateFeature(_world, _save, _player, "door", "pull").Text);
+        Carry(_keyId);
+        GameEngine.TryUnlockExit(_world, _save, _player, "north");
+        Assert.Equal("You pull the door open.", GameEngine.TryManipulateFeature(_world, _save, _player, "door", "pull").Text);
+        Assert.Equal(GameEngine.MoveResult.Success, GameEngine.TryMove(_world, _save, _player, "north").Result);
+    }
+
+    [Fact]
+    public void AFollowUpTopicAnswersOnlyAfterItsParentAndAGatedTopicOnlyOnceItsFlagIsSet()
+    {
+        string Say(string text) => GameEngine.TrySayToNpc(_world, _save, _player, text, "merchant", null).ResponseText!;
+        const string fallback = "They have nothing to say about that.";
+
+        Assert.Equal(fallback, Say("vault"));
+        Assert.Equal("Ask me about the vault.", Say("rumours"));
+        Assert.Equal("It is locked.", Say("vault"));
+        Assert.Equal(fallback, Say("vault"));
+
+        Assert.Equal(fallback, Say("treasure"));
+        _save.StoryFlags.Add(new StoryFlag { Key = "vault-seen" });
+        _save.SaveChanges();
+        Assert.Equal("So you saw it.", Say("treasure"));
     }
 }
