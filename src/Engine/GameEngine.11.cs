@@ -245,8 +245,8 @@ public static partial class GameEngine
         // was just offered is matched first.
         if (npcInstance.PendingFollowUpTopicId is { } pendingTopicId)
         {
-            // The pending topic is matched first, so its keywords win over an equal or longer
-            // trigger on another topic.
+            // The pending topic's follow-ups are matched first, so their keywords win over an
+            // equal or longer trigger on another topic.
             matchedTopic = MatchDialogueTopic(definitionTopics.Where(t => t.ParentTopicId == pendingTopicId && IsTopicOpen(t)), topic);
         }
 
