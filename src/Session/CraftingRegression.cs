@@ -180,7 +180,7 @@ public static class CraftingRegression
             session.CollectProduction();
             state = session.GetViewState();
             total++;
-            if (state.Inventory.Count(item => item.Contains("Bronze Helm", StringComparison.OrdinalIgnoreCase)) != 2)
+            if (!state.Inventory.Contains("2 × Bronze Helm"))
                 failures.Add($"A two-unit sequential order did not create two armour items. Output: {string.Join(" | ", output)}");
             total++;
             if (state.Resources.Any(resource => resource.Name is "Copper Ore" or "Tin Ore"))

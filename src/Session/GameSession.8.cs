@@ -243,6 +243,7 @@ public partial class GameSession : IDisposable
                 foreach (var pending in locationOrders.Where(item => item.NextUnitCompletionUtc is null && item.QuantityCompleted < item.QuantityRequested).OrderBy(item => item.NextUnitCompletionUtc).ThenBy(item => item.Id).Take(capacity - active))
                 {
                     pending.StartedAtUtc ??= started;
+                    changed = true;
                     pending.NextUnitCompletionUtc = started.AddSeconds(durations.GetValueOrDefault(pending.DesignId, 1));
                 }
             }
@@ -263,8 +264,7 @@ public partial class GameSession : IDisposable
             // Orders that could not start during the replay take any slot still free as of now.
             Assign(utcNow);
         }
-        // Save only when a unit finished; start times assigned without completions stay in memory
-        // until another change is saved.
+        // Save only when a unit started or finished.
         if (!changed) return;
         _hasUnsavedChanges = true;
         _save.SaveChanges();
