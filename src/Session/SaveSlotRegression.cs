@@ -253,7 +253,7 @@ public static class SaveSlotRegression
                 failures.Add("The default save name did not use the adventure title and local save time.");
 
             // Deletion runs last because earlier checks still read the first save.
-            GameEngine.DeleteSaveSlot(firstSavePath);
+            GameEngine.DeleteSaveSlot(firstSavePath, requireLibraryPath: false);
             if (File.Exists(firstSavePath) || !File.Exists(secondSavePath))
                 failures.Add("Deleting one selected save did not remove only that snapshot.");
         }

@@ -1,17 +1,149 @@
+using Bratano.Core.Data;
+using Bratano.Core.Gameplay;
+using Bratano.Core.Models;
 using Bratano.Core.Session;
+using Microsoft.Data.Sqlite;
 
 namespace Bratano.Core.Tests;
 
-public sealed class SessionTests
+[CollectionDefinition(nameof(SessionTests), DisableParallelization = true)]
+public sealed class SessionTestsCollection;
+
+[Collection(nameof(SessionTests))]
+public sealed class SessionTests : IDisposable
 {
+    private readonly string _folder = Directory.CreateTempSubdirectory().FullName;
+    private readonly string _worldPath;
+
+    public SessionTests() => _worldPath = BuildLaboratory(Path.Combine(_folder, "laboratory.sudosworld"));
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        Directory.Delete(_folder, true);
+    }
+
     [Fact]
     public void EncounterRegressionPasses() => Assert.Empty(EncounterRegression.Run().Failures);
 
     [Fact]
-    public void CraftingRegressionPasses()
+    public void CraftingRegressionPasses() => Assert.Empty(CraftingRegression.Run().Failures);
+
+    [Fact]
+    public void SaveSlotRegressionPasses() => Assert.Empty(SaveSlotRegression.Run(_worldPath).Failures);
+
+    [Fact]
+    public void StoryEventRegressionPasses() => Assert.Empty(StoryEventRegression.Run(_worldPath).Failures);
+
+    [Fact]
+    public void PlayerVocabularyRegressionPasses()
     {
-        var f = CraftingRegression.Run().Failures;
-        File.WriteAllText("/tmp/fail.txt", string.Join("\n####", f));
-        Assert.Empty(f);
+        var result = PlayerVocabularyRegression.Run(_worldPath);
+        Assert.Empty(result.Failures);
+        Assert.True(result.Total > 0);
+    }
+
+    [Fact]
+    public void CombatMagicRegressionPasses() => Assert.Empty(CombatMagicRegression.Run(_worldPath).Failures);
+
+    /// <summary>
+    /// The console start, fed typed lines as a player would type them.
+    /// </summary>
+    [Fact]
+    public void StartPlaysTheWorldFromStandardInput()
+    {
+        var input = string.Join('\n', "look", "search", "take scroll of fireball", "inventory",
+            "drop fireball", "talk to quartermaster", "buy potion", "bye", "east", "save", "west", "load",
+            "west", "hit trial button", "east", "attack golem", "quit", "look");
+        var output = new StringWriter();
+        var (stdin, stdout) = (Console.In, Console.Out);
+        Console.SetIn(new StringReader(input));
+        Console.SetOut(output);
+        int code;
+        try { code = AdventureGame.Main([_worldPath]); }
+        finally { Console.SetIn(stdin); Console.SetOut(stdout); }
+
+        var text = output.ToString();
+        var saved = text.IndexOf("Game saved to ", StringComparison.Ordinal);
+        File.Delete(text[(saved + "Game saved to ".Length)..text.IndexOf(".save.db", saved, StringComparison.Ordinal)] + ".save.db");
+        Assert.Equal(0, code);
+        Assert.StartsWith("Welcome to the laboratory.", text);
+        Assert.Contains("You take the Scroll of Fireball.", text);
+        Assert.Contains("You drop the Scroll of Fireball.", text);
+        Assert.Contains("You are carrying:", text);
+        Assert.Contains("Supplies?", text);
+        Assert.Contains("hands you the Small Health Potion", text);
+        // West after the save leaves the arena; the load brings the player back to it.
+        var afterSave = text[saved..];
+        Assert.True(afterSave.IndexOf("Laboratory Preparation Chamber", StringComparison.Ordinal)
+            < afterSave.IndexOf("Laboratory Trial Arena", StringComparison.Ordinal));
+        Assert.Contains("Training Golem", text[text.LastIndexOf("attacks stronger.", StringComparison.Ordinal)..]);
+        // Quit ends the game: the look typed after it is never answered.
+        Assert.EndsWith("[COMBAT] > ", text);
+    }
+
+    /// <summary>
+    /// Two laboratory rooms: a preparation chamber (start) with an arsenal chest holding both
+    /// weapons, a fireball scroll, a trial button that sends a golem wave into the trial arena, a
+    /// coin purse to find, a quartermaster who sells potions and two sequence-lock buttons; the
+    /// arena lies east, back west through an open iron gate.
+    /// </summary>
+    private static string BuildLaboratory(string path)
+    {
+        using var world = new WorldDbContext(path);
+        WorldDatabaseSchema.Migrate(world);
+        world.WorldMetadata.Add(new WorldMetadata { Title = "Laboratory", WelcomeMessage = "Welcome to the laboratory." });
+        world.ResourceDefinitions.Add(new ResourceDefinition { Name = "Gold", SingularName = "gold", PluralName = "gold", Category = "Currency", IsDefault = true });
+        var prep = new Location { Name = "Laboratory Preparation Chamber", Description = "Benches line the walls.", IsStartingLocation = true };
+        var arena = new Location { Name = "Laboratory Trial Arena", Description = "Sand and scorch marks." };
+        var gateDefinition = new DoorDefinition { Name = "iron gate", DisplayNoun = "gate" };
+        var potion = new UsableItemDefinition { Name = "Small Health Potion", Aliases = "potion", EffectDescription = "heal:5", Uses = 1 };
+        var chest = new ContainerDefinition { Name = "Laboratory Arsenal Chest", Aliases = "chest", CanBePickedUp = false, Capacity = 10 };
+        var dagger = new WeaponDefinition { Name = "Dagger", Damage = 1 };
+        var sword = new WeaponDefinition { Name = "Short Sword", Aliases = "sword", Damage = 2 };
+        var button = new ItemDefinition { Name = "Trial Button", CanBePickedUp = false };
+        var red = new ItemDefinition { Name = "Red Button", Aliases = "red", CanBePickedUp = false };
+        var blue = new ItemDefinition { Name = "Blue Button", Aliases = "blue", CanBePickedUp = false };
+        var fireball = new SpellDefinition { Name = "Fireball", TargetMode = "AreaAll", BasePower = 3, ResistanceAttribute = "Agility" };
+        var healing = new SpellDefinition { Name = "Healing", EffectType = "Heal", BasePower = 4 };
+        var shielding = new SpellDefinition { Name = "Shielding", EffectType = "Shield", BasePower = 2, DurationRounds = 2 };
+        var frost = new SpellDefinition { Name = "Frost Bolt", BasePower = 1 };
+        var golem = new MonsterDefinition { Name = "Training Golem", Aliases = "golem", MaxHealth = 40, Attack = 1 };
+        var quartermaster = new NpcDefinition { Name = "Quartermaster", Description = "A quartermaster minds the stores.", GreetingText = "Supplies?" };
+        var sequence = new SequenceLockDefinition { Name = "Colour panel" };
+        world.AddRange(prep, arena, gateDefinition, potion, chest, dagger, sword, button, red, blue,
+            fireball, healing, shielding, frost, golem, quartermaster, sequence);
+        world.SaveChanges();
+
+        var gate = new Door { DoorDefinitionId = gateDefinition.Id, Name = "iron gate", DisplayNoun = "gate" };
+        var panel = new SequenceLock { SequenceLockDefinitionId = sequence.Id, Name = "Colour panel" };
+        var fireballScroll = new SpellScrollDefinition { Name = "Scroll of Fireball", SpellDefinitionId = fireball.Id };
+        world.AddRange(gate, panel, fireballScroll,
+            new SpellScrollDefinition { Name = "Scroll of Healing", SpellDefinitionId = healing.Id },
+            new SpellScrollDefinition { Name = "Scroll of Shielding", SpellDefinitionId = shielding.Id },
+            new MonsterAttack { MonsterDefinitionId = golem.Id, Name = "Slam" },
+            new MonsterSpell { MonsterDefinitionId = golem.Id, SpellDefinitionId = frost.Id, CastingRounds = 1 },
+            new NpcSpawnPoint { NpcDefinitionId = quartermaster.Id, LocationId = prep.Id },
+            new ShopOffer { NpcDefinitionId = quartermaster.Id, ItemDefinitionId = potion.Id, Price = 3, Stock = 5 },
+            new LocationDiscovery { LocationId = prep.Id, Name = "coin purse", Aliases = "purse", GoldReward = 10, DiscoveryText = "Under a bench you find a coin purse." });
+        world.SaveChanges();
+
+        var chestSpawn = new SpawnPoint { ItemDefinitionId = chest.Id, LocationId = prep.Id };
+        var golems = new MonsterSpawnPoint { MonsterDefinitionId = golem.Id, LocationId = arena.Id, IsGeneratedEncounter = true, StartsHidden = true };
+        var generator = new EncounterGenerator { LocationId = prep.Id, TriggerItemDefinitionId = button.Id, TargetLocationId = arena.Id, ActivationText = "The trial begins: {count} × {creature}." };
+        world.AddRange(chestSpawn, golems, generator,
+            new Exit { FromLocationId = prep.Id, ToLocationId = arena.Id, Direction = "east" },
+            new Exit { FromLocationId = arena.Id, ToLocationId = prep.Id, Direction = "west", DoorId = gate.Id },
+            new SpawnPoint { ItemDefinitionId = fireballScroll.Id, LocationId = prep.Id },
+            new SpawnPoint { ItemDefinitionId = button.Id, LocationId = prep.Id },
+            new SpawnPoint { ItemDefinitionId = red.Id, LocationId = prep.Id, SequenceLockId = panel.Id },
+            new SpawnPoint { ItemDefinitionId = blue.Id, LocationId = prep.Id, SequenceLockId = panel.Id });
+        world.SaveChanges();
+        world.AddRange(
+            new SpawnPoint { ItemDefinitionId = dagger.Id, LocationId = prep.Id, InitialContainerSpawnPointId = chestSpawn.Id },
+            new SpawnPoint { ItemDefinitionId = sword.Id, LocationId = prep.Id, InitialContainerSpawnPointId = chestSpawn.Id },
+            new EncounterGeneratorCandidate { EncounterGeneratorId = generator.Id, MonsterSpawnPointId = golems.Id });
+        world.SaveChanges();
+        return path;
     }
 }
