@@ -47,6 +47,75 @@ public sealed class SessionTests : IDisposable
     public void CombatMagicRegressionPasses() => Assert.Empty(CombatMagicRegression.Run(_worldPath).Failures);
 
     /// <summary>
+    /// Drinking is refused at full health; hurt, the potion heals and raises the UseObject event.
+    /// </summary>
+    [Fact]
+    public void DrinkingAPotionHealsAndRaisesTheUseObjectEvent()
+    {
+        using (var world = new WorldDbContext(_worldPath))
+        {
+            var arena = world.Locations.Single(location => location.Name == "Laboratory Trial Arena").Id;
+            var potion = world.ItemDefinitions.Single(item => item.Name == "Small Health Potion").Id;
+            world.StoryEventDefinitions.AddRange(
+                new StoryEventDefinition { TriggerType = "EnterLocation", TriggerEntityId = arena, Actions = [new StoryEventAction { Kind = "DamagePlayer", NumberValue = 3 }] },
+                new StoryEventDefinition { TriggerType = "UseObject", TriggerEntityId = potion, Actions = [new StoryEventAction { Kind = "ShowText", TextValue = "The potion fizzes." }] });
+            world.SaveChanges();
+        }
+        var output = new List<string>();
+        using var session = new GameSession(output.Add, _worldPath, savePath: Path.Combine(_folder, "use.save.db"));
+        session.StartNewGame();
+        session.ProcessCommandLine("search");
+        session.ProcessCommandLine("buy potion");
+        session.ProcessCommandLine("drink potion");
+        Assert.Contains("You are already at full health, so you keep the Small Health Potion.", output);
+        Assert.DoesNotContain("The potion fizzes.", output);
+
+        session.ProcessCommandLine("east");
+        var hurt = session.GetViewState().CurrentHealth;
+        output.Clear();
+        session.ProcessCommandLine("drink potion");
+        Assert.Equal(hurt + 3, session.GetViewState().CurrentHealth);
+        Assert.Contains("The potion fizzes.", output);
+        Assert.DoesNotContain(session.GetViewState().Inventory, item => item.Contains("Potion"));
+    }
+
+    /// <summary>
+    /// A named route is told in the room, a feature's completed text shows only once its action is
+    /// done, and a carried locked box reads as locked.
+    /// </summary>
+    [Fact]
+    public void RoomAndInventoryTextFollowTheirState()
+    {
+        using (var world = new WorldDbContext(_worldPath))
+        {
+            var prep = world.Locations.Single(location => location.IsStartingLocation).Id;
+            var arena = world.Locations.Single(location => location.Name == "Laboratory Trial Arena").Id;
+            var box = new ContainerDefinition { Name = "Iron Box", Aliases = "box", Capacity = 2 };
+            world.Add(box);
+            world.SaveChanges();
+            world.AddRange(
+                new Exit { FromLocationId = prep, ToLocationId = arena, Direction = "down", IsNamedRoute = true, RouteName = "service ladder" },
+                new LocationFeature { LocationId = prep, Noun = "lever", RevealVerbs = "pull", RevealText = "The lever clunks down.", CompletedText = "The lever is down." },
+                new SpawnPoint { ItemDefinitionId = box.Id, LocationId = prep, StartsLocked = true });
+            world.SaveChanges();
+        }
+        var output = new List<string>();
+        using var session = new GameSession(output.Add, _worldPath, savePath: Path.Combine(_folder, "text.save.db"));
+        session.StartNewGame();
+        var before = session.GetViewState().LocationDescription;
+        Assert.Contains("You can take the service ladder.", before);
+        Assert.DoesNotContain("The lever is down.", before);
+
+        session.ProcessCommandLine("pull lever");
+        session.ProcessCommandLine("take box");
+        session.ProcessCommandLine("take scroll of fireball");
+        var after = session.GetViewState();
+        Assert.Contains("The lever is down.", after.LocationDescription);
+        Assert.Contains("Iron Box (Locked)", after.Inventory);
+        Assert.Contains("Scroll of Fireball (Fireball) (20/20 charges)", after.Inventory);
+    }
+
+    /// <summary>
     /// The console start, fed typed lines as a player would type them.
     /// </summary>
     [Fact]
