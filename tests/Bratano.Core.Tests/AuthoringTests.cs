@@ -25,6 +25,9 @@ public class AuthoringTests
     public void GeneratorAuthoringRegressionPasses() => Assert.Empty(GeneratorAuthoringRegression.Run());
 
     [Fact]
+    public void StoryAuthoringRegressionPasses() => Assert.Empty(StoryAuthoringRegression.Run());
+
+    [Fact]
     public void ValidateWorldAcceptsAProperWorldAndReportsItsFaults()
     {
         var path = NewWorld();
