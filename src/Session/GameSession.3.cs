@@ -83,12 +83,15 @@ public partial class GameSession : IDisposable
         _writeLine("");
     }
     /// <summary>
-    /// Aliases are a semicolon-separated list. Blank entries are dropped and a null list counts as
-    /// empty.
+    /// The whole name, or its trailing words: "sword" matches "Short Sword".
     /// </summary>
     private static bool NameMatches(string name, string noun) =>
         name.Equals(noun, StringComparison.OrdinalIgnoreCase) || name.EndsWith(" " + noun, StringComparison.OrdinalIgnoreCase);
 
+    /// <summary>
+    /// Aliases are a semicolon-separated list. Blank entries are dropped and a null list counts as
+    /// empty.
+    /// </summary>
     private static bool CombatNameMatches(ItemDefinition definition, string noun) =>
         NameMatches(definition.Name, noun) ||
         (definition.Aliases ?? "").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
