@@ -17,6 +17,73 @@ public sealed class CreaturePackageService
     private const long MaximumPackageBytes = 1024L * 1024 * 1024;
     private const int MaximumEntries = 2000;
 
+    public CreaturePackageExportResult Export(string worldPath, IReadOnlyCollection<int> monsterIds, string packagePath,
+        Func<AdventureAssetKind, string, Stream?>? fallbackAssetOpener = null)
+    {
+        string full = Path.GetFullPath(packagePath);
+        string destination = string.Equals(Path.GetExtension(full), PackageExtension, StringComparison.OrdinalIgnoreCase) ? full : full + PackageExtension;
+        List<PackagedCreature> creatures = new();
+        Dictionary<string, (AdventureAssetKind Kind, string Path)> assetSources = new(StringComparer.OrdinalIgnoreCase);
+        string AddAsset(AdventureAssetKind kind, string path)
+        {
+            string key = $"{kind}:{path}";
+            assetSources.TryAdd(key, (kind, path));
+            return key;
+        }
+        using (WorldDbContext world = new(worldPath))
+        {
+            WorldDatabaseSchema.Migrate(world);
+            foreach (MonsterDefinition monster in world.MonsterDefinitions.AsNoTracking().Where(item => monsterIds.Contains(item.Id)).OrderBy(item => item.Id).ToList())
+            {
+                List<string> portraits = CreaturePortraitSet.GetPaths(monster).Select(path => AddAsset(AdventureAssetKind.CreaturePortrait, path)).ToList();
+                List<PackagedAttack> attacks = world.MonsterAttacks.AsNoTracking().Where(item => item.MonsterDefinitionId == monster.Id).OrderBy(item => item.Id).ToList()
+                    .Select(attack => new PackagedAttack(attack.Name, attack.HitText, attack.MissText,
+                        string.IsNullOrWhiteSpace(attack.SoundEffectPath) ? null : AddAsset(AdventureAssetKind.SoundEffectAudio, attack.SoundEffectPath),
+                        attack.DamageMultiplier, attack.AccuracyModifier, attack.SelectionWeight)).ToList();
+                List<PackagedSpellUse> spells = world.MonsterSpells.AsNoTracking().Where(item => item.MonsterDefinitionId == monster.Id).OrderBy(item => item.Id)
+                    .Join(world.SpellDefinitions.AsNoTracking(), use => use.SpellDefinitionId, spell => spell.Id, (use, spell) => new { use, spell }).ToList()
+                    .Select(item => new PackagedSpellUse(ToSpell(item.spell), item.use.CastingText, item.use.CompletionText, item.use.ResistedText,
+                        item.use.InterruptedText, item.use.CastingRounds, item.use.CooldownRounds, item.use.SelectionWeight, item.use.PowerModifier,
+                        item.use.CanBeInterrupted)).ToList();
+                creatures.Add(new PackagedCreature(ToDefinition(monster), portraits, attacks, spells));
+            }
+        }
+        if (creatures.Count == 0)
+        {
+            throw new InvalidOperationException("Choose at least one creature to export.");
+        }
+
+        // The archive is built under a hidden temporary name beside the destination and moved
+        // over it only when complete.
+        Directory.CreateDirectory(Path.GetDirectoryName(destination)!);
+        string temporary = Path.Combine(Path.GetDirectoryName(destination)!, $".{Path.GetFileName(destination)}.{Guid.NewGuid():N}.tmp");
+        try
+        {
+            List<PackagedAsset> assets = new();
+            using (ZipArchive archive = ZipFile.Open(temporary, ZipArchiveMode.Create))
+            {
+                foreach ((string key, (AdventureAssetKind kind, string path)) in assetSources)
+                {
+                    byte[] bytes = ReadAsset(worldPath, kind, path, fallbackAssetOpener);
+                    string entryPath = $"assets/{AdventureAssetPaths.KindDirectory(kind)}/{AdventureAssetPaths.NormalizeRelativePath(path).Replace(Path.DirectorySeparatorChar, '/')}";
+                    using (Stream output = archive.CreateEntry(entryPath, CompressionLevel.Optimal).Open())
+                    {
+                        output.Write(bytes);
+                    }
+                    assets.Add(new PackagedAsset(kind, path, entryPath, Convert.ToHexString(SHA256.HashData(bytes)), bytes.LongLength));
+                }
+                using Stream content = archive.CreateEntry("content.json", CompressionLevel.Optimal).Open();
+                JsonSerializer.Serialize(content, new CreaturePackage(CurrentFormatVersion, DateTimeOffset.UtcNow, creatures, assets), JsonOptions);
+            }
+            File.Move(temporary, destination, overwrite: true);
+            return new CreaturePackageExportResult(destination, creatures.Count, assets.Count);
+        }
+        finally
+        {
+            if (File.Exists(temporary)) File.Delete(temporary);
+        }
+    }
+
     public CreaturePackageInspection Inspect(string worldPath, string packagePath)
     {
         CreaturePackage package = ReadPackage(packagePath);
