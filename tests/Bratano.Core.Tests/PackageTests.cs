@@ -1,0 +1,73 @@
+using Bratano.Core.Authoring;
+using Bratano.Core.Data;
+using Bratano.Core.Models;
+using Microsoft.Data.Sqlite;
+
+namespace Bratano.Core.Tests;
+
+public class PackageTests : IDisposable
+{
+    private readonly string _root = Path.Combine(Path.GetTempPath(), $"Bratano-PackageTests-{Guid.NewGuid():N}");
+
+    public PackageTests() => Directory.CreateDirectory(_root);
+
+    public void Dispose()
+    {
+        SqliteConnection.ClearAllPools();
+        if (Directory.Exists(_root)) Directory.Delete(_root, recursive: true);
+    }
+
+    private string NewWorld(string name)
+    {
+        var path = Path.Combine(_root, name + ".sudosworld");
+        using var world = new WorldDbContext(path);
+        WorldDatabaseSchema.Migrate(world);
+        return path;
+    }
+
+    [Fact]
+    public void CreaturePackageRegressionPasses()
+    {
+        Assert.Empty(CreaturePackageRegression.Run().Failures);
+    }
+
+    [Fact]
+    public void AreaTemplateSavedFromOneWorldBringsItsLocationsAndExitsIntoAnother()
+    {
+        var source = NewWorld("source");
+        var destination = NewWorld("destination");
+        int areaId;
+        using (var world = new WorldDbContext(source))
+        {
+            var area = new Area { Name = "Cellar", Description = "Damp stone." };
+            world.Areas.Add(area);
+            world.SaveChanges();
+            areaId = area.Id;
+            var stairs = new Location { Name = "Stairs", Description = "Steps down.", AreaId = area.Id };
+            var vault = new Location { Name = "Vault", Description = "A low vault.", AreaId = area.Id };
+            var yard = new Location { Name = "Yard", Description = "Outside the cellar." };
+            world.Locations.AddRange(stairs, vault, yard);
+            world.SaveChanges();
+            world.Exits.AddRange(
+                new Exit { FromLocationId = stairs.Id, ToLocationId = vault.Id, Direction = "north", DiscoveryFlag = "vault_seen" },
+                new Exit { FromLocationId = vault.Id, ToLocationId = stairs.Id, Direction = "south" },
+                new Exit { FromLocationId = stairs.Id, ToLocationId = yard.Id, Direction = "up" });
+            world.SaveChanges();
+        }
+
+        var templates = new AreaTemplateService(Path.Combine(_root, "templates"));
+        var template = templates.SaveTemplate(source, areaId);
+        int importedRoot = templates.ImportTemplate(template.Path, destination, null, 40, 40);
+
+        using var imported = new WorldDbContext(destination);
+        var locations = imported.Locations.Where(location => location.AreaId == importedRoot).ToDictionary(location => location.Name);
+        Assert.Equal(["Stairs", "Vault"], locations.Keys.Order());
+        Assert.Equal("Cellar", imported.Areas.Single(area => area.Id == importedRoot).Name);
+        // The exit to the yard leaves the template and stays behind; the discovery flag is namespaced.
+        var exits = imported.Exits.ToList();
+        Assert.Equal(2, exits.Count);
+        var north = exits.Single(exit => exit.Direction == "north");
+        Assert.Equal((locations["Stairs"].Id, locations["Vault"].Id), (north.FromLocationId, north.ToLocationId));
+        Assert.Equal($"area_{importedRoot}_vault_seen", north.DiscoveryFlag);
+    }
+}
