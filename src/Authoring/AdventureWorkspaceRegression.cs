@@ -215,7 +215,7 @@ public static class AdventureWorkspaceRegression
                 // only fail for reasons other than funds.
                 GameEngine.ChangeResource(world, save, purchaser, payment, 20);
                 GameEngine.BuyOutcome purchase = GameEngine.TryBuyItem(world, save, purchaser, "New Object");
-                if (purchase.Result != GameEngine.BuyResult.Bought || purchase.Price != 7)
+                if (purchase.Result != GameEngine.BuyResult.Success || purchase.Price != 7)
                 {
                     failures.Add("A shop offer created by the authoring service could not be purchased during play.");
                 }
@@ -254,7 +254,7 @@ public static class AdventureWorkspaceRegression
 
             // Delete protection is turned off here so the final DeleteAdventure call can succeed.
             // Health 37 is checked as both current and maximum on a new game.
-            AdventureSummary summary = authoring.GetAdventure() with
+            AuthoringAdventure summary = authoring.GetAdventure() with
             {
                 StartingHealth = 37,
                 DeleteProtected = false

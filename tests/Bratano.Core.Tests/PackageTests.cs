@@ -32,6 +32,12 @@ public class PackageTests : IDisposable
     }
 
     [Fact]
+    public void PlayerAdventurePackageRegressionPasses()
+    {
+        Assert.Empty(PlayerAdventurePackageRegression.Run().Failures);
+    }
+
+    [Fact]
     public void AreaTemplateSavedFromOneWorldBringsItsLocationsAndExitsIntoAnother()
     {
         var source = NewWorld("source");
