@@ -1,7 +1,9 @@
 using Bratano.Core.Authoring;
 using Bratano.Core.Data;
+using Bratano.Core.Engine;
 using Bratano.Core.Models;
 using Microsoft.Data.Sqlite;
+using Microsoft.EntityFrameworkCore;
 
 namespace Bratano.Core.Tests;
 
@@ -35,6 +37,56 @@ public class PackageTests : IDisposable
     public void PlayerAdventurePackageRegressionPasses()
     {
         Assert.Empty(PlayerAdventurePackageRegression.Run().Failures);
+    }
+
+    [Fact]
+    public void AdventurePackageExportedFromOneWorldIsImportedIntoTheLibraryAndPlaysFromTheStart()
+    {
+        var source = NewWorld("source");
+        var title = $"Package Cave {Guid.NewGuid():N}";
+        using (var world = new WorldDbContext(source))
+        {
+            world.WorldMetadata.Add(new WorldMetadata { Title = title, Description = "A cave to carry." });
+            var mouth = new Location { Name = "Cave Mouth", Description = "Daylight behind you.", IsStartingLocation = true, ImagePath = "mouth.png" };
+            var hall = new Location { Name = "Echo Hall", Description = "Your voice comes back." };
+            world.Locations.AddRange(mouth, hall);
+            world.SaveChanges();
+            world.Exits.Add(new Exit { FromLocationId = mouth.Id, ToLocationId = hall.Id, Direction = "north" });
+            world.SaveChanges();
+        }
+        var images = AdventureAssetPaths.GetStorageRoot(source, AdventureAssetKind.Location);
+        Directory.CreateDirectory(images);
+        File.WriteAllBytes(Path.Combine(images, "mouth.png"), [7, 7, 7]);
+
+        var packages = new AdventurePackageService();
+        var export = packages.Export(source, Path.Combine(_root, "cave"));
+        AdventurePackageImportResult? import = null;
+        try
+        {
+            import = packages.Import(export.PackagePath);
+            Assert.Equal((title, true, 1), (import.Adventure.Title, import.Adventure.DeleteProtected, import.AssetCount));
+            Assert.Contains(new AdventureWorkspaceService().GetAdventures(), adventure => Path.GetFullPath(adventure.Path) == import.Adventure.Path);
+            Assert.Equal([7, 7, 7], File.ReadAllBytes(AdventureAssetPaths.Resolve(import.Adventure.Path, AdventureAssetKind.Location, "mouth.png")));
+
+            using var installed = new WorldDbContext(import.Adventure.Path);
+            using var saveConnection = new SqliteConnection("Data Source=:memory:");
+            saveConnection.Open();
+            using var save = new SaveDbContext(saveConnection);
+            save.Database.Migrate();
+            var player = SaveSeedData.StartNewGame(installed, save);
+            Assert.Equal("Cave Mouth", installed.Locations.Single(location => location.Id == player.CurrentLocationId).Name);
+            Assert.Equal(GameEngine.MoveResult.Success, GameEngine.TryMove(installed, save, player, "north").Result);
+            Assert.Equal("Echo Hall", installed.Locations.Single(location => location.Id == player.CurrentLocationId).Name);
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            if (import is not null)
+            {
+                File.Delete(import.Adventure.Path);
+                Directory.Delete(Path.ChangeExtension(import.Adventure.Path, ".assets"), recursive: true);
+            }
+        }
     }
 
     [Fact]
