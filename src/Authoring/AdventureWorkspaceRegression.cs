@@ -53,6 +53,9 @@ public static class AdventureWorkspaceRegression
                 world.SaveChanges();
             }
 
+            // New worlds are in WAL mode: the pools are cleared first as well, so the reset above
+            // is folded into the main file before the bytes are taken.
+            SqliteConnection.ClearAllPools();
             byte[] current = ReadDatabaseBytes(created.Path);
             using (var world = new WorldDbContext(created.Path))
             {

@@ -34,6 +34,12 @@ public class PackageTests : IDisposable
     }
 
     [Fact]
+    public void AdventureWorkspaceRegressionPasses()
+    {
+        Assert.Empty(AdventureWorkspaceRegression.Run().Failures);
+    }
+
+    [Fact]
     public void PlayerAdventurePackageRegressionPasses()
     {
         Assert.Empty(PlayerAdventurePackageRegression.Run().Failures);
