@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using Bratano.Core.Authoring;
 using Bratano.Core.Data;
 using Bratano.Core.Engine;
@@ -31,6 +32,37 @@ public class PackageTests : IDisposable
     public void CreaturePackageRegressionPasses()
     {
         Assert.Empty(CreaturePackageRegression.Run().Failures);
+    }
+
+    [Fact]
+    public void CreaturePackageWithAChangedAssetIsRefused()
+    {
+        var source = NewWorld("creatures");
+        int id;
+        using (var world = new WorldDbContext(source))
+        {
+            var creature = new MonsterDefinition { DefinitionKey = "bat", Name = "Cave Bat", EncounterPortraitPath = "bat.png" };
+            world.MonsterDefinitions.Add(creature);
+            world.SaveChanges();
+            id = creature.Id;
+        }
+        var portraits = AdventureAssetPaths.GetStorageRoot(source, AdventureAssetKind.CreaturePortrait);
+        Directory.CreateDirectory(portraits);
+        File.WriteAllBytes(Path.Combine(portraits, "bat.png"), [1, 2, 3]);
+        var service = new CreaturePackageService();
+        var export = service.Export(source, [id], Path.Combine(_root, "bats"));
+        Assert.Equal("Cave Bat", service.Inspect(NewWorld("check"), export.PackagePath).Creatures.Single().Name);
+
+        using (var archive = ZipFile.Open(export.PackagePath, ZipArchiveMode.Update))
+        {
+            var entry = archive.Entries.Single(item => item.FullName.StartsWith("assets/"));
+            var name = entry.FullName;
+            entry.Delete();
+            using var output = archive.CreateEntry(name).Open();
+            output.Write([3, 2, 1]);
+        }
+        var refused = Assert.Throws<InvalidDataException>(() => service.Inspect(NewWorld("other"), export.PackagePath));
+        Assert.Contains("checksum", refused.Message);
     }
 
     [Fact]
