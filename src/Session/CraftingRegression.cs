@@ -150,7 +150,7 @@ public static class CraftingRegression
             var output = new List<string>();
             // Output is captured in a list so the text of each command can be searched; the save
             // database lives in the temp folder and is removed with it.
-            using var session = new GameSession(output.Add, worldPath, persistState: false, useColor: true, Path.Combine(directory, "save.db"));
+            using var session = new GameSession(output.Add, worldPath, savePath: Path.Combine(directory, "save.db"));
             session.StartNewGame();
             session.ProcessCommandLine("read pattern");
             total++;
@@ -180,7 +180,7 @@ public static class CraftingRegression
             session.CollectProduction();
             state = session.GetViewState();
             total++;
-            if (state.Inventory.Count(item => item.Contains("Bronze Helm", StringComparison.OrdinalIgnoreCase)) != 2)
+            if (!state.Inventory.Contains("2 × Bronze Helm"))
                 failures.Add($"A two-unit sequential order did not create two armour items. Output: {string.Join(" | ", output)}");
             total++;
             if (state.Resources.Any(resource => resource.Name is "Copper Ore" or "Tin Ore"))

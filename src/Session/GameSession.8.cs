@@ -38,8 +38,8 @@ public partial class GameSession : IDisposable
     /// </summary>
     private static bool AuthoredNameMatches(string name, string? aliases, string noun)
     {
-        var wanted = Normalize(noun);
-        return new[] { name }.Concat((aliases ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries)).Any(candidate => Normalize(candidate) == wanted);
+        var wanted = NormalizeContextText(noun);
+        return new[] { name }.Concat((aliases ?? string.Empty).Split(';', StringSplitOptions.RemoveEmptyEntries)).Any(candidate => NormalizeContextText(candidate) == wanted);
     }
 
     /// <summary>
@@ -241,7 +241,11 @@ public partial class GameSession : IDisposable
             {
                 var active = locationOrders.Count(item => item.NextUnitCompletionUtc is not null);
                 foreach (var pending in locationOrders.Where(item => item.NextUnitCompletionUtc is null && item.QuantityCompleted < item.QuantityRequested).OrderBy(item => item.NextUnitCompletionUtc).ThenBy(item => item.Id).Take(capacity - active))
+                {
+                    pending.StartedAtUtc ??= started;
+                    changed = true;
                     pending.NextUnitCompletionUtc = started.AddSeconds(durations.GetValueOrDefault(pending.DesignId, 1));
+                }
             }
             // Slots are first filled from the earliest queue time in this location, so orders
             // waiting since before a previous update get start times in the past rather than now.
@@ -260,8 +264,7 @@ public partial class GameSession : IDisposable
             // Orders that could not start during the replay take any slot still free as of now.
             Assign(utcNow);
         }
-        // Save only when a unit finished; start times assigned without completions stay in memory
-        // until another change is saved.
+        // Save only when a unit started or finished.
         if (!changed) return;
         _hasUnsavedChanges = true;
         _save.SaveChanges();
