@@ -1,10 +1,9 @@
 using System.IO.Compression;
 using Bratano.Core.Authoring;
 using Bratano.Core.Data;
-using Bratano.Core.Engine;
+using Bratano.Core.Session;
 using Bratano.Core.Models;
 using Microsoft.Data.Sqlite;
-using Microsoft.EntityFrameworkCore;
 
 namespace Bratano.Core.Tests;
 
@@ -106,15 +105,11 @@ public class PackageTests : IDisposable
             Assert.Contains(new AdventureWorkspaceService().GetAdventures(), adventure => Path.GetFullPath(adventure.Path) == import.Adventure.Path);
             Assert.Equal([7, 7, 7], File.ReadAllBytes(AdventureAssetPaths.Resolve(import.Adventure.Path, AdventureAssetKind.Location, "mouth.png")));
 
-            using var installed = new WorldDbContext(import.Adventure.Path);
-            using var saveConnection = new SqliteConnection("Data Source=:memory:");
-            saveConnection.Open();
-            using var save = new SaveDbContext(saveConnection);
-            save.Database.Migrate();
-            var player = SaveSeedData.StartNewGame(installed, save);
-            Assert.Equal("Cave Mouth", installed.Locations.Single(location => location.Id == player.CurrentLocationId).Name);
-            Assert.Equal(GameEngine.MoveResult.Success, GameEngine.TryMove(installed, save, player, "north").Result);
-            Assert.Equal("Echo Hall", installed.Locations.Single(location => location.Id == player.CurrentLocationId).Name);
+            var game = new GameSession(_ => { }, import.Adventure.Path, savePath: Path.Combine(_root, "cave.save.db"));
+            game.StartNewGame();
+            Assert.Equal("Cave Mouth", game.GetViewState().LocationName);
+            game.ProcessCommandLine("north");
+            Assert.Equal("Echo Hall", game.GetViewState().LocationName);
         }
         finally
         {
