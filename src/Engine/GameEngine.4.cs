@@ -15,7 +15,8 @@ namespace Bratano.Core.Engine
                 .Where(exit => exit.FromLocationId == player.CurrentLocationId)
                 .AsEnumerable()
                 .Where(exit => string.Equals(exit.Direction, target, StringComparison.OrdinalIgnoreCase)
-                             || ExitSynonyms(exit).Any(s => string.Equals(s, target, StringComparison.OrdinalIgnoreCase)))
+                             || ExitSynonyms(exit).Any(s => string.Equals(s, target, StringComparison.OrdinalIgnoreCase))
+                             || MatchesExitDoor(world, save, exit, target))
                 .ToList();
 
             // An exact canonical name wins over synonyms, so "north" picks that one exit even when
@@ -76,7 +77,8 @@ namespace Bratano.Core.Engine
             var exits = world.Exits
                 .Where(exit => exit.FromLocationId == player.CurrentLocationId)
                 .AsEnumerable()
-                .Where(e => ExitSynonyms(e).Any(s => string.Equals(s, target, StringComparison.OrdinalIgnoreCase)) || string.Equals(e.Direction, target, StringComparison.OrdinalIgnoreCase))
+                .Where(e => ExitSynonyms(e).Any(s => string.Equals(s, target, StringComparison.OrdinalIgnoreCase)) || string.Equals(e.Direction, target, StringComparison.OrdinalIgnoreCase)
+                    || MatchesExitDoor(world, save, e, target))
                 .ToList();
 
             var namedExit = exits.SingleOrDefault(e => string.Equals(e.Direction, target, StringComparison.OrdinalIgnoreCase));
@@ -125,5 +127,11 @@ namespace Bratano.Core.Engine
         // A named route answers to its route name and its aliases.
         private static IEnumerable<string> ExitSynonyms(Exit exit) =>
             SplitAliases(exit.RouteAliases).Prepend(exit.RouteName);
+
+        // A door answers to its noun or name ("unlock door", "lock the bronze door"), as it does
+        // for open, close and knock.
+        private static bool MatchesExitDoor(WorldDbContext world, SaveDbContext save, Exit exit, string target) =>
+            exit.DoorId is int doorId && IsExitDiscovered(save, exit)
+            && MatchesDoorTarget(world.Doors.Single(door => door.Id == doorId), target);
     }
 }

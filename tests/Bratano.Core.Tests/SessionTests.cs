@@ -121,18 +121,9 @@ public sealed class SessionTests : IDisposable
     [Fact]
     public void StartPlaysTheWorldFromStandardInput()
     {
-        var input = string.Join('\n', "look", "search", "take scroll of fireball", "inventory",
+        var (code, text) = PlayStart(_worldPath, "look", "search", "take scroll of fireball", "inventory",
             "drop fireball", "talk to quartermaster", "buy potion", "bye", "east", "save", "west", "load",
             "west", "hit trial button", "east", "attack golem", "quit", "look");
-        var output = new StringWriter();
-        var (stdin, stdout) = (Console.In, Console.Out);
-        Console.SetIn(new StringReader(input));
-        Console.SetOut(output);
-        int code;
-        try { code = AdventureGame.Main([_worldPath]); }
-        finally { Console.SetIn(stdin); Console.SetOut(stdout); }
-
-        var text = output.ToString();
         var saved = text.IndexOf("Game saved to ", StringComparison.Ordinal);
         File.Delete(text[(saved + "Game saved to ".Length)..text.IndexOf(".save.db", saved, StringComparison.Ordinal)] + ".save.db");
         Assert.Equal(0, code);
@@ -149,6 +140,17 @@ public sealed class SessionTests : IDisposable
         Assert.Contains("Training Golem", text[text.LastIndexOf("attacks stronger.", StringComparison.Ordinal)..]);
         // Quit ends the game: the look typed after it is never answered.
         Assert.EndsWith("[COMBAT] > ", text);
+    }
+
+    /// <summary>Runs the console start on the world with the lines typed in; returns its exit code and all it printed.</summary>
+    internal static (int Code, string Text) PlayStart(string worldPath, params string[] lines)
+    {
+        var output = new StringWriter();
+        var (stdin, stdout) = (Console.In, Console.Out);
+        Console.SetIn(new StringReader(string.Join('\n', lines)));
+        Console.SetOut(output);
+        try { return (AdventureGame.Main([worldPath]), output.ToString()); }
+        finally { Console.SetIn(stdin); Console.SetOut(stdout); }
     }
 
     /// <summary>
