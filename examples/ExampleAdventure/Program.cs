@@ -32,6 +32,8 @@ public static class Program
         var coinsId = authoring.AddObject("Currency");
         authoring.SaveObject(Object(authoring, coinsId) with { Name = "Silver", Description = "A few silver coins.", GoldValue = 10 });
         authoring.AddPlacement(kitchen.Id, coinsId);
+        var silver = authoring.GetResources().Single(resource => resource.Id == Object(authoring, coinsId).ResourceDefinitionId);
+        authoring.SaveResource(silver with { IsDefault = true });
         var lanternId = authoring.AddObject("Object");
         authoring.SaveObject(Object(authoring, lanternId) with { Name = "Lantern", Description = "A brass lantern." });
 

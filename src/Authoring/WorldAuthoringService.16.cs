@@ -280,6 +280,8 @@ public sealed partial class WorldAuthoringService
         item.Symbol = edited.Symbol.Trim();
         item.DisplayOrder = Math.Max(0, edited.DisplayOrder);
         item.Category = string.IsNullOrWhiteSpace(edited.Category) ? "Custom" : edited.Category.Trim();
+        // ValidateWorld asks for exactly one resource flagged as the player's default.
+        item.IsDefault = edited.IsDefault;
         // Only a resource in the exact "Currency" category, compared case-sensitively, keeps a
         // parent. Any other category clears it, and UnitsPerParent then drops to 1.
         item.ParentResourceDefinitionId = edited.Category == "Currency" ? edited.ParentResourceDefinitionId : null;

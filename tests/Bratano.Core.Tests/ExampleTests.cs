@@ -1,3 +1,4 @@
+using Bratano.Core.Authoring;
 using Microsoft.Data.Sqlite;
 
 namespace Bratano.Core.Tests;
@@ -24,6 +25,7 @@ public sealed class ExampleTests
         {
             Directory.SetCurrentDirectory(folder);
             world = ExampleAdventure.Program.CreateExampleAdventure();
+            Assert.Empty(new WorldAuthoringService(world).ValidateWorld());
             played = SessionTests.PlayStart(world, "look", "take key", "take silver", "north",
                 "unlock door with key", "open door", "north", "attack rat", "attack rat", "attack rat",
                 "attack rat", "south", "talk to cook", "ask about cellar", "buy lantern", "bye", "inventory", "quit");

@@ -64,11 +64,6 @@ public class PackageTests : IDisposable
         Assert.Contains("checksum", refused.Message);
     }
 
-    [Fact]
-    public void AdventureWorkspaceRegressionPasses()
-    {
-        Assert.Empty(AdventureWorkspaceRegression.Run().Failures);
-    }
 
     [Fact]
     public void PlayerAdventurePackageRegressionPasses()
@@ -161,4 +156,15 @@ public class PackageTests : IDisposable
         Assert.Equal((locations["Stairs"].Id, locations["Vault"].Id), (north.FromLocationId, north.ToLocationId));
         Assert.Equal($"area_{importedRoot}_vault_seen", north.DiscoveryFlag);
     }
+}
+
+/// <summary>
+/// Runs apart from the other tests: the regression compares a new world file's bytes, and another
+/// test's SqliteConnection.ClearAllPools() would fold that file's write-ahead log in meanwhile.
+/// </summary>
+[Collection(nameof(ExampleTests))]
+public sealed class AdventureWorkspaceTests
+{
+    [Fact]
+    public void AdventureWorkspaceRegressionPasses() => Assert.Empty(AdventureWorkspaceRegression.Run().Failures);
 }

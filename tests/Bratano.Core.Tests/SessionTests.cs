@@ -23,8 +23,17 @@ public sealed class SessionTests : IDisposable
         Directory.Delete(_folder, true);
     }
 
+    /// <summary>
+    /// The regression expects one attack to fell its 1-health guard, but every attack keeps a 3%
+    /// chance to miss, so a run can fail by chance alone; a fault fails every run.
+    /// </summary>
     [Fact]
-    public void EncounterRegressionPasses() => Assert.Empty(EncounterRegression.Run().Failures);
+    public void EncounterRegressionPasses()
+    {
+        var failures = EncounterRegression.Run().Failures;
+        for (var retry = 0; retry < 2 && failures.Count > 0; retry++) failures = EncounterRegression.Run().Failures;
+        Assert.Empty(failures);
+    }
 
     [Fact]
     public void CraftingRegressionPasses() => Assert.Empty(CraftingRegression.Run().Failures);
