@@ -273,7 +273,8 @@ public sealed class AdventureWorkspaceService
     private static void CopyAdventureFiles(string sourcePath, string destinationPath)
     {
         // The database is copied first. If it already exists, the copy throws before any assets
-        // are written.
+        // are written. Clearing the pools first folds a pending write-ahead log into the file.
+        SqliteConnection.ClearAllPools();
         File.Copy(sourcePath, destinationPath, overwrite: false);
 
         string sourceAssetsPath = AdventureAssetsRoot(sourcePath);

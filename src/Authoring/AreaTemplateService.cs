@@ -57,6 +57,7 @@ public sealed class AreaTemplateService
         SqliteConnection.ClearAllPools();
         if (File.Exists(templatePath))
             File.Delete(templatePath);
+        DeleteSqliteSidecars(templatePath);
     }
 
     public AreaTemplateSummary CreateIndependentVariant(string templatePath, string requestedName)

@@ -167,4 +167,34 @@ public sealed class AdventureWorkspaceTests
 {
     [Fact]
     public void AdventureWorkspaceRegressionPasses() => Assert.Empty(AdventureWorkspaceRegression.Run().Failures);
+
+    /// <summary>
+    /// A world just edited through the authoring service is duplicated with its edits; a deleted
+    /// area template leaves no file of its name behind.
+    /// </summary>
+    [Fact]
+    public void ADuplicateOfAWorldJustEditedHoldsTheEditsAndADeletedTemplateLeavesNoFile()
+    {
+        var folder = Directory.CreateTempSubdirectory().FullName;
+        var world = Path.Combine(folder, "edited.sudosworld");
+        using (var context = new WorldDbContext(world)) WorldDatabaseSchema.Migrate(context);
+        var authoring = new WorldAuthoringService(world);
+        var areaId = authoring.AddArea(null, 0, 0);
+        authoring.AddLocation(0, 0, areaId);
+        var copy = new AdventureWorkspaceService().DuplicateAdventure(world, $"Copy {Guid.NewGuid():N}");
+        try
+        {
+            Assert.Equal(["New Location"], new WorldAuthoringService(copy.Path).GetLocations().Select(location => location.Name));
+            var templates = new AreaTemplateService(Path.Combine(folder, "templates"));
+            var template = templates.SaveTemplate(world, areaId);
+            templates.DeleteTemplate(template.Path);
+            Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(template.Path)!, Path.GetFileName(template.Path) + "*"));
+        }
+        finally
+        {
+            SqliteConnection.ClearAllPools();
+            foreach (var file in new[] { copy.Path, copy.Path + "-wal", copy.Path + "-shm" }.Where(File.Exists)) File.Delete(file);
+            Directory.Delete(folder, true);
+        }
+    }
 }
