@@ -79,8 +79,9 @@ public static partial class GameEngine
             !IsExitDiscovered(save, revealedExit))
         {
             save.StoryFlags.Add(new StoryFlag { Key = revealedExit.DiscoveryFlag! });
-            var way = string.IsNullOrWhiteSpace(revealedExit.RouteName) ? revealedExit.Direction : revealedExit.RouteName;
-            messages.Add($"You discover a way {way}.");
+            messages.Add(string.IsNullOrWhiteSpace(revealedExit.RouteName)
+                ? $"You discover a way {revealedExit.Direction}."
+                : $"You discover the {revealedExit.RouteName}.");
         }
 
         if (messages.Count > 0)
@@ -113,7 +114,7 @@ public static partial class GameEngine
             save.DoorStates.Add(state);
         }
 
-        if (open && state.IsLocked)
+        if (open && IsDoorLocked(world, save, door.Id, door.StartsLocked))
             message = $"The {noun} is locked.";
         else if (state.IsOpen == open)
             message = $"The {noun} is already {(open ? "open" : "closed")}.";

@@ -114,7 +114,7 @@ public static partial class GameEngine
 
         // Lock is checked before open state, so a locked door reports locked even if it also
         // starts open.
-        if (state.IsLocked)
+        if (IsDoorLocked(world, save, doorId, doorDefinition.StartsLocked))
             return (OpenExitResult.Locked, noun, null);
         if (state.IsOpen)
             return (OpenExitResult.AlreadyOpen, noun, null);

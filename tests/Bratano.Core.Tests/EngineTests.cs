@@ -156,6 +156,23 @@ public sealed class EngineTests : IDisposable
         Assert.Equal(_vaultId, _player.CurrentLocationId);
     }
 
+    /// <summary>
+    /// With its plate weighed down, a door that starts locked opens through its feature and through open.
+    /// </summary>
+    [Fact]
+    public void ADoorWhosePlateHoldsItsWeightOpensThoughItStartsLocked()
+    {
+        var plate = new ItemInstance { ItemDefinitionId = _keyId, LocationId = _hallId, IsDiscovered = true, TriggersDoorId = _world.Doors.Single().Id };
+        _save.ItemInstances.Add(plate);
+        _save.SaveChanges();
+        _save.ItemInstances.Add(new ItemInstance { ItemDefinitionId = _keyId, ContainerInstanceId = plate.Id });
+        _save.SaveChanges();
+
+        Assert.Equal("You pull the door open.", GameEngine.TryManipulateFeature(_world, _save, _player, "door", "pull").Text);
+        GameEngine.TryManipulateFeature(_world, _save, _player, "door", "push");
+        Assert.Equal(GameEngine.OpenExitResult.Success, GameEngine.TryOpenExit(_world, _save, _player, "door").Result);
+    }
+
     [Fact]
     public void LoadingASaveSlotBringsBackItsLocationAndInventory()
     {
@@ -201,6 +218,13 @@ public sealed class EngineTests : IDisposable
         Assert.True(_save.ItemInstances.Single(item => item.SourceSpawnPointId != null).IsDiscovered);
         Assert.Null(GameEngine.TryManipulateFeature(_world, _save, _player, "brick", "pull").DiscoveryMessages);
         Assert.Equal(GameEngine.ManipulateResult.NoEffect, GameEngine.TryManipulateFeature(_world, _save, _player, "brick", "kick").Result);
+
+        var passage = new Exit { FromLocationId = _hallId, ToLocationId = _vaultId, Direction = "down", RouteName = "secret passage", DiscoveryFlag = "passage-found" };
+        _world.Exits.Add(passage);
+        _world.SaveChanges();
+        _world.LocationFeatures.Add(new LocationFeature { LocationId = _hallId, Noun = "tapestry", RevealVerbs = "pull", RevealsExitId = passage.Id });
+        _world.SaveChanges();
+        Assert.Equal(["You discover the secret passage."], GameEngine.TryManipulateFeature(_world, _save, _player, "tapestry", "pull").DiscoveryMessages);
 
         Assert.Equal("The door is locked.", GameEngine.TryManipulateFeature(_world, _save, _player, "door", "pull").Text);
         Carry(_keyId);
