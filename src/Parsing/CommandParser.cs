@@ -759,10 +759,10 @@ public static class CommandParser
             words[0] = ResolveCommandWordTypo(words[0]);
 
         var firstWord = words.FirstOrDefault();
-        var keepToForSay = firstWord is not null && SayVerbs.Contains(firstWord);
+        var keepToForSay = firstWord is not null && (SayVerbs.Contains(firstWord) || SellVerbs.Contains(firstWord));
         var keepAtForCast = firstWord is not null && CastVerbs.Contains(firstWord);
-        // Filler words are dropped. "to" is kept after say so the listener can be split off, and
-        // "at" is kept after cast so the target can be split off.
+        // Filler words are dropped. "to" is kept after say and sell so the listener or shopkeeper
+        // can be split off, and "at" is kept after cast so the target can be split off.
         var tokens = words
             .Where(t => !FillerWords.Contains(t) || (keepToForSay && t.Equals("to", StringComparison.OrdinalIgnoreCase)) || (keepAtForCast && t.Equals("at", StringComparison.OrdinalIgnoreCase)))
             .ToList();

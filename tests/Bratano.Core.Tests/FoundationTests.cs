@@ -107,4 +107,11 @@ public class FoundationTests
             first => Assert.Equal(CommandType.Take, first.Command.Type),
             second => Assert.Equal(CommandType.Move, second.Command.Type));
     }
+
+    [Fact]
+    public void SellingToAShopkeeperLeavesTheItemAsTheNoun()
+    {
+        var command = CommandParser.Parse("sell lantern to merchant");
+        Assert.Equal((CommandType.Sell, "lantern"), (command.Type, command.Noun));
+    }
 }
