@@ -32,6 +32,7 @@ public static class AdventureGame
             var line = Console.ReadLine();
             if (line is null) return 0;
             GameSession.CommandLineResult result;
+            var wasComplete = session.IsAdventureComplete;
             try
             {
                 result = session.ProcessCommandLine(line);
@@ -45,6 +46,12 @@ public static class AdventureGame
                 continue;
             }
 
+            if (!wasComplete && session.IsAdventureComplete)
+            {
+                Console.WriteLine(session.EndingTitle);
+                Console.WriteLine();
+            }
+
             switch (result)
             {
                 case GameSession.CommandLineResult.QuitRequested:
@@ -55,7 +62,12 @@ public static class AdventureGame
                     break;
                 case GameSession.CommandLineResult.LoadRequested:
                     var loaded = session.LoadSavedGame();
-                    if (loaded == GameEngine.LoadResult.Success) session.AnnounceCurrentLocation();
+                    if (loaded == GameEngine.LoadResult.Success)
+                    {
+                        if (session.LastLoadOrphanedSaveInstanceMessage is { Length: > 0 } orphaned) Console.WriteLine(orphaned);
+                        session.AnnounceCurrentLocation();
+                        session.AnnounceCurrentEncounter();
+                    }
                     else Console.WriteLine($"The game could not be loaded ({loaded}).");
                     break;
             }

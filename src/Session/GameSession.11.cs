@@ -111,10 +111,10 @@ public partial class GameSession : IDisposable
             }));
         HashSet<int> containerDefinitionIds = _world.ContainerDefinitions
             .Select(container => container.Id).ToHashSet();
-        // Containers are taken from allItems rather than listable, so a container covered by a
-        // presence description still gets its open-state line here.
+        // Open containers are taken from allItems rather than listable, so a container covered by
+        // a presence description still gets its open-state line here.
         foreach (ItemInstance container in allItems
-                     .Where(instance => containerDefinitionIds.Contains(instance.ItemDefinitionId)))
+                     .Where(instance => instance.IsOpen && containerDefinitionIds.Contains(instance.ItemDefinitionId)))
         {
             // Single throws unless exactly one definition matches the container's definition id.
             ItemDefinition item = _world.ItemDefinitions.Single(item =>

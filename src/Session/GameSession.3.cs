@@ -49,15 +49,17 @@ public partial class GameSession : IDisposable
                     var slot = selected.Slot!;
                     var current = GetEquippedArmorInstanceId(slot);
                     // The removed armour piece is put on the floor of the current location and
-                    // taken out of any container.
+                    // taken out of the inventory and any container.
                     if (current is int currentId)
                     {
                         var item = _save.ItemInstances.Single(entry => entry.Id == currentId);
                         item.LocationId = _player.CurrentLocationId;
                         item.ContainerInstanceId = null;
+                        item.IsInInventory = false;
                     }
                     SetEquippedArmorInstanceId(slot, null);
                 }
+                _writeLine($"You take off the {selected.Definition.Name}.");
             });
         }
         else
@@ -75,9 +77,11 @@ public partial class GameSession : IDisposable
                     var item = _save.ItemInstances.Single(entry => entry.Id == currentId);
                     item.LocationId = _player.CurrentLocationId;
                     item.ContainerInstanceId = null;
+                    item.IsInInventory = false;
                 }
                 SetEquippedArmorInstanceId(slot, null);
             }
+            _writeLine($"You take off the {selected.Definition.Name}.");
             _save.SaveChanges();
         }
         _writeLine("");

@@ -610,8 +610,8 @@ public partial class GameSession : IDisposable
                 switch (result)
                 {
                     case GameEngine.ExamineResult.Success:
-                        // On success only the discovery messages are written. The description
-                        // element of the result is not printed by this branch.
+                        // On success the description is written, then any discovery messages.
+                        _writeLine(description!);
                         WriteDiscoveryMessages(discoveryMessages);
                         _writeLine("");
                         break;

@@ -317,9 +317,9 @@ public partial class GameSession : IDisposable
             }
         }
 
-        // Unknown and Say commands, commands without a noun and "knock" keep the player's own
-        // wording and are not resolved against the scene.
-        if (command.Type is CommandType.Unknown or CommandType.Say || command.Noun is null
+        // Unknown, Say and Craft commands, commands without a noun and "knock" keep the player's
+        // own wording and are not resolved against the scene.
+        if (command.Type is CommandType.Unknown or CommandType.Say or CommandType.Craft || command.Noun is null
             || command.Verb?.Equals("knock", StringComparison.OrdinalIgnoreCase) == true)
             return command;
 

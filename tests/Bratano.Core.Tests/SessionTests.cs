@@ -90,7 +90,8 @@ public sealed class SessionTests : IDisposable
 
     /// <summary>
     /// A named route is told in the room, a feature's completed text shows only once its action is
-    /// done, and a carried locked box reads as locked.
+    /// done, a closed box tells nothing of its inside, an examined box is described, a carried
+    /// locked box reads as locked, and a helm taken off lies in the room, not in the inventory.
     /// </summary>
     [Fact]
     public void RoomAndInventoryTextFollowTheirState()
@@ -99,13 +100,15 @@ public sealed class SessionTests : IDisposable
         {
             var prep = world.Locations.Single(location => location.IsStartingLocation).Id;
             var arena = world.Locations.Single(location => location.Name == "Laboratory Trial Arena").Id;
-            var box = new ContainerDefinition { Name = "Iron Box", Aliases = "box", Capacity = 2 };
-            world.Add(box);
+            var box = new ContainerDefinition { Name = "Iron Box", Aliases = "box", Description = "Riveted iron.", Capacity = 2 };
+            var helm = new ArmorDefinition { Name = "Iron Helm", Aliases = "helm", EquipmentSlot = "Head" };
+            world.AddRange(box, helm);
             world.SaveChanges();
             world.AddRange(
                 new Exit { FromLocationId = prep, ToLocationId = arena, Direction = "down", IsNamedRoute = true, RouteName = "service ladder" },
                 new LocationFeature { LocationId = prep, Noun = "lever", RevealVerbs = "pull", RevealText = "The lever clunks down.", CompletedText = "The lever is down." },
-                new SpawnPoint { ItemDefinitionId = box.Id, LocationId = prep, StartsLocked = true });
+                new SpawnPoint { ItemDefinitionId = box.Id, LocationId = prep, StartsLocked = true, StartsOpen = false },
+                new SpawnPoint { ItemDefinitionId = helm.Id, LocationId = prep });
             world.SaveChanges();
         }
         var output = new List<string>();
@@ -114,25 +117,66 @@ public sealed class SessionTests : IDisposable
         var before = session.GetViewState().LocationDescription;
         Assert.Contains("You can take the service ladder.", before);
         Assert.DoesNotContain("The lever is down.", before);
+        Assert.DoesNotContain("The Iron Box stands open and empty.", before);
 
+        session.ProcessCommandLine("examine box");
+        Assert.Contains("Riveted iron.", output);
         session.ProcessCommandLine("pull lever");
         session.ProcessCommandLine("take box");
         session.ProcessCommandLine("take scroll of fireball");
+        session.ProcessCommandLine("take helm");
+        session.ProcessCommandLine("equip helm");
+        session.ProcessCommandLine("unequip helm");
         var after = session.GetViewState();
+        Assert.Contains("You take off the Iron Helm.", output);
+        Assert.DoesNotContain(after.Inventory, item => item.Contains("Helm"));
+        Assert.Contains("Iron Helm", after.LocationDescription);
         Assert.Contains("The lever is down.", after.LocationDescription);
         Assert.Contains("Iron Box (Locked)", after.Inventory);
         Assert.Contains("Scroll of Fireball (Fireball) (20/20 charges)", after.Inventory);
     }
 
     /// <summary>
-    /// The console start, fed typed lines as a player would type them.
+    /// A design is made by its own name while an object of the same alias is in view.
+    /// </summary>
+    [Fact]
+    public void ADesignIsMadeByItsNameWhileItsProductIsInView()
+    {
+        using (var world = new WorldDbContext(_worldPath))
+        {
+            var nail = new ItemDefinition { Name = "Iron Nail", Aliases = "nail" };
+            world.Add(nail);
+            world.SaveChanges();
+            world.AddRange(new Design { Name = "Nail", Aliases = "nail", OutputItemDefinitionId = nail.Id, StartsKnown = true },
+                new SpawnPoint { ItemDefinitionId = nail.Id, LocationId = world.Locations.Single(location => location.IsStartingLocation).Id });
+            world.SaveChanges();
+        }
+        var output = new List<string>();
+        using var session = new GameSession(output.Add, _worldPath, savePath: Path.Combine(_folder, "craft.save.db"));
+        session.StartNewGame();
+        session.ProcessCommandLine("make nail");
+        Assert.Contains(output, line => line.StartsWith("Production begins: Iron Nail.", StringComparison.Ordinal));
+    }
+
+    /// <summary>
+    /// The console start, fed typed lines as a player would type them: the ending's title shows
+    /// when a command completes the adventure, and a game loaded in combat names its creatures.
     /// </summary>
     [Fact]
     public void StartPlaysTheWorldFromStandardInput()
     {
+        using (var world = new WorldDbContext(_worldPath))
+        {
+            world.StoryEventDefinitions.Add(new StoryEventDefinition
+            {
+                TriggerType = "TakeObject", TriggerEntityId = world.ItemDefinitions.Single(item => item.Name == "Dagger").Id,
+                Actions = [new StoryEventAction { Kind = "EndAdventure", TextValue = "Armed At Last" }]
+            });
+            world.SaveChanges();
+        }
         var (code, text) = PlayStart(_worldPath, "look", "search", "take scroll of fireball", "inventory",
-            "drop fireball", "talk to quartermaster", "buy potion", "bye", "east", "save", "west", "load",
-            "west", "hit trial button", "east", "attack golem", "quit", "look");
+            "drop fireball", "talk to quartermaster", "buy potion", "bye", "east", "save", "west", "take dagger", "load",
+            "west", "hit trial button", "east", "attack golem", "save", "load", "quit", "look");
         var saved = text.IndexOf("Game saved to ", StringComparison.Ordinal);
         File.Delete(text[(saved + "Game saved to ".Length)..text.IndexOf(".save.db", saved, StringComparison.Ordinal)] + ".save.db");
         Assert.Equal(0, code);
@@ -142,11 +186,13 @@ public sealed class SessionTests : IDisposable
         Assert.Contains("You are carrying:", text);
         Assert.Contains("Supplies?", text);
         Assert.Contains("hands you the Small Health Potion", text);
+        Assert.Contains("Armed At Last", text);
         // West after the save leaves the arena; the load brings the player back to it.
         var afterSave = text[saved..];
         Assert.True(afterSave.IndexOf("Laboratory Preparation Chamber", StringComparison.Ordinal)
             < afterSave.IndexOf("Laboratory Trial Arena", StringComparison.Ordinal));
         Assert.Contains("Training Golem", text[text.LastIndexOf("attacks stronger.", StringComparison.Ordinal)..]);
+        Assert.Contains("to block your way.", text[text.LastIndexOf("Game saved to ", StringComparison.Ordinal)..]);
         // Quit ends the game: the look typed after it is never answered.
         Assert.EndsWith("[COMBAT] > ", text);
     }
