@@ -35,7 +35,7 @@ public sealed record AdventureSummary(
 
             // Only the text inside the parentheses is kept, for example "Imported 3" from "Cave
             // (Imported 3)".
-            string suffix = Title[(suffixStart + 1)..^1];
+            string suffix = Title[(suffixStart + 2)..^1];
             if (!suffix.Equals("Imported", StringComparison.OrdinalIgnoreCase) &&
                 (!suffix.StartsWith("Imported ", StringComparison.OrdinalIgnoreCase) ||
                  !int.TryParse(suffix[9..], out _)))
