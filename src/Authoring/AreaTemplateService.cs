@@ -402,6 +402,16 @@ public sealed class AreaTemplateService
         {
             itemIds.Add(keyId);
         }
+        var doorDefinitionIds = source.Doors.AsNoTracking()
+            .Where(door => doorIds.Contains(door.Id))
+            .Select(door => door.DoorDefinitionId)
+            .ToHashSet();
+        foreach (var keyId in source.DoorDefinitions.AsNoTracking()
+                     .Where(definition => doorDefinitionIds.Contains(definition.Id) && definition.RequiredKeyItemDefinitionId != null)
+                     .Select(definition => definition.RequiredKeyItemDefinitionId!.Value))
+        {
+            itemIds.Add(keyId);
+        }
         ExpandItemDependencies(source, itemIds);
 
         using var transaction = destination.Database.BeginTransaction();
