@@ -24,6 +24,7 @@ public sealed partial class WorldAuthoringService
             // The chain is walked upward from the chosen container; finding either this placement
             // or any already visited id again means the contents would loop, e.g. A in B and B in
             // A.
+            if (containerPlacement.Id == placement.Id) throw new InvalidOperationException("Starting container contents cannot form a cycle.");
             var seen = new HashSet<int> { placement.Id, containerPlacement.Id };
             int? parent = containerPlacement.InitialContainerSpawnPointId;
             while (parent is not null)
