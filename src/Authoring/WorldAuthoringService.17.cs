@@ -182,7 +182,8 @@ public sealed partial class WorldAuthoringService
         context.SpawnPoints.RemoveRange(context.SpawnPoints.Where(spawn => spawn.LocationId == locationId));
         context.NpcSpawnPoints.RemoveRange(context.NpcSpawnPoints.Where(spawn => spawn.LocationId == locationId));
         context.MonsterSpawnPoints.RemoveRange(context.MonsterSpawnPoints.Where(spawn => spawn.LocationId == locationId));
-        context.MonsterPatrolSteps.RemoveRange(context.MonsterPatrolSteps.Where(step => step.LocationId == locationId));
+        context.MonsterPatrolSteps.RemoveRange(context.MonsterPatrolSteps.Where(step => step.LocationId == locationId
+            || context.MonsterSpawnPoints.Any(spawn => spawn.Id == step.MonsterSpawnPointId && spawn.LocationId == locationId)));
         // Layout rules are matched by the exit ids collected above. That list covers exits in both
         // directions, so rules on exits arriving from other locations go too.
         context.DynamicLayoutExitRules.RemoveRange(context.DynamicLayoutExitRules.Where(rule => removedExitIds.Contains(rule.ExitId)));
