@@ -73,6 +73,7 @@ public sealed partial class WorldAuthoringService
             };
             context.MonsterEncounterLoot.Add(existing);
         }
+        existing.IsRandom = true;
         // Values are clamped on every call, including when an existing row is updated, so a re-add
         // replaces the previous weight and range.
         existing.DropWeight = Math.Clamp(dropWeight, 1, 100000);
