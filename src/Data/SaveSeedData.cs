@@ -12,6 +12,7 @@ public static class SaveSeedData
         save.SequenceProgressSteps.RemoveRange(save.SequenceProgressSteps);
         save.StoryFlags.RemoveRange(save.StoryFlags);
         save.NpcInstances.RemoveRange(save.NpcInstances);
+        save.MonsterSpellStates.RemoveRange(save.MonsterSpellStates);
         save.MonsterInstances.RemoveRange(save.MonsterInstances);
         save.ShopPurchases.RemoveRange(save.ShopPurchases);
         save.SaveSlotMetadata.RemoveRange(save.SaveSlotMetadata);
@@ -19,6 +20,9 @@ public static class SaveSeedData
         save.PlayerResourceBalances.RemoveRange(save.PlayerResourceBalances);
         save.KnownDesigns.RemoveRange(save.KnownDesigns);
         save.GatheringNodeStates.RemoveRange(save.GatheringNodeStates);
+        save.ProductionOrders.RemoveRange(save.ProductionOrders);
+        save.DynamicLayoutStates.RemoveRange(save.DynamicLayoutStates);
+        save.LocationDiscoveryStates.RemoveRange(save.LocationDiscoveryStates);
         save.DoorStates.RemoveRange(save.DoorStates);
         save.PlayerStates.RemoveRange(save.PlayerStates);
         save.SaveChanges();
