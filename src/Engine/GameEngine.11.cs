@@ -387,7 +387,7 @@ public static partial class GameEngine
         // Typographic apostrophes are folded to ASCII so that "what’s" and "what's" normalize
         // alike. Any run of characters other than letters, digits and apostrophes becomes one
         // space. For example, "Who are you?!" becomes "who are you".
-        var normalized = value.ToLowerInvariant().Replace('’', '\'');
+        var normalized = (value ?? string.Empty).ToLowerInvariant().Replace('’', '\'');
         normalized = System.Text.RegularExpressions.Regex.Replace(normalized, @"[^\p{L}\p{N}']+", " ");
         return normalized.Trim();
     }
