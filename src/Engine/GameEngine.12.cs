@@ -142,14 +142,15 @@ public static partial class GameEngine
 					slot.WorldPath, StringComparison.OrdinalIgnoreCase));
 			// Title text is not a path identifier. If a stale slot survived a
 			// project move or rename under altered metadata, adopt it only
-			// when the one known adventure using that title is unambiguous.
+			// when its recorded world file no longer exists and the one known
+			// adventure using that title is unambiguous.
 			if (reference is null)
 			{
 				var matchingTitles = authoritativeAdventures.Where(
 					reference => string.Equals(reference.AdventureTitle,
 						slot.AdventureTitle, StringComparison.OrdinalIgnoreCase))
 					.ToList();
-				if (matchingTitles.Count == 1)
+				if (matchingTitles.Count == 1 && !File.Exists(slot.WorldPath))
 					reference = matchingTitles[0];
 			}
 			// Slots matching no known adventure are dropped, and kept slots take the adventure's

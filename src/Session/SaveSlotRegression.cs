@@ -136,10 +136,10 @@ public static class SaveSlotRegression
                 failures.Add("A snapshot was missing its adventure, Location or save time metadata.");
             }
 
-            // A copy at a new path stands in for a reinstalled adventure; saves must resolve to
-            // the new path, matched by title.
+            // A move to a new path stands in for a reinstalled adventure; saves must resolve to
+            // the new path, matched by title. The world is moved back for the loads below.
             var movedWorldPath = Path.Combine(directory, "moved-save-slots.sudosworld");
-            File.Copy(worldPath, movedWorldPath);
+            File.Move(worldPath, movedWorldPath);
             var movedSlots = GameEngine.GetSaveSlots(
                 new[] { new GameEngine.SaveAdventureReference(movedWorldPath, adventureTitle) },
                 new[] { firstSavePath, secondSavePath });
@@ -148,6 +148,7 @@ public static class SaveSlotRegression
             {
                 failures.Add("Moving an installed adventure made its existing named saves disappear.");
             }
+            File.Move(movedWorldPath, worldPath);
 
             using (var loadingSession = new GameSession(
                 _ => { },
