@@ -104,7 +104,7 @@ public static partial class GameEngine
             .Where(candidate => MatchesName(definitions[candidate.ItemDefinitionId].Name, target, definitions[candidate.ItemDefinitionId].Aliases, true))
             .ToList();
         targetCandidates = DisambiguateByExactName(targetCandidates, definitions, target);
-        if (targetCandidates.Count != 1)
+        if (targetCandidates.Select(candidate => candidate.ItemDefinitionId).Distinct().Count() != 1)
         {
             // A not-found message is only set when no target matched. Ambiguity returns the
             // distinct names as options instead.
@@ -114,7 +114,7 @@ public static partial class GameEngine
                 targetCandidates.Select(candidate => definitions[candidate.ItemDefinitionId].Name).Distinct().ToList());
         }
 
-        // Only after exactly one match is the target checked for being a light source. A wrong
+        // Only after exactly one matching definition is the target checked for being a light source. A wrong
         // target spends nothing.
         var targetInstance = targetCandidates[0];
         var targetDefinition = definitions[targetInstance.ItemDefinitionId];
