@@ -48,9 +48,8 @@ namespace Bratano.Core.Engine
             var displayNoun = door.DisplayNoun ?? "door";
 
             var state = save.DoorStates.SingleOrDefault(d => d.DoorId == door.Id);
-            // A missing DoorState row counts as unlocked, so a door with no saved state reports
-            // AlreadyUnlocked.
-            if (state is not { IsLocked: true })
+            // A missing DoorState row falls back to the door's StartsLocked value.
+            if (!(state?.IsLocked ?? door.StartsLocked))
                 return (UnlockExitResult.AlreadyUnlocked, displayNoun, null);
 
             if (door.RequiredKeyItemDefinitionId == null)
@@ -60,8 +59,12 @@ namespace Bratano.Core.Engine
             if (!hasKey)
                 return (UnlockExitResult.MissingKey, displayNoun, null);
 
-            // Only an existing tracked row reaches here, so SaveChanges writes an update, never an
-            // insert.
+            // A door with no saved state gets its row created here, so SaveChanges may insert it.
+            if (state == null)
+            {
+                state = new DoorState { DoorId = door.Id };
+                save.DoorStates.Add(state);
+            }
             state.IsLocked = false;
             save.SaveChanges();
             return (UnlockExitResult.Success, displayNoun, null);
@@ -100,12 +103,12 @@ namespace Bratano.Core.Engine
             var door = world.Doors.Single(d => d.Id == doorIds[0]);
             var displayNoun = door.DisplayNoun ?? "door";
 
-            // A missing row is created unlocked and added to the context, but it is saved only if
-            // locking succeeds; early returns leave it pending in the context.
+            // A missing row is created with the door's StartsLocked value and added to the context,
+            // but it is saved only if locking succeeds; early returns leave it pending in the context.
             var state = save.DoorStates.SingleOrDefault(d => d.DoorId == door.Id);
             if (state == null)
             {
-                state = new DoorState { DoorId = door.Id, IsLocked = false };
+                state = new DoorState { DoorId = door.Id, IsLocked = door.StartsLocked };
                 save.DoorStates.Add(state);
             }
 
