@@ -198,11 +198,12 @@ public static partial class GameEngine
 
         var carriedDefinitionIds = inventory.Select(item => item.ItemDefinitionId).Distinct().ToList();
         var carriedDefinitionIdsForLookup = carriedDefinitionIds;
-        // The first carried item whose definition is also a container supplies the bonus, whatever
-        // its ContainerKind. Only one bonus ever applies.
-        var activeBackpackDefinitionId = carriedDefinitionIdsForLookup
-            .Select(definitionId => world.ContainerDefinitions.AsNoTracking().Where(item => item.Id == definitionId).Select(item => (int?)item.Id).FirstOrDefault())
-            .FirstOrDefault(definitionId => definitionId is not null) ?? 0;
+        // The carried container with the largest bonus supplies it, whatever its ContainerKind.
+        // Only one bonus ever applies.
+        var activeBackpackDefinitionId = world.ContainerDefinitions.AsNoTracking()
+            .Where(item => carriedDefinitionIdsForLookup.Contains(item.Id))
+            .OrderByDescending(item => item.CarryingCapacityBonus).ThenBy(item => item.Id)
+            .Select(item => (int?)item.Id).FirstOrDefault() ?? 0;
         var backpackBonus = activeBackpackDefinitionId == 0
             ? 0
             : world.ContainerDefinitions.AsNoTracking().Where(item => item.Id == activeBackpackDefinitionId)
