@@ -206,9 +206,9 @@ public static partial class GameEngine
             .Where(i => MatchesNameExactly(definitions[i.ItemDefinitionId], typedName))
             .ToList();
 
-        // Two or more exact hits count as no decision, and the full candidate set goes back for
-        // the ambiguity check.
-        return exact.Count == 1 ? exact : matches;
+        // Exact hits on two or more item names count as no decision, and the full candidate set
+        // goes back for the ambiguity check.
+        return exact.Select(i => definitions[i.ItemDefinitionId].Name).Distinct(StringComparer.OrdinalIgnoreCase).Count() == 1 ? exact : matches;
     }
 
     private static bool MatchesNameExactly(ItemDefinition definition, string typedName)

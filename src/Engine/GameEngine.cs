@@ -92,7 +92,7 @@ public static partial class GameEngine
             return new BuyOutcome(BuyResult.ItemNotFound);
         }
 
-        // An exact name or alias match wins only when exactly one offer has it; two exact offers
+        // An exact name or alias match wins only when exactly one item has it; two exact items
         // fall through to the ambiguity check below.
         var exactNameMatches = matchingOffers
             .Where(offer =>
@@ -102,7 +102,7 @@ public static partial class GameEngine
                     || SplitAliases(definition.Aliases).Any(alias => alias.Equals(itemName, StringComparison.OrdinalIgnoreCase));
             })
             .ToList();
-        if (exactNameMatches.Count == 1)
+        if (exactNameMatches.Select(offer => itemDefinitions[offer.ItemDefinitionId].Name).Distinct(StringComparer.OrdinalIgnoreCase).Count() == 1)
         {
             matchingOffers = exactNameMatches;
         }
