@@ -999,7 +999,9 @@ public static class CommandParser
         // Movement verbs which name a route item can intentionally move through,
         // such as "go through path" or "walk along tracks".
         if (RouteMovementVerbs.Contains(verb)
-            && routeMovementTokens.Any(t => RouteNouns.Contains(t)))
+            && routeMovementTokens.Any(t => RouteNouns.Contains(t))
+            && !(verb == "use" && tokens.Skip(1).Any(t => t is "with" or "on" or "into"))
+            && !(TakeVerbs.Contains(verb) && FindTakeFromConnector(tokens.Skip(1).ToList()).fromIndex >= 0))
         {
             return new ParsedCommand
             {
