@@ -91,7 +91,7 @@ public partial class GameSession : IDisposable
         }
 
         lines.AddRange(unlisted
-            .Where(instance => instance.ContainerInstanceId != null)
+            .Where(instance => !instance.IsOpen && _world.ContainerDefinitions.Any(container => container.Id == instance.ItemDefinitionId))
             .GroupBy(instance => new { instance.ContainerInstanceId, instance.ItemDefinitionId })
             .Select(group =>
             {
