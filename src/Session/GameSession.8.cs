@@ -244,7 +244,7 @@ public partial class GameSession : IDisposable
                 {
                     pending.StartedAtUtc ??= started;
                     changed = true;
-                    pending.NextUnitCompletionUtc = started.AddSeconds(durations.GetValueOrDefault(pending.DesignId, 1));
+                    pending.NextUnitCompletionUtc = (pending.QueuedAtUtc > started ? pending.QueuedAtUtc : started).AddSeconds(durations.GetValueOrDefault(pending.DesignId, 1));
                 }
             }
             // Slots are first filled from the earliest queue time in this location, so orders
