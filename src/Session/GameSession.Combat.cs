@@ -159,12 +159,12 @@ public partial class GameSession
             .Where(definition => loadout.Select(use => use.SpellDefinitionId).Contains(definition.Id))
             .ToDictionary(definition => definition.Id);
 
-        // A spell stays available when its definition is missing; otherwise Heal is offered only
+        // A spell is never offered when its definition is missing; otherwise Heal is offered only
         // below max health and Shield only while no shield is active.
         var available = loadout
             .Where(use =>
                 states.Single(state => state.MonsterSpellId == use.Id).CooldownRemaining == 0
-                && (!spellDefinitions.TryGetValue(use.SpellDefinitionId, out var definition) ||
+                && (spellDefinitions.TryGetValue(use.SpellDefinitionId, out var definition) &&
                     (!definition.EffectType.Equals("Heal", StringComparison.OrdinalIgnoreCase) ||
                      combatant.Instance.CurrentHealth < combatant.Definition.MaxHealth) &&
                     (!definition.EffectType.Equals("Shield", StringComparison.OrdinalIgnoreCase) ||
