@@ -141,6 +141,30 @@ public sealed class EngineTests : IDisposable
         Assert.Empty(Inventory());
     }
 
+    /// <summary>
+    /// An exact name wins over a longer one though two sellers offer that item or two of it are carried.
+    /// </summary>
+    [Fact]
+    public void AnExactNameWinsOverALongerNameThoughTwoOfItAreAtHand()
+    {
+        var polished = new ItemDefinition { Name = "polished brass lantern" };
+        var tinker = new NpcDefinition { Name = "Tinker" };
+        _world.AddRange(polished, tinker);
+        _world.SaveChanges();
+        var lantern = _world.ItemDefinitions.Single(item => item.Name == "brass lantern").Id;
+        _world.AddRange(new ShopOffer { NpcDefinitionId = tinker.Id, ItemDefinitionId = lantern, Price = 7, Stock = 5 },
+            new ShopOffer { NpcDefinitionId = tinker.Id, ItemDefinitionId = polished.Id, Price = 9, Stock = 5 });
+        _world.SaveChanges();
+        _save.NpcInstances.Add(new NpcInstance { NpcDefinitionId = tinker.Id, LocationId = _hallId });
+        _save.SaveChanges();
+        _player.Gold = 10;
+
+        Assert.Equal(GameEngine.BuyResult.Success, GameEngine.TryBuyItem(_world, _save, _player, "brass lantern").Result);
+        Carry(lantern);
+        Carry(polished.Id);
+        Assert.Equal(GameEngine.DropResult.Success, GameEngine.TryDropItem(_world, _save, _player, "brass lantern").Result);
+    }
+
     [Fact]
     public void ALockedDoorStopsTheMoveUntilUnlockedWithItsKeyAndOpened()
     {

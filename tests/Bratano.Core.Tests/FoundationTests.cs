@@ -90,6 +90,14 @@ public class FoundationTests
         }
 
         Assert.Equal(startId, save.PlayerStates.Single().CurrentLocationId);
+
+        // A new game over a played one keeps none of its creature spells or found discoveries.
+        save.MonsterSpellStates.Add(new MonsterSpellState { MonsterInstanceId = 1, MonsterSpellId = 1 });
+        save.LocationDiscoveryStates.Add(new LocationDiscoveryState { LocationDiscoveryId = 1 });
+        save.SaveChanges();
+        using (var world = new WorldDbContext(worldPath)) SaveSeedData.StartNewGame(world, save);
+        Assert.Empty(save.MonsterSpellStates);
+        Assert.Empty(save.LocationDiscoveryStates);
     }
 
     [Fact]
@@ -106,6 +114,14 @@ public class FoundationTests
         Assert.Collection(line.Interpretations,
             first => Assert.Equal(CommandType.Take, first.Command.Type),
             second => Assert.Equal(CommandType.Move, second.Command.Type));
+    }
+
+    [Fact]
+    public void UsingAnItemOnADoorOrTakingFromADoorwayIsNoMove()
+    {
+        var use = CommandParser.Parse("use key on door");
+        Assert.Equal((CommandType.Manipulate, "door", "key"), (use.Type, use.Noun, use.Target));
+        Assert.Equal(CommandType.Take, CommandParser.Parse("take coin from doorway").Type);
     }
 
     [Fact]

@@ -1,4 +1,5 @@
 using Bratano.Core.Data;
+using Bratano.Core.Engine;
 using Bratano.Core.Gameplay;
 using Bratano.Core.Models;
 using Bratano.Core.Session;
@@ -137,7 +138,8 @@ public sealed class SessionTests : IDisposable
     }
 
     /// <summary>
-    /// A design is made by its own name while an object of the same alias is in view.
+    /// A design is made by its own name while an object of the same alias is in view; a second
+    /// order, placed after the first, runs its full time from when it was placed.
     /// </summary>
     [Fact]
     public void ADesignIsMadeByItsNameWhileItsProductIsInView()
@@ -146,9 +148,11 @@ public sealed class SessionTests : IDisposable
         {
             var nail = new ItemDefinition { Name = "Iron Nail", Aliases = "nail" };
             world.Add(nail);
+            var start = world.Locations.Single(location => location.IsStartingLocation);
+            start.ProductionSlots = 2;
             world.SaveChanges();
-            world.AddRange(new Design { Name = "Nail", Aliases = "nail", OutputItemDefinitionId = nail.Id, StartsKnown = true },
-                new SpawnPoint { ItemDefinitionId = nail.Id, LocationId = world.Locations.Single(location => location.IsStartingLocation).Id });
+            world.AddRange(new Design { Name = "Nail", Aliases = "nail", OutputItemDefinitionId = nail.Id, StartsKnown = true, ProductionSeconds = 1 },
+                new SpawnPoint { ItemDefinitionId = nail.Id, LocationId = start.Id });
             world.SaveChanges();
         }
         var output = new List<string>();
@@ -156,6 +160,29 @@ public sealed class SessionTests : IDisposable
         session.StartNewGame();
         session.ProcessCommandLine("make nail");
         Assert.Contains(output, line => line.StartsWith("Production begins: Iron Nail.", StringComparison.Ordinal));
+        Thread.Sleep(1100);
+        session.ProcessCommandLine("make nail");
+        Assert.Equal("In progress", session.GetViewState().ProductionOrders[^1].Status);
+    }
+
+    /// <summary>
+    /// A save of another world that shares this world's title is not listed as this world's.
+    /// </summary>
+    [Fact]
+    public void AnotherWorldOfTheSameTitleKeepsItsSavesToItself()
+    {
+        var twinPath = Path.Combine(_folder, "twin.sudosworld");
+        SqliteConnection.ClearAllPools();
+        File.Copy(_worldPath, twinPath);
+        using var twin = new GameSession(_ => { }, twinPath);
+        twin.StartNewGame();
+        var slot = twin.SaveGame("Twin");
+        try
+        {
+            Assert.DoesNotContain(GameEngine.GetSaveSlots([new GameEngine.SaveAdventureReference(_worldPath, "Laboratory")]),
+                listed => listed.SavePath == slot.SavePath);
+        }
+        finally { GameEngine.DeleteSaveSlot(slot.SavePath); }
     }
 
     /// <summary>
