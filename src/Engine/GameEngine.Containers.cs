@@ -129,7 +129,7 @@ public static partial class GameEngine
         if (HasNameAmbiguity(matched, defs, out var ambiguousNames)) return (TakeFromResult.ItemAmbiguous, null, foundName, ambiguousNames, null, null, null);
 
         var itemInstance = matched[0];
-        var itemName0 = defs[itemInstance.ItemDefinitionId].Name;
+        var takenItemName = defs[itemInstance.ItemDefinitionId].Name;
 
         var triggerDoorId = containerInstance.TriggersDoorId;
         // The lock state is sampled before the item moves so that only a transition from unlocked
@@ -156,7 +156,7 @@ public static partial class GameEngine
                           ?? "You hear a click as a door locks somewhere nearby.";
         }
 
-        return (TakeFromResult.Success, itemName0, foundName, null, null, feedbackOut, pickupHint);
+        return (TakeFromResult.Success, takenItemName, foundName, null, null, feedbackOut, pickupHint);
     }
 
     public sealed record TakenItem(string Name, string? HintLine);

@@ -36,7 +36,7 @@ public static partial class GameEngine
         if (matched.Count > 1)
         {
             var jonahNarrowed = matched
-                .Where(i => JonahHandAwareness.IsJonahAware(defs[i.NpcDefinitionId]))
+                .Where(i => JonahHandAwareness.IsNamedJonah(defs[i.NpcDefinitionId]))
                 .ToList();
             if (jonahNarrowed.Count == 1)
             {
@@ -188,12 +188,11 @@ public static partial class GameEngine
         }
         else
         {
-            var addressedId = currentlyAddressedNpcInstanceId;
             // A null instance leads into the fallback below. An addressed NPC who has left the
             // location is treated the same as no one being addressed.
-            npcInstance = addressedId is null
+            npcInstance = currentlyAddressedNpcInstanceId is null
                 ? null!
-                : save.NpcInstances.SingleOrDefault(n => n.Id == addressedId && n.LocationId == player.CurrentLocationId)!;
+                : save.NpcInstances.SingleOrDefault(n => n.Id == currentlyAddressedNpcInstanceId && n.LocationId == player.CurrentLocationId)!;
             if (npcInstance is null)
             {
                 var candidates = save.NpcInstances.Where(n => n.LocationId == player.CurrentLocationId).ToList();
@@ -221,9 +220,8 @@ public static partial class GameEngine
             npcDefinition = ResolveNpcDefinition(npcDefinitionBase, spawn);
         }
 
-        var actionVariants = world.NpcDialogueTopics
+        var definitionTopics = world.NpcDialogueTopics
             .Where(t => t.NpcDefinitionId == npcDefinition.Id).ToList();
-        var definitionTopics = actionVariants;
 
         var sourceSpawnId = npcInstance.SourceSpawnPointId;
         // A spawn point's prefix keeps the flags of the same definition at different spawns apart.
@@ -263,17 +261,16 @@ public static partial class GameEngine
                 SetFlag(save, ResolveFlagKey(newFlag));
             }
 
-            var anyTopicAffects = definitionTopics.Any(t => t.ParentTopicId == matchedTopic.Id);
+            var hasFollowUpTopics = definitionTopics.Any(t => t.ParentTopicId == matchedTopic.Id);
             // The matched topic becomes the pending follow-up only when it has follow-up topics.
             // Otherwise any earlier follow-up is cleared.
-            npcInstance.PendingFollowUpTopicId = anyTopicAffects
+            npcInstance.PendingFollowUpTopicId = hasFollowUpTopics
                 ? matchedTopic.Id
                 : null;
 
             // The turn count is read before the increment at the end, so the first exchange uses
             // variant 0.
-            var authored = SelectAuthoredResponse(matchedTopic.ResponseText, npcInstance.DialogueTurnCount);
-            responseText = authored;
+            responseText = SelectAuthoredResponse(matchedTopic.ResponseText, npcInstance.DialogueTurnCount);
             // Story events run after the flag is set, so events can see it. Their text comes after
             // the reply, separated by blank lines.
             var events = RunStoryEvents(world, save, player, "CompleteDialogue", matchedTopic.Id);
@@ -423,13 +420,12 @@ public static partial class GameEngine
     /// </summary>
     public static (EndConversationResult Result, string? NpcName) TryEndConversation(WorldDbContext world, SaveDbContext save, PlayerState player, int? currentlyAddressedNpcInstanceId)
     {
-        var addressedId = currentlyAddressedNpcInstanceId;
-        if (addressedId is null)
+        if (currentlyAddressedNpcInstanceId is null)
         {
             return (EndConversationResult.NoOneAddressed, null);
         }
 
-        var npcInstance = save.NpcInstances.SingleOrDefault(n => n.Id == addressedId && n.LocationId == player.CurrentLocationId);
+        var npcInstance = save.NpcInstances.SingleOrDefault(n => n.Id == currentlyAddressedNpcInstanceId && n.LocationId == player.CurrentLocationId);
 
         if (npcInstance is null)
         {

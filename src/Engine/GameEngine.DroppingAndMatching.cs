@@ -340,15 +340,15 @@ public static partial class GameEngine
         if (matches.Count == 0)
             return (ContainerLookupResult.NotFound, null, null, null, null);
 
-        var matchedInstanceDefinitions = matches
+        var matchedNames = matches
             .Select(DisplayName)
             .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
         // Several instances sharing one name are not ambiguous; only
         // distinct names require a "which one?" prompt.
-        if (matches.Count > 1 && matchedInstanceDefinitions.Count > 1)
-            return (ContainerLookupResult.Ambiguous, null, null, null, matchedInstanceDefinitions);
+        if (matches.Count > 1 && matchedNames.Count > 1)
+            return (ContainerLookupResult.Ambiguous, null, null, null, matchedNames);
 
         var instance = matches[0];
         var matchedDefinition = defs[instance.ItemDefinitionId];

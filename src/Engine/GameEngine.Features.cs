@@ -249,9 +249,9 @@ public static partial class GameEngine
         SetFlag(save, actionFlag);
         // Without reveal text, the first action shows the examine text instead, door state
         // included.
-        var text2 = string.IsNullOrWhiteSpace(feature.RevealText)
+        var revealText = string.IsNullOrWhiteSpace(feature.RevealText)
             ? ResolveFeatureExamineText(world, save, feature)
             : feature.RevealText;
-        return (ManipulateResult.Success, text2, null, discoveryMessages.Count == 0 ? null : discoveryMessages);
+        return (ManipulateResult.Success, revealText, null, discoveryMessages.Count == 0 ? null : discoveryMessages);
     }
 }

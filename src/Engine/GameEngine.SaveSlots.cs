@@ -127,7 +127,7 @@ public static partial class GameEngine
 			.Concat(authoritativeAdventures.Select(adventure =>
 				DbPaths.SavePathForWorld(adventure.WorldPath)));
 
-		var orphanedSlots = new List<SaveSlotSummary>();
+		var matchedSlots = new List<SaveSlotSummary>();
 		// Files are de-duplicated case-insensitively after normalising, since a per-world save may
 		// also sit inside the library folder.
 		foreach (var path in candidatePaths.Where(File.Exists)
@@ -156,7 +156,7 @@ public static partial class GameEngine
 			// Slots matching no known adventure are dropped, and kept slots take the adventure's
 			// current path and title.
 			if (reference is not null)
-				orphanedSlots.Add(
+				matchedSlots.Add(
 					slot with
 					{
 						WorldPath = reference.WorldPath,
@@ -164,7 +164,7 @@ public static partial class GameEngine
 					});
 		}
 		// Newest first; saves with the same timestamp are ordered by name.
-		return orphanedSlots
+		return matchedSlots
 			.OrderByDescending(slot => slot.SavedAtUtc)
 			.ThenBy(slot => slot.DisplayName, StringComparer.OrdinalIgnoreCase)
 			.ToList();

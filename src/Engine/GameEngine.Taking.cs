@@ -12,14 +12,14 @@ public static partial class GameEngine
         PlayerState player,
         string itemName)
     {
-        var visibleLocationInstancesClean = save.ItemInstances
+        var looseInstances = save.ItemInstances
             .Where(i => i.LocationId == player.CurrentLocationId
                         && i.ContainerInstanceId == null
                         && !i.IsInInventory
                         && i.IsDiscovered)
             .ToList();
 
-        var visibleDirectDefinitionIds = visibleLocationInstancesClean
+        var visibleDirectDefinitionIds = looseInstances
             .Select(i => i.ItemDefinitionId)
             .Distinct()
             .ToList();
@@ -27,11 +27,11 @@ public static partial class GameEngine
             .Where(d => visibleDirectDefinitionIds.Contains(d.Id))
             .ToDictionary(d => d.Id);
 
-        var takeCandidates = visibleLocationInstancesClean;
+        var takeCandidates = looseInstances;
         // Loose items in the room take priority. The search widens to the contents of open
         // containers only when no loose item matches the name. So a loose match hides an
         // identically named item inside a container.
-        if (visibleLocationInstancesClean
+        if (looseInstances
             .Where(i => MatchesName(visibleDefinitions[i.ItemDefinitionId].Name, itemName, visibleDefinitions[i.ItemDefinitionId].Aliases, allowTypoMatch: true))
             .ToList().Count == 0)
         {
@@ -197,11 +197,10 @@ public static partial class GameEngine
             .Sum(item => definitions[item.ItemDefinitionId].WeightUnits);
 
         var carriedDefinitionIds = inventory.Select(item => item.ItemDefinitionId).Distinct().ToList();
-        var carriedDefinitionIdsForLookup = carriedDefinitionIds;
         // The carried container with the largest bonus supplies it, whatever its ContainerKind.
         // Only one bonus ever applies.
         var activeBackpackDefinitionId = world.ContainerDefinitions.AsNoTracking()
-            .Where(item => carriedDefinitionIdsForLookup.Contains(item.Id))
+            .Where(item => carriedDefinitionIds.Contains(item.Id))
             .OrderByDescending(item => item.CarryingCapacityBonus).ThenBy(item => item.Id)
             .Select(item => (int?)item.Id).FirstOrDefault() ?? 0;
         var backpackBonus = activeBackpackDefinitionId == 0
@@ -211,7 +210,7 @@ public static partial class GameEngine
 
         // Without world metadata the base capacity falls back to 20. The result is never below 1,
         // even if a negative bonus pushes the sum lower.
-        var baseCapacity = world.WorldMetadata.AsNoTracking().Select(item => (int?)item.BaseCarryingCapacity).FirstOrDefault() ?? 20;
+        var baseCapacity = world.WorldMetadata.AsNoTracking().Select(item => (int?)item.BaseCarryingCapacity).FirstOrDefault() ?? WorldMetadata.DefaultCarryingCapacity;
         return (load, Math.Max(1, baseCapacity + backpackBonus));
     }
 

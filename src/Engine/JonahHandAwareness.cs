@@ -8,7 +8,7 @@ namespace Bratano.Core.Engine;
 /// </summary>
 internal static class JonahHandAwareness
 {
-    public static bool IsJonahAware(NpcDefinition definition) =>
+    public static bool IsNamedJonah(NpcDefinition definition) =>
         $"{definition.Name};{definition.Aliases}"
             .Split([' ', ';', ',', '\n', '\r'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
             .Contains("Jonah", StringComparer.OrdinalIgnoreCase);
