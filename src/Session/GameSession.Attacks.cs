@@ -38,8 +38,8 @@ public partial class GameSession : IDisposable
                 // This is the chance that the player misses, kept between 3% and 20%. For example,
                 // Quickness 8 against agility 4 gives 3 + 4×3 = 15%. Any target no quicker than
                 // the player stays at the 3% floor.
-                var hitPercent = Math.Clamp(3 + (target.Definition.Quickness - GetEffectivePlayerAgility()) * 3, 3, 20);
-                if (Random.Shared.Next(100) < hitPercent) { _writeLine(PickVariant(selectedWeapon?.MissTexts, "{target} evades your attack.").Replace("{target}", Capitalize(targetName)).Replace("{weapon}", selectedWeapon?.Name ?? "attack")); continue; }
+                var missPercent = Math.Clamp(3 + (target.Definition.Quickness - GetEffectivePlayerAgility()) * 3, 3, 20);
+                if (Random.Shared.Next(100) < missPercent) { _writeLine(PickVariant(selectedWeapon?.MissTexts, "{target} evades your attack.").Replace("{target}", Capitalize(targetName)).Replace("{weapon}", selectedWeapon?.Name ?? "attack")); continue; }
                 var blockedByMonster = MonsterBlocks(target.Definition, _player.Strength);
                 // For example, weapon Damage 3 and Strength 2 give 7. Defence 5 removes floor(2.5)
                 // = 2, leaving 5. An active creature shield subtracts its protection as well.
@@ -73,7 +73,7 @@ public partial class GameSession : IDisposable
         _spellInterruptedBeforeCreatureTurn.Clear();
         var startingLocationId = _player.CurrentLocationId;
         var liveCreatures = encounter.Combatants.Where(IsCombatantActive).ToList();
-        var maximumAttackers = _world.WorldMetadata.AsNoTracking().Select(item => (int?)item.MaximumAttackersPerRound).FirstOrDefault() ?? 3;
+        var maximumAttackers = _world.WorldMetadata.AsNoTracking().Select(item => (int?)item.MaximumAttackersPerRound).FirstOrDefault() ?? WorldMetadata.DefaultMaximumAttackersPerRound;
         var (minimumAttackers, maximumLocalAttackers) = CalculateAttackerRange(liveCreatures.Select(item => item.SpawnPoint), maximumAttackers);
         // Random.Next excludes its upper bound, so the +1 lets the maximum count be drawn.
         var attackerCount = Random.Shared.Next(minimumAttackers, maximumLocalAttackers + 1);
@@ -141,8 +141,8 @@ public partial class GameSession : IDisposable
         var attackerName = Capitalize(DescribeCombatant(combatant, encounter));
         // This is the chance that the player evades, kept between 10% and 50%. For example,
         // agility 6, Quickness 4 and AccuracyModifier 1 give 15 + 1×4 = 19%.
-        var hitPercent = Math.Clamp(15 + (GetEffectivePlayerAgility() - combatant.Definition.Quickness - (attack?.AccuracyModifier ?? 0)) * 4, 10, 50);
-        if (Random.Shared.Next(100) < hitPercent) { _writeLine((attack?.MissText ?? "You evade {attacker}'s attack.").Replace("{attacker}", attackerName)); combatant.Instance.LastMonsterAttackId = attack?.Id; AwardAttributeProgress("Agility", _worldRules.EvadeProgress); _hasUnsavedChanges = true; return; }
+        var evadePercent = Math.Clamp(15 + (GetEffectivePlayerAgility() - combatant.Definition.Quickness - (attack?.AccuracyModifier ?? 0)) * 4, 10, 50);
+        if (Random.Shared.Next(100) < evadePercent) { _writeLine((attack?.MissText ?? "You evade {attacker}'s attack.").Replace("{attacker}", attackerName)); combatant.Instance.LastMonsterAttackId = attack?.Id; AwardAttributeProgress("Agility", _worldRules.EvadeProgress); _hasUnsavedChanges = true; return; }
         var armour = GetEquippedArmor();
         var mitigation = armour.Sum(item => item.Protection) + (_player.ShieldRoundsRemaining > 0 ? _player.ShieldProtection : 0);
         // For example, Attack 3, Strength 2 and multiplier 1.5 give ceil(4.5) = 5. Armour plus an

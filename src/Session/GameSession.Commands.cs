@@ -247,7 +247,7 @@ public partial class GameSession : IDisposable
                 // then reaches TryKnockOnExit below instead of being matched loosely to some
                 // feature.
                 var isKnock = string.Equals(command.Verb, "knock", StringComparison.OrdinalIgnoreCase);
-                var (manipulateResult, name, examineMessages, messages) = GameEngine.TryManipulateFeature(
+                var (manipulateResult, featureText, candidates, discoveryMessages) = GameEngine.TryManipulateFeature(
                     _world,
                     _save,
                     _player,
@@ -282,7 +282,7 @@ public partial class GameSession : IDisposable
                     break;
                 }
 
-                WriteManipulateOutcome(manipulateResult, name, examineMessages, messages);
+                WriteManipulateOutcome(manipulateResult, featureText, candidates, discoveryMessages);
 
                 // A successful lure removes the creature from the fight. It is marked as retreated
                 // and its loot is dropped here. The session then saves at once and returns, so the
@@ -1119,8 +1119,8 @@ public partial class GameSession : IDisposable
                         case GameEngine.BuyResult.CannotAfford:
                             // Same name-to-id lookup as on success, used to show what the player
                             // can spend against the price.
-                            var resourcePrice = GameEngine.GetResource(_world, _world.ResourceDefinitions.Where(resource => resource.Name == purchase.ResourceName).Select(resource => (int?)resource.Id).FirstOrDefault());
-                            _writeLine($"The {purchase.ItemName} costs {purchase.PriceDisplay}. You have {GameEngine.FormatResource(resourcePrice, GameEngine.GetResourceAmount(_save, _player, resourcePrice))}.");
+                            var priceResource = GameEngine.GetResource(_world, _world.ResourceDefinitions.Where(resource => resource.Name == purchase.ResourceName).Select(resource => (int?)resource.Id).FirstOrDefault());
+                            _writeLine($"The {purchase.ItemName} costs {purchase.PriceDisplay}. You have {GameEngine.FormatResource(priceResource, GameEngine.GetResourceAmount(_save, _player, priceResource))}.");
                             break;
                     }
 
@@ -1658,7 +1658,7 @@ public partial class GameSession : IDisposable
                     // tell which doors the press changed. AsNoTracking keeps this read out of the
                     // change tracker, so the snapshot does not mix with tracked entities.
                     var doorsBefore = _world.Doors.AsNoTracking().AsEnumerable()
-                        .Where(TouchesVisitedLocation)
+                        .Where(IsLockedDoorAtCurrentLocation)
                         .Select(door => door.Id)
                         .ToHashSet();
 
@@ -1690,9 +1690,9 @@ public partial class GameSession : IDisposable
                                 // feature manipulation, with the verb kept and loose matching
                                 // allowed. WriteManipulateOutcome writes the trailing blank line
                                 // in that case.
-                                var (featureResult, featureName, featureMessages, featureAlternates) =
+                                var (featureResult, featureText, featureAlternates, featureDiscoveries) =
                                     GameEngine.TryManipulateFeature(_world, _save, _player, command.Noun, command.Verb ?? "press", null, allowTypoMatch: true);
-                                WriteManipulateOutcome(featureResult, featureName, featureMessages, featureAlternates);
+                                WriteManipulateOutcome(featureResult, featureText, featureAlternates, featureDiscoveries);
                                 break;
 
                             case GameEngine.PressResult.Ambiguous:
@@ -1814,7 +1814,7 @@ public partial class GameSession : IDisposable
 
                 // The last addressed NPC is passed in so that "say X" can reach the current
                 // conversation partner without naming them again.
-                var (result, spokenSpeech, reaction, instanceId, candidates) =
+                var (result, npcName, reaction, instanceId, candidates) =
                     GameEngine.TrySayToNpc(
                         _world,
                         _save,

@@ -354,14 +354,14 @@ public partial class GameSession : IDisposable
             // Attribute progress can raise MaximumHealth. The same amount is added to
             // CurrentHealth, capped at the new maximum. For example, max 40 to 45 with current 30
             // gives current 35.
-            var healthBeforeReward = _player.MaximumHealth;
+            var maximumHealthBeforeReward = _player.MaximumHealth;
             // "Insight" is stored under Intelligence. The amount is scaled by 10 before it is
             // awarded.
             var rewardAttribute = defeated.Definition.RewardAttribute.Equals("Insight", StringComparison.OrdinalIgnoreCase)
                 ? "Intelligence"
                 : defeated.Definition.RewardAttribute;
             AwardAttributeProgress(rewardAttribute, defeated.Definition.RewardAmount * 10);
-            var healthGain = _player.MaximumHealth - healthBeforeReward;
+            var healthGain = _player.MaximumHealth - maximumHealthBeforeReward;
             _player.CurrentHealth = Math.Min(_player.MaximumHealth, _player.CurrentHealth + healthGain);
         }
         DropEncounterLoot(defeated);
@@ -432,7 +432,7 @@ public partial class GameSession : IDisposable
             }
             // Clearing this lets the respawned group be announced again by
             // AnnounceEncounterIfNeeded below.
-            _announcedMonsterInstanceIds.Remove(spawn.Id);
+            _announcedSpawnPointIds.Remove(spawn.Id);
             changed = true;
         }
         if (!changed)

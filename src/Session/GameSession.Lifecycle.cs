@@ -52,7 +52,7 @@ public partial class GameSession : IDisposable
 
         var location = GameEngine.GetCurrentLocation(_world, _player);
         bool isDark = GameEngine.IsLocationDark(_world, _save, location.Id);
-        var (musicLayer, ambienceLayer) = ResolveAudio(location);
+        var (ambienceLayer, musicLayer) = ResolveAudio(location);
         var (carriedWeight, carryCapacity) = GameEngine.GetCarryingLoad(_world, _save);
 
         // In darkness, exits, the scene image, the conversation and the encounter are all hidden,
@@ -64,8 +64,8 @@ public partial class GameSession : IDisposable
                 location.Name,
                 "It is pitch black. You can't see anything.",
                 null,
-                musicLayer,
                 ambienceLayer,
+                musicLayer,
                 true,
                 _player.CurrentHealth,
                 _player.MaximumHealth,
@@ -136,8 +136,8 @@ public partial class GameSession : IDisposable
             location.Name,
             BuildCurrentLocationDescription(location),
             ResolveImagePath(location),
-            musicLayer,
             ambienceLayer,
+            musicLayer,
             false,
             _player.CurrentHealth,
             _player.MaximumHealth,
@@ -190,7 +190,7 @@ public partial class GameSession : IDisposable
         _pendingCommandType = null;
         _recentReferences.Clear();
         _lastAddressedNpcInstanceId = null;
-        _announcedMonsterInstanceIds.Clear();
+        _announcedSpawnPointIds.Clear();
     }
 
     /// <summary>
@@ -253,7 +253,7 @@ public partial class GameSession : IDisposable
             _lastAddressedNpcInstanceId = null;
         }
 
-        _announcedMonsterInstanceIds.Clear();
+        _announcedSpawnPointIds.Clear();
         return GameEngine.LoadResult.Success;
     }
 
@@ -371,7 +371,7 @@ public partial class GameSession : IDisposable
             _previousLocationId = null;
             _pendingCommandType = null;
             _recentReferences.Clear();
-            _announcedMonsterInstanceIds.Clear();
+            _announcedSpawnPointIds.Clear();
             _foldCombatSetupIntoNextTurn = false;
             _combatRoundSoundClaimed = false;
             _spellInterruptedBeforeCreatureTurn.Clear();

@@ -69,7 +69,7 @@ public partial class GameSession
     /// A door that is still locked on an exit into or out of the player's location: the doors a
     /// press here can solve.
     /// </summary>
-    private bool TouchesVisitedLocation(Door door) =>
+    private bool IsLockedDoorAtCurrentLocation(Door door) =>
         GameEngine.IsDoorLocked(_world, _save, door.Id, door.StartsLocked)
         && _world.Exits.AsNoTracking().Any(exit => exit.DoorId == door.Id
             && (exit.FromLocationId == _player.CurrentLocationId || exit.ToLocationId == _player.CurrentLocationId));

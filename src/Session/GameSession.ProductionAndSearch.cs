@@ -90,8 +90,8 @@ public partial class GameSession
                 // capacity is counted in whole items: with a maximum of 50, a current load of 38
                 // and a weight of 5, (50 - 38) / 5 gives 2, and a negative free capacity becomes
                 // 0.
-                var remainingWeight = itemWeight == 0 ? itemLimit : Math.Max(0, (load.Capacity - load.Load) / itemWeight);
-                itemLimit = Math.Min(itemLimit, remainingWeight);
+                var fittingItemCount = itemWeight == 0 ? itemLimit : Math.Max(0, (load.Capacity - load.Load) / itemWeight);
+                itemLimit = Math.Min(itemLimit, fittingItemCount);
                 // Only whole orders are collected, so the item cap is rounded down to full units.
                 // With an output of 3 per unit and room for 7 items, 7 / 3 gives 2 units, and line
                 // 88 then sets the item count back to 6. An order can therefore be skipped even

@@ -179,7 +179,7 @@ public partial class GameSession : IDisposable
         {
             if (containerName is not null)
             {
-                var (result, name, containerDisplayName, reasons, containerReasons, takeMessage, pickupHint) = GameEngine.TryTakeFromContainer(_world, _save, _player, noun, containerName);
+                var (result, name, containerDisplayName, alternates, containerAlternates, takeMessage, pickupHint) = GameEngine.TryTakeFromContainer(_world, _save, _player, noun, containerName);
                 // The engine's display name for the container replaces the typed name once known,
                 // so later messages use the proper name.
                 container = containerDisplayName ?? container;
@@ -197,19 +197,19 @@ public partial class GameSession : IDisposable
                 failure = result switch
                 {
                     GameEngine.TakeFromResult.ContainerNotFound => "You don't see that here.",
-                    GameEngine.TakeFromResult.ContainerAmbiguous => $"Which do you mean: {string.Join(" or ", containerReasons)}?",
+                    GameEngine.TakeFromResult.ContainerAmbiguous => $"Which do you mean: {string.Join(" or ", containerAlternates)}?",
                     GameEngine.TakeFromResult.ContainerNotAContainer => $"You can't take anything from the {container}.",
                     GameEngine.TakeFromResult.ContainerLocked => $"The {container} is locked.",
                     GameEngine.TakeFromResult.ContainerClosed => $"The {container} is closed. Open it first.",
                     GameEngine.TakeFromResult.ItemNotFound => $"There's no {noun} left in the {container}.",
-                    GameEngine.TakeFromResult.ItemAmbiguous => $"Which do you mean: {string.Join(" or ", reasons)}?",
+                    GameEngine.TakeFromResult.ItemAmbiguous => $"Which do you mean: {string.Join(" or ", alternates)}?",
                     _ => null
                 };
                 break;
             }
             else
             {
-                var (result, name, pickupHint, reasons) = GameEngine.TryTakeItem(_world, _save, _player, noun);
+                var (result, name, pickupHint, alternates) = GameEngine.TryTakeItem(_world, _save, _player, noun);
                 if (result == GameEngine.TakeResult.Success)
                 {
                     taken.Add(new GameEngine.TakenItem(name, pickupHint));
@@ -222,7 +222,7 @@ public partial class GameSession : IDisposable
                     GameEngine.TakeResult.CannotBePickedUp => $"You can't pick up the {name}.",
                     GameEngine.TakeResult.TooHeavy => $"{pickupHint}{Environment.NewLine}Put something down, or find a better backpack.",
                     GameEngine.TakeResult.SceneryCannotBeTaken => pickupHint,
-                    GameEngine.TakeResult.Ambiguous => $"Which do you mean: {string.Join(" or ", reasons)}?",
+                    GameEngine.TakeResult.Ambiguous => $"Which do you mean: {string.Join(" or ", alternates)}?",
                     _ => null
                 };
                 break;
@@ -262,7 +262,7 @@ public partial class GameSession : IDisposable
         // carried count reports "You only had".
         for (int i = 0; i < requested; i++)
         {
-            var (result, name, reasons) = GameEngine.TryDropItem(_world, _save, _player, noun);
+            var (result, name, alternates) = GameEngine.TryDropItem(_world, _save, _player, noun);
             if (result == GameEngine.DropResult.Success)
             {
                 dropped.Add(name);
@@ -272,7 +272,7 @@ public partial class GameSession : IDisposable
             failure = result switch
             {
                 GameEngine.DropResult.ItemNotFound => "You aren't carrying that.",
-                GameEngine.DropResult.Ambiguous => $"Which do you mean: {string.Join(" or ", reasons)}?",
+                GameEngine.DropResult.Ambiguous => $"Which do you mean: {string.Join(" or ", alternates)}?",
                 _ => null
             };
             break;
@@ -452,7 +452,7 @@ public partial class GameSession : IDisposable
         }
     }
     private readonly Queue<string> _recentReferences = new();
-    private readonly HashSet<int> _announcedMonsterInstanceIds = [];
+    private readonly HashSet<int> _announcedSpawnPointIds = [];
     private readonly HashSet<int> _spellInterruptedBeforeCreatureTurn = [];
 
     public SaveSeedData.OrphanedSaveInstanceSummary LastLoadOrphanedSaveInstanceSummary { get; private set; } =

@@ -151,8 +151,8 @@ public partial class GameSession
             return;
         }
         var carried = this._save.ItemInstances.Where(item => item.IsInInventory).ToList();
-        var scrollIds = carried.Select(item => item.ItemDefinitionId).Distinct().ToList();
-        var scrolls = this._world.SpellScrollDefinitions.AsNoTracking().Where(scroll => scrollIds.Contains(scroll.Id)).ToList();
+        var carriedIds = carried.Select(item => item.ItemDefinitionId).Distinct().ToList();
+        var scrolls = this._world.SpellScrollDefinitions.AsNoTracking().Where(scroll => carriedIds.Contains(scroll.Id)).ToList();
         // Only spells belonging to scrolls whose definition id matches a carried item are
         // considered. A carried item of another kind simply finds no scroll.
         var spells = this._world.SpellDefinitions.AsNoTracking().Where(spell => scrolls.Select(scroll => scroll.SpellDefinitionId).Contains(spell.Id)).ToList();

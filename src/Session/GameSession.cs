@@ -295,7 +295,7 @@ public partial class GameSession : IDisposable
         // already here — this is where the game says new monsters enter.
         var newGroups = encounter.Combatants
             .GroupBy(combatant => combatant.SpawnPoint.Id)
-            .Where(group => _announcedMonsterInstanceIds.Add(group.Key))
+            .Where(group => _announcedSpawnPointIds.Add(group.Key))
             .ToList();
         if (newGroups.Count == 0)
         {
