@@ -759,12 +759,12 @@ public static class CommandParser
             words[0] = ResolveCommandWordTypo(words[0]);
 
         var firstWord = words.FirstOrDefault();
-        var keepToForSay = firstWord is not null && (SayVerbs.Contains(firstWord) || SellVerbs.Contains(firstWord));
+        var keepToForSayOrSell = firstWord is not null && (SayVerbs.Contains(firstWord) || SellVerbs.Contains(firstWord));
         var keepAtForCast = firstWord is not null && CastVerbs.Contains(firstWord);
         // Filler words are dropped. "to" is kept after say and sell so the listener or shopkeeper
         // can be split off, and "at" is kept after cast so the target can be split off.
         var tokens = words
-            .Where(t => !FillerWords.Contains(t) || (keepToForSay && t.Equals("to", StringComparison.OrdinalIgnoreCase)) || (keepAtForCast && t.Equals("at", StringComparison.OrdinalIgnoreCase)))
+            .Where(t => !FillerWords.Contains(t) || (keepToForSayOrSell && t.Equals("to", StringComparison.OrdinalIgnoreCase)) || (keepAtForCast && t.Equals("at", StringComparison.OrdinalIgnoreCase)))
             .ToList();
 
         // Looking at yourself ("look at me", "examine myself") shows the
@@ -845,16 +845,13 @@ public static class CommandParser
                 Type = CommandType.Shop
             };
 
-        var verbOriginal = tokens[0];
-        var verbResolved = verbOriginal;
+        var verb = tokens[0];
         // The first token after the verb that resolves to a direction, typos included, is kept for
         // the movement check below.
         string? resolvedDirectionFromVerbTail = tokens
             .Skip(1)
             .Select(token => TryResolveDirection(token, out var direction) ? direction : null)
             .FirstOrDefault(resolved => resolved is not null);
-
-        var verb = verbResolved;
 
         // Craft and gather come before other branches, so "make" and "mine" always craft or
         // gather. Everything after the verb becomes the recipe or resource.
@@ -1109,10 +1106,10 @@ public static class CommandParser
 
             // For "use" and "lure" with a connector, the roles swap. In "use key on door", the
             // noun is "door" and the target is "key".
-            var pushUseful = (verb.Equals("use", StringComparison.OrdinalIgnoreCase)
+            var rolesSwapped = (verb.Equals("use", StringComparison.OrdinalIgnoreCase)
                               || verb.Equals("lure", StringComparison.OrdinalIgnoreCase))
                              && connectorIndex >= 0;
-            var manipulationNounTokens = pushUseful ? afterConnector : beforeConnector;
+            var manipulationNounTokens = rolesSwapped ? afterConnector : beforeConnector;
 
             // "pull X open" drops the word "open", so the noun is just X. A lone "open" is kept.
             if (manipulationNounTokens.Count > 1 && verb.Equals("pull", StringComparison.OrdinalIgnoreCase) &&
@@ -1130,7 +1127,7 @@ public static class CommandParser
 
             var manipulationTargetTokens = connectorIndex < 0
                 ? new List<string>()
-                : pushUseful
+                : rolesSwapped
                     ? beforeConnector
                     : afterConnector;
 
@@ -1514,13 +1511,13 @@ public static class CommandParser
                 rest.FindIndex(IsQuestionBoundary) is var boundaryIndex and >= 0)
             {
                 var askedTokens = rest.Take(boundaryIndex).ToList();
-                var afterOf = boundaryIndex;
+                var topicStart = boundaryIndex;
                 // A leading possessive is dropped from the topic, so "ask guard her name" gives
                 // the topic "name".
                 if (rest[boundaryIndex] is "his" or "her" or "their")
-                    afterOf++;
+                    topicStart++;
 
-                var topicTokens = rest.Skip(afterOf).ToList();
+                var topicTokens = rest.Skip(topicStart).ToList();
                 var target = askedTokens.Count > 0 ? string.Join(' ', askedTokens) : null;
                 var said = topicTokens.Count > 0 ? string.Join(' ', topicTokens) : null;
                 return new ParsedCommand

@@ -18,7 +18,7 @@ public static class CombatMagicRegression
         var root = Path.Combine(Path.GetTempPath(), "Bratano-CombatMagic-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(root);
         var worldPath = Path.Combine(root, "combat-magic.sudosworld");
-        var backupPath = Path.Combine(root, "combat-magic.save");
+        var savePath = Path.Combine(root, "combat-magic.save");
         string? equippedWeapon = null;
         string? secondWeapon = null;
         try
@@ -80,7 +80,7 @@ public static class CombatMagicRegression
                 world.SaveChanges();
             }
 
-            var commands = new List<string>();
+            var output = new List<string>();
             // PickAttackVerb is sampled twenty times because it chooses among the listed verbs,
             // and one sample could miss a leaked separator.
             if (Enumerable.Range(0, 20).Select(_ => GameSession.PickAttackVerb("strike; hit; attack", "fallback")).ToList().Any(sample => sample.Contains(';') || !(sample == "strike" || sample == "hit" || sample == "attack"))) failures.Add("Semicolon-separated weapon verbs leaked into combat narration.");
@@ -99,14 +99,14 @@ public static class CombatMagicRegression
             if (GameSession.CalculateMonsterBlockChance(new MonsterDefinition{ Defence = 9, Resolve = 9 }, 1) != 35 ||
                 GameSession.CalculateMonsterBlockChance(new MonsterDefinition{ Defence = 0, Resolve = 1 }, 20) != 0)
                 failures.Add("Creature physical/spell block chance is not clamped to the authored defence range.");
-            using (var session = new GameSession(commands.Add, worldPath, false, false, backupPath))
+            using (var session = new GameSession(output.Add, worldPath, false, false, savePath))
             {
                 session.StartNewGame();
                 session.ProcessCommandLine("stats");
-                if (!commands.Any(line => line.Contains("Intelligence", StringComparison.Ordinal)) || commands.Any(line => line.Contains("Ingenuity", StringComparison.Ordinal))) failures.Add("The stats command does not expose the approved four-attribute model.");
-                commands.Clear(); session.ProcessCommandLine("search");
-                if (session.GetViewState().Gold < 10 || !commands.Any(line => line.Contains("purse", StringComparison.OrdinalIgnoreCase))) failures.Add("The hinted laboratory coin discovery could not be searched and collected.");
-                commands.Clear(); session.ProcessCommandLine("take scroll of fireball");
+                if (!output.Any(line => line.Contains("Intelligence", StringComparison.Ordinal)) || output.Any(line => line.Contains("Ingenuity", StringComparison.Ordinal))) failures.Add("The stats command does not expose the approved four-attribute model.");
+                output.Clear(); session.ProcessCommandLine("search");
+                if (session.GetViewState().Gold < 10 || !output.Any(line => line.Contains("purse", StringComparison.OrdinalIgnoreCase))) failures.Add("The hinted laboratory coin discovery could not be searched and collected.");
+                output.Clear(); session.ProcessCommandLine("take scroll of fireball");
                 if (equippedWeapon is not null && secondWeapon is not null)
                 {
                     session.ProcessCommandLine("take " + equippedWeapon + " from arsenal chest");
@@ -137,11 +137,11 @@ public static class CombatMagicRegression
                 // If the attack ended the encounter, the player walks back, presses the trigger
                 // and re-enters so that Fireball has a target.
                 if (session.GetViewState().Encounter is null) { session.ProcessCommandLine("west"); session.ProcessCommandLine("press trial button"); session.ProcessCommandLine("east"); }
-                commands.Clear(); session.ProcessCommandLine("cast fireball");
+                output.Clear(); session.ProcessCommandLine("cast fireball");
                 // The scroll is expected to start at 20 charges, so one cast must leave exactly 19
                 // of 20.
                 if (!session.GetViewState().Inventory.Any(item => item.Contains("19/20 charges", StringComparison.Ordinal))) failures.Add("Casting Fireball did not consume exactly one scroll charge.");
-                if (!commands.Any(line => line.Contains("fire", StringComparison.OrdinalIgnoreCase) || line.Contains("resist", StringComparison.OrdinalIgnoreCase))) failures.Add("Fireball produced no casting or resistance narration.");
+                if (!output.Any(line => line.Contains("fire", StringComparison.OrdinalIgnoreCase) || line.Contains("resist", StringComparison.OrdinalIgnoreCase))) failures.Add("Fireball produced no casting or resistance narration.");
                 var verbParse = CommandParser.Parse("attack creature with dagger");
                 // In the with-form the parser keeps the creature in Noun and the weapon in Target.
                 if (verbParse.Type != CommandType.Attack || verbParse.Noun != "creature" || verbParse.Target != "dagger") failures.Add("One-round weapon override syntax did not preserve creature and weapon targets.");

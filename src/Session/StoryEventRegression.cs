@@ -38,7 +38,7 @@ public static class StoryEventRegression
             int doorId;
             int containerSpawnId;
             int npcDefinitionId;
-            int locked;
+            int moveDestinationId;
             int customResourceId;
             {
                 using var authoringWorld = new WorldDbContext(worldPath);
@@ -59,8 +59,7 @@ public static class StoryEventRegression
                     .OrderBy(spawn => spawn.Id).Select(spawn => spawn.Id).First();
                 npcDefinitionId = authoringWorld.NpcDefinitions.OrderBy(item => item.Id).Select(item => item.Id).First();
                 // The target of the first exit from the start becomes the MovePlayer destination.
-                // Despite its name, nothing shown here checks or sets a lock on it.
-                locked = authoringWorld.Exits.Where(exit => exit.FromLocationId == locationId).OrderBy(exit => exit.Id).Select(exit => exit.ToLocationId).First();
+                moveDestinationId = authoringWorld.Exits.Where(exit => exit.FromLocationId == locationId).OrderBy(exit => exit.Id).Select(exit => exit.ToLocationId).First();
                 doorId = authoringWorld.Doors.OrderBy(item => item.Id).Select(item => item.Id).First();
                 var ironResource = new ResourceDefinition
                 {
@@ -117,7 +116,7 @@ public static class StoryEventRegression
                     [
                         new StoryEventAction { ActionOrder = 0, Kind = StoryEventActionKinds.AddGold, NumberValue = 7 },
                         new StoryEventAction { ActionOrder = 1, Kind = StoryEventActionKinds.GiveItem, EntityId = itemId },
-                        new StoryEventAction { ActionOrder = 2, Kind = StoryEventActionKinds.MovePlayer, EntityId = locked },
+                        new StoryEventAction { ActionOrder = 2, Kind = StoryEventActionKinds.MovePlayer, EntityId = moveDestinationId },
                         new StoryEventAction { ActionOrder = 3, Kind = StoryEventActionKinds.ShowText, TextValue = "Object event fired." }
                     ]
                 });
@@ -272,7 +271,7 @@ public static class StoryEventRegression
             // The object event moves the player to the first exit target from the starting
             // location. Every later check that uses player.CurrentLocationId therefore refers to
             // that location, not the start.
-            if (player.CurrentLocationId != locked)
+            if (player.CurrentLocationId != moveDestinationId)
                 failures.Add("The MovePlayer event action did not relocate the player.");
             GameEngine.RunStoryEvents(world, save, player, StoryEventTriggerTypes.UseObject, itemId);
             if (!save.MonsterInstances.Single(item => item.SourceSpawnPointId == hiddenSpawnId).IsActive)
