@@ -361,13 +361,13 @@ public sealed class CreaturePackageService
     /// Name and text are compared ordinally and with case. A spell that differs only in the case of
     /// its name does not count as equal.
     /// </summary>
-    private static bool SpellEquals(SpellDefinition existing, PackagedSpell package) =>
-        existing.Name == package.Name && existing.Aliases == package.Aliases && existing.Description == package.Description &&
-        existing.EffectType == package.EffectType && existing.DamageType == package.DamageType &&
-        existing.ResistanceAttribute == package.ResistanceAttribute && existing.BasePower == package.BasePower &&
-        existing.DurationRounds == package.DurationRounds && existing.TargetMode == package.TargetMode &&
-        existing.MaximumTargets == package.MaximumTargets && existing.PlayerCastText == package.PlayerCastText &&
-        existing.PlayerResistedText == package.PlayerResistedText;
+    private static bool SpellEquals(SpellDefinition existing, PackagedSpell packaged) =>
+        existing.Name == packaged.Name && existing.Aliases == packaged.Aliases && existing.Description == packaged.Description &&
+        existing.EffectType == packaged.EffectType && existing.DamageType == packaged.DamageType &&
+        existing.ResistanceAttribute == packaged.ResistanceAttribute && existing.BasePower == packaged.BasePower &&
+        existing.DurationRounds == packaged.DurationRounds && existing.TargetMode == packaged.TargetMode &&
+        existing.MaximumTargets == packaged.MaximumTargets && existing.PlayerCastText == packaged.PlayerCastText &&
+        existing.PlayerResistedText == packaged.PlayerResistedText;
 
     /// <summary>
     /// Numbering starts at 2 and does not check the bare name, because this is only called after a

@@ -36,8 +36,8 @@ public static class GeneratorAuthoringRegression
                 world.SaveChanges();
             }
             var service = new WorldAuthoringService(path);
-            var gong = service.GetPlacements(1).Single(x => x.Id == 2);
-            service.SavePlacement(gong with
+            var platePlacement = service.GetPlacements(1).Single(x => x.Id == 2);
+            service.SavePlacement(platePlacement with
             {
                 MinimumTriggerWeight = 3,
                 TooLightText = "Too light.",

@@ -15,7 +15,7 @@ public sealed partial class WorldAuthoringService
         // Collects every trimmed name and alias with its owner, grouped case-insensitively; a
         // group is reported only when it spans more than one distinct Id, so a name repeated as
         // its own alias is not a clash.
-        var owners = entries
+        var collisions = entries
             .SelectMany(entry => new[] { entry.Name }
                  .Concat(SplitAliases(entry.Aliases))
                  .Select(name => (Name: name.Trim(), Entry: entry))
@@ -24,7 +24,7 @@ public sealed partial class WorldAuthoringService
             .GroupBy(candidate => candidate.Name, StringComparer.OrdinalIgnoreCase)
             .Where(group => group.Select(candidate => candidate.Entry.Id).Distinct().Count() > 1);
         // One issue per clashing name, labelled with the kind of the first entry in the group.
-        foreach (var collision in owners)
+        foreach (var collision in collisions)
             issues.Add($"The {collision.First().Entry.Kind} name or alias '{collision.Key}' refers to more than one definition.");
     }
 

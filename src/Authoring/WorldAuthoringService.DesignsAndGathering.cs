@@ -70,9 +70,9 @@ public sealed partial class WorldAuthoringService
                 // An ingredient must be a resource that some object with a positive gold value
                 // points to, and whose own category is not "Currency". AddCraftingIngredient
                 // applies the same two checks.
-                var isSimpleCurrency = context.ItemDefinitions.Any(item => item.ResourceDefinitionId == ingredient.ResourceDefinitionId && item.GoldValue > 0)
+                var isResourceObject = context.ItemDefinitions.Any(item => item.ResourceDefinitionId == ingredient.ResourceDefinitionId && item.GoldValue > 0)
                     && context.ResourceDefinitions.Any(resource => resource.Id == ingredient.ResourceDefinitionId && resource.Category != "Currency");
-                if (!isSimpleCurrency)
+                if (!isResourceObject)
                     throw new InvalidOperationException("Design components must be Resource objects.");
             }
             // The ingredient list is replaced as a whole, not patched. An empty list clears every

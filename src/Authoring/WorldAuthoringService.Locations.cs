@@ -159,7 +159,7 @@ public sealed partial class WorldAuthoringService
             throw new InvalidOperationException("Remove encounter generators using this Location before deleting it.");
         // Every removal and the reassignment of the starting location commit together. If either
         // SaveChanges throws, the transaction is disposed without Commit and nothing is kept.
-        using var removeLocation = context.Database.BeginTransaction();
+        using var transaction = context.Database.BeginTransaction();
         var removedExitIds = context.Exits
             .Where(exit => exit.FromLocationId == locationId || exit.ToLocationId == locationId)
             .Select(exit => exit.Id).ToList();
@@ -200,6 +200,6 @@ public sealed partial class WorldAuthoringService
             context.Locations.OrderBy(candidate => candidate.Id).First().IsStartingLocation = true;
             context.SaveChanges();
         }
-        removeLocation.Commit();
+        transaction.Commit();
     }
 }

@@ -142,7 +142,7 @@ public sealed partial class WorldAuthoringService
         // dangling.
         var candidates = db.SpawnPoints.Where(spawn=>spawn.LocationId==locationId).AsEnumerable()
             .Where(spawn=>!containerDefinitionIds.Contains(spawn.ItemDefinitionId)&&!HasAuthoredRuntimeState(spawn)&&!identityReferencedIds.Contains(spawn.Id)).ToList();
-        int? removedTo=preferredPlacementId;
+        int? preferredResultId=preferredPlacementId;
         // Rows merge only when every placement setting in the merge key is equal; quantities are
         // added below.
         foreach (var group in candidates.GroupBy(spawn=>new PlacementMergeKey(spawn.ItemDefinitionId,spawn.InitialContainerSpawnPointId,spawn.PresenceDescription,spawn.ListSeparatelyInRoom,
@@ -161,11 +161,11 @@ public sealed partial class WorldAuthoringService
             {
                 // If the preferred row was merged away, the caller gets back the survivor's Id. A
                 // preferred Id that was in no merged group is returned unchanged, and so is null.
-                if (removedTo==removed.Id) removedTo=survivor.Id;
+                if (preferredResultId==removed.Id) preferredResultId=survivor.Id;
                 db.SpawnPoints.Remove(removed);
             }
         }
         db.SaveChanges();
-        return removedTo;
+        return preferredResultId;
     }
 }

@@ -46,11 +46,11 @@ public sealed partial class WorldAuthoringService
                 // in different folders from sharing a backup folder.
                 var stableHash = Convert.ToHexString(
                     SHA256.HashData(Encoding.UTF8.GetBytes(sourcePath)))[..12];
-                var safeName = Path.GetFileNameWithoutExtension(sourcePath);
+                var fileName = Path.GetFileNameWithoutExtension(sourcePath);
                 // Every non-alphanumeric character becomes a hyphen, so "My World.db" gives
                 // "My-World"; a name of only symbols trims to empty and falls back below.
                 var slug = new string(
-                    safeName.Select(character => char.IsLetterOrDigit(character) ? character : '-')
+                    fileName.Select(character => char.IsLetterOrDigit(character) ? character : '-')
                         .ToArray()).Trim('-');
                 if (slug.Length == 0)
                 {
@@ -256,15 +256,15 @@ public sealed partial class WorldAuthoringService
             world?.Description ?? "",
             world?.Author ?? "",
             world?.WelcomeMessage ?? "",
-            world?.StartingHealth ?? 25,
-            world?.MaximumAttackersPerRound ?? 3,
-            world?.BaseCarryingCapacity ?? 20,
+            world?.StartingHealth ?? WorldMetadata.DefaultStartingHealth,
+            world?.MaximumAttackersPerRound ?? WorldMetadata.DefaultMaximumAttackersPerRound,
+            world?.BaseCarryingCapacity ?? WorldMetadata.DefaultCarryingCapacity,
             world?.DeleteProtected ?? false,
-            world?.PhysicalAttackProgress ?? 2,
-            world?.EvadeProgress ?? 2,
-            world?.SpellResistanceProgress ?? 2,
-            world?.DecipherProgress ?? 12,
-            world?.NpcLoreProgress ?? 8
+            world?.PhysicalAttackProgress ?? WorldMetadata.DefaultPhysicalAttackProgress,
+            world?.EvadeProgress ?? WorldMetadata.DefaultEvadeProgress,
+            world?.SpellResistanceProgress ?? WorldMetadata.DefaultSpellResistanceProgress,
+            world?.DecipherProgress ?? WorldMetadata.DefaultDecipherProgress,
+            world?.NpcLoreProgress ?? WorldMetadata.DefaultNpcLoreProgress
         );
     }
 

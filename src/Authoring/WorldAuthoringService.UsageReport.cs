@@ -153,11 +153,11 @@ public sealed partial class WorldAuthoringService
             .SingleOrDefault(item => item.Id == objectId);
         if (scroll is not null)
         {
-            var spell = db.SpellDefinitions.AsNoTracking()
+            var spellName = db.SpellDefinitions.AsNoTracking()
                 .Where(spell => spell.Id == scroll.SpellDefinitionId)
                 .Select(spell => spell.Name)
                 .SingleOrDefault() ?? "Missing spell";
-            AddUsage("Spell scroll", $"Casts {spell}");
+            AddUsage("Spell scroll", $"Casts {spellName}");
         }
 
         // Entries with a room come first, then those without; within each, order runs by area,

@@ -185,7 +185,7 @@ public sealed partial class WorldAuthoringService
         {
             if (!designIds.Contains(ingredient.DesignId)
                 || ResourceAliasCollection.HasInvalidAlias(
-                    resources, (int?)ingredient.ResourceDefinitionId)
+                    resources, ingredient.ResourceDefinitionId)
                 || !dbContext.ItemDefinitions.AsNoTracking().Any(item =>
                     item.ResourceDefinitionId == ingredient.ResourceDefinitionId
                     && item.GoldValue > 0)
@@ -351,14 +351,14 @@ public sealed partial class WorldAuthoringService
 
             // Locations used by encounter generators, as a source or a target, are not reported as
             // unreachable even when no exit leads to them.
-            var intentionalTestLocationIds = dbContext.EncounterGenerators.AsNoTracking()
+            var generatorLocationIds = dbContext.EncounterGenerators.AsNoTracking()
                 .Select(generator => generator.LocationId)
                 .Concat(dbContext.EncounterGenerators.AsNoTracking()
                     .Select(generator => generator.TargetLocationId))
                 .ToHashSet();
             foreach (var unreachable in locations.Where(location =>
                          !reachable.Contains(location.Id)
-                         && !intentionalTestLocationIds.Contains(location.Id)))
+                         && !generatorLocationIds.Contains(location.Id)))
             {
                 problems.Add($"{unreachable.Name} cannot be reached from the starting location.");
             }

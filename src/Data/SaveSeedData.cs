@@ -33,7 +33,7 @@ public static class SaveSeedData
             1,
             world.WorldMetadata
                 .Select(metadata => (int?)metadata.StartingHealth)
-                .FirstOrDefault() ?? 25);
+                .FirstOrDefault() ?? WorldMetadata.DefaultStartingHealth);
 
         var player = new PlayerState
         {

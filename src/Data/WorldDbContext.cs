@@ -299,22 +299,22 @@ namespace Bratano.Core.Data
             // A read-only world is opened as a file URI with immutable=1, which tells SQLite the
             // file cannot change during use, so it skips locking and change detection. The URI
             // form is needed because the immutable parameter is only read from URI filenames.
-            var connectionString = _readOnly
+            var dataSource = _readOnly
                 ? new Uri(fullPath).AbsoluteUri + "?immutable=1"
                 : fullPath;
 
             // Pooling is turned off for read-only opens so no pooled handle keeps the world file
             // open after the context is disposed; writable opens keep pooling for reuse.
-            var connection = new SqliteConnectionStringBuilder
+            var builder = new SqliteConnectionStringBuilder
             {
-                DataSource = connectionString,
+                DataSource = dataSource,
                 Mode = _readOnly ? SqliteOpenMode.ReadOnly : SqliteOpenMode.ReadWriteCreate,
                 Pooling = !_readOnly
             };
 
             // The options are built fresh on every configure call, so the path and mode are fixed
             // for the lifetime of this context instance.
-            options.UseSqlite(connection.ToString());
+            options.UseSqlite(builder.ToString());
         }
 
         protected override void OnModelCreating(ModelBuilder modelBuilder)

@@ -23,7 +23,7 @@ public class PlayerState
     public int Gold { get; set; }
     [NotMapped]
     public int MaximumHealth => CalculateMaximumHealth(StartingMaximumHealth, Strength, Resolve);
-    public int StartingMaximumHealth { get; set; } = 25;
+    public int StartingMaximumHealth { get; set; } = WorldMetadata.DefaultStartingHealth;
     /// <summary>
     /// Starting value is floored at 1 and each point of Strength above 1 adds 2, each of Resolve
     /// above 1 adds 3. Example: start 25, Strength 3, Resolve 2 gives 25 + 4 + 3 = 32.
@@ -33,7 +33,7 @@ public class PlayerState
     /// <summary>
     /// CurrentHealth is not clamped here against MaximumHealth.
     /// </summary>
-    public int CurrentHealth { get; set; } = 25;
+    public int CurrentHealth { get; set; } = WorldMetadata.DefaultStartingHealth;
     public int? EquippedWeaponItemInstanceId { get; set; }
     public int? EquippedHeadArmorItemInstanceId { get; set; }
     public int? EquippedBodyArmorItemInstanceId { get; set; }

@@ -26,10 +26,7 @@ public class WorldMetadata
     public string Description { get; set; } = "";
     public string Author { get; set; } = "";
     public string WelcomeMessage { get; set; } = "";
-    /// <summary>
-    /// Literal 25 matches DefaultStartingHealth; change both together.
-    /// </summary>
-    public int StartingHealth { get; set; } = 25;
+    public int StartingHealth { get; set; } = DefaultStartingHealth;
     /// <summary>
     /// Cap on how many enemies may attack in one round.
     /// </summary>
