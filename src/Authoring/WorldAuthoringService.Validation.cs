@@ -327,9 +327,10 @@ public sealed partial class WorldAuthoringService
             }
         }
 
-        // SingleOrDefault is safe at this point because it only throws when several matches exist,
-        // and the count check above only reports that case.
-        var start = locations.SingleOrDefault(location => location.IsStartingLocation);
+        // Reachability is checked only from a single start; zero or several starts are reported
+        // by the count check above.
+        var start = locations.Count(location => location.IsStartingLocation) == 1
+            ? locations.Single(location => location.IsStartingLocation) : null;
         if (start is not null)
         {
             // Breadth-first search along exits in their own direction only, so a one-way exit does

@@ -53,6 +53,13 @@ public class AuthoringTests
         var clue = authoring.AddFeature(1);
         authoring.SaveFeature(authoring.GetFeatures(1).Single(feature => feature.Id == clue) with { RevealsExitId = north });
         Assert.DoesNotContain(authoring.ValidateWorld(), problem => problem.StartsWith("The concealed"));
+
+        using (var world = new WorldDbContext(path))
+        {
+            foreach (var location in world.Locations) location.IsStartingLocation = true;
+            world.SaveChanges();
+        }
+        Assert.Contains("Choose exactly one starting location.", authoring.ValidateWorld());
     }
 
     [Fact]
