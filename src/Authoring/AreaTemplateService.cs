@@ -440,7 +440,7 @@ public sealed class AreaTemplateService
         CopyItemSupportingData(source, destination, itemIds, itemMap);
         CopyCrafting(source, destination, itemMap, resourceMap, locationMap);
         CopySequenceCombinations(combinations, steps, destination, sequenceMap, doorMap, itemMap);
-        var topicMap = CopyNpcs(source, npcSpawns, shopOffers, destination, locationMap, itemMap, resourceMap);
+        var topicMap = CopyNpcs(source, npcSpawns, shopOffers, destination, locationMap, itemMap, resourceMap, areaMap[summary.RootAreaId]);
         var monsterCopies = CopyMonsters(source, monsterSpawns, destination, locationMap, itemMap, resourceMap);
         // Story events run last because their triggers and references may point at locations,
         // features, topics, items, creatures, creature spawns, exits, doors or resources copied
@@ -1077,7 +1077,7 @@ public sealed class AreaTemplateService
     private static Dictionary<int, int> CopyNpcs(WorldDbContext source, IEnumerable<NpcSpawnPoint> spawns,
         IEnumerable<ShopOffer> shopOffers, WorldDbContext destination, IReadOnlyDictionary<int, int> locationMap,
         IReadOnlyDictionary<int, int> itemMap,
-        IReadOnlyDictionary<int, int> resourceMap)
+        IReadOnlyDictionary<int, int> resourceMap, int importedRootId)
     {
         var definitionIds = spawns.Select(spawn => spawn.NpcDefinitionId).ToHashSet();
         var definitionMap = new Dictionary<int, int>();
@@ -1180,7 +1180,9 @@ public sealed class AreaTemplateService
                 GreetingTextOverride = spawn.GreetingTextOverride,
                 DefaultResponseTextOverride = spawn.DefaultResponseTextOverride,
                 FarewellTextOverride = spawn.FarewellTextOverride,
-                StoryFlagPrefix = spawn.StoryFlagPrefix
+                // Dialogue flags take the area prefix through the spawn, as story flags do, since
+                // a reused definition's topics are shared with other imports.
+                StoryFlagPrefix = $"area_{importedRootId}_{spawn.StoryFlagPrefix}"
             });
         }
 

@@ -138,6 +138,11 @@ public class PackageTests : IDisposable
                 new Exit { FromLocationId = stairs.Id, ToLocationId = vault.Id, Direction = "north", DiscoveryFlag = "vault_seen" },
                 new Exit { FromLocationId = vault.Id, ToLocationId = stairs.Id, Direction = "south" },
                 new Exit { FromLocationId = stairs.Id, ToLocationId = yard.Id, Direction = "up" });
+            var guard = new NpcDefinition { Name = "Guard" };
+            world.NpcDefinitions.Add(guard);
+            world.SaveChanges();
+            world.NpcSpawnPoints.Add(new NpcSpawnPoint { NpcDefinitionId = guard.Id, LocationId = stairs.Id });
+            world.NpcDialogueTopics.Add(new NpcDialogueTopic { NpcDefinitionId = guard.Id, Keyword = "vault", ResponseText = "Go north.", SetsFlag = "vault_seen" });
             world.SaveChanges();
         }
 
@@ -155,6 +160,15 @@ public class PackageTests : IDisposable
         var north = exits.Single(exit => exit.Direction == "north");
         Assert.Equal((locations["Stairs"].Id, locations["Vault"].Id), (north.FromLocationId, north.ToLocationId));
         Assert.Equal($"area_{importedRoot}_vault_seen", north.DiscoveryFlag);
+
+        // The guard's dialogue sets the flag under the same prefix, so it reveals the exit.
+        locations["Stairs"].IsStartingLocation = true;
+        imported.SaveChanges();
+        var game = new GameSession(_ => { }, destination, savePath: Path.Combine(_root, "cellar.save.db"));
+        game.StartNewGame();
+        game.ProcessCommandLine("ask guard about vault");
+        game.ProcessCommandLine("north");
+        Assert.Equal("Vault", game.GetViewState().LocationName);
     }
 }
 
